@@ -1,0 +1,8 @@
+namespace ZalraRia.Almanac.Runtime;
+
+public enum DockSide
+{
+    Left,
+    Right,
+    Floating
+}

@@ -1,0 +1,12 @@
+namespace ZalraRia.Almanac.Runtime.Profiles;
+
+public enum ProfileOutcome
+{
+    Apply,
+    Same,
+    Locked,
+    MissingPlugin,
+    UnknownKey,
+    TypeChanged,
+    InvalidValue
+}

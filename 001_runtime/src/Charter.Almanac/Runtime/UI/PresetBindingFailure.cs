@@ -1,0 +1,9 @@
+namespace ZalraRia.Almanac.Runtime.UI;
+
+internal enum PresetBindingFailure
+{
+    Missing,
+    Ambiguous,
+    MixedFile,
+    Metadata
+}
