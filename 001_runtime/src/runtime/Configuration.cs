@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;
-using ZalraRia.Cyribex;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Almanac.Display;
 using ZalraRia.Almanac.Runtime.Localization;

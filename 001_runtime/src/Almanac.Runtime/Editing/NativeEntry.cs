@@ -33,7 +33,7 @@ public sealed class NativeEntry
 
     public System.Delegate? CustomDrawer =>
         Tags.First(
-            Shape.Kind is SettingKind.Hotkey or SettingKind.Input
+            Shape.Kind is SettingKind.KeyCode or SettingKind.KeyboardShortcut
                 ? "CustomHotkeyDrawer" : "CustomDrawer") as System.Delegate
         ?? Tags.First("CustomDrawer") as System.Delegate;
 
@@ -48,7 +48,7 @@ public sealed class NativeEntry
     public string Text()
     {
         var codec = EditorSelector.Codec(Shape, Attributes);
-        if (codec == CodecChoice.ObjectToString)
+        if (codec == CodecChoice.ModDelegates)
         {
             return (string?)Attributes.ObjToStr!.DynamicInvoke(Entry.BoxedValue) ?? "";
         }
@@ -63,22 +63,22 @@ public sealed class NativeEntry
         try
         {
             var codec = EditorSelector.Codec(Shape, Attributes);
-            if (codec == CodecChoice.Unavailable)
+            if (codec == CodecChoice.None)
                 return new NativeParsedValue(null, "", false,
                     "Almanac cannot edit this type.");
 
             object? value;
             var clamped = false;
-            if (codec == CodecChoice.ObjectToString)
+            if (codec == CodecChoice.ModDelegates)
             {
                 value = Attributes.StrToObj!.DynamicInvoke(text);
             }
             else
             {
                 if (Shape.Kind
-                    is SettingKind.Text or SettingKind.Number
-                    or SettingKind.Enum or SettingKind.Flags
-                    or SettingKind.Hotkey or SettingKind.Input)
+                    is SettingKind.String or SettingKind.Integer or SettingKind.Floating
+                    or SettingKind.Enum
+                    or SettingKind.KeyCode or SettingKind.KeyboardShortcut)
                 {
                     var parsed = ValueCodec.Parse(Shape, text);
                     if (!parsed.Ok)
@@ -164,11 +164,11 @@ public sealed class NativeEntry
         var type = entry.SettingType;
         var name = type.FullName ?? type.Name;
         var kind = SettingShape.KindOf(name);
-        var shape = type.IsEnum && kind != SettingKind.Hotkey
+        var shape = type.IsEnum && kind != SettingKind.KeyCode
             ? SettingShape.Enum(name, Enum.GetNames(type),
                 type.IsDefined(typeof(FlagsAttribute), inherit: false))
             : SettingShape.Of(kind, name, TomlTypeConverter.CanConvert(type));
-        if (kind is SettingKind.Hotkey or SettingKind.Input)
+        if (kind is SettingKind.KeyCode or SettingKind.KeyboardShortcut)
             shape = shape.WithKeyNames(Enum.GetNames(typeof(KeyCode)));
 
         var range = entry.Description.AcceptableValues;

@@ -484,7 +484,7 @@ namespace ZalraRia.Almanac.Runtime.Input
             {
                 active = null;
             }
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             menus.Dispose();
             ManagerClosed = null;
         }

@@ -18,7 +18,7 @@ namespace ZalraRia.Almanac.Runtime.UI
     {
         private void RebuildModel()
         {
-            Cyribex.Crucible.UI.NativeKeyConflicts.Refresh();
+            ZalraRia.Almanac.Runtime.UI.NativeKeyConflicts.Refresh();
             var groups = new List<(IndexGroup Group, List<RowModel> Rows)>();
             var sig = new System.Text.StringBuilder(presentationLanguage + "|" + selected + "|" + queryText + "|" + string.Join(",", filters.OrderBy(value => value)) + "|" + showAdvanced + "|" + TierFingerprint() + "|" + rightWidth + "|" + string.Join(",", collapsed.OrderBy(value => value)));
             foreach (IndexGroup group in OrderedGroups())
@@ -34,18 +34,18 @@ namespace ZalraRia.Almanac.Runtime.UI
                 foreach (IndexedFile file in group.Files)
                 {
                     ++timingFiles;
-                    if (file.Kind is FileKind.UnboundBepInEx or FileKind.RegisteredData)
+                    if (file.Kind is FileKind.UnboundConfig or FileKind.DataFile)
                     {
                         if (!essentialView) // raw data files are for the Advanced view
                         {
-                        if (file.Kind == FileKind.UnboundBepInEx && preferences?.ShowUnboundFiles.Value == false) continue;
-                        if (file.Kind == FileKind.UnboundBepInEx)
+                        if (file.Kind == FileKind.UnboundConfig && preferences?.ShowUnboundFiles.Value == false) continue;
+                        if (file.Kind == FileKind.UnboundConfig)
                         {
                             try { FileInfo info = new(file.Path); sig.Append(file.Path).Append(info.LastWriteTimeUtc.Ticks).Append(info.Exists ? info.Length : 0L); }
                             catch { }
                         }
                         if (filters.Count == 0 && Matches(group.DisplayName + " " + group.Key + " " + file.Path))
-                            rows.Add(new RowModel { Key = "disk:" + file.Path, Title = file.DisplayName, File = file, Info = file.Kind == FileKind.UnboundBepInEx ? text("Unbound configuration (read-only)") : text("Registered data file: open it from the data tool") });
+                            rows.Add(new RowModel { Key = "disk:" + file.Path, Title = file.DisplayName, File = file, Info = file.Kind == FileKind.UnboundConfig ? text("Unbound configuration (read-only)") : text("Registered data file: open it from the data tool") });
                         }
                         continue;
                     }
@@ -138,7 +138,7 @@ namespace ZalraRia.Almanac.Runtime.UI
             if (filters.Contains("keybinds"))
             {
                 shown = groups.SelectMany(g => g.Rows.Where(r => r.Native != null).Select(r => { r.Title = g.Group.DisplayName + " / " + r.Title; return r; })).OrderBy(r => r.Native.RawSerialized(), StringComparer.OrdinalIgnoreCase).ToList();
-                foreach (RowModel row in shown) row.NativeConflict = Cyribex.Crucible.UI.NativeKeyConflicts.Describe(row.Native.Entry.BoxedValue);
+                foreach (RowModel row in shown) row.NativeConflict = ZalraRia.Almanac.Runtime.UI.NativeKeyConflicts.Describe(row.Native.Entry.BoxedValue);
                 heading.text = text("Keybinds (shared chords are informational)");
             }
             foreach (RowModel row in shown)
@@ -158,7 +158,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                     setRows.Add(cached); continue;
                 }
                 if (row.WorldHeading) { setRows.Add(new KitVirtualRow(row.Key, 62f, rect => BindInfo(rect, row.Title, row.Info), Clear)); continue; }
-                if (row.File?.Kind is FileKind.UnboundBepInEx or FileKind.RegisteredData) { setRows.Add(new KitVirtualRow(row.Key, 62f, rect => BindInfo(rect, row.Title, row.Info), Clear)); if (row.File.Kind == FileKind.UnboundBepInEx) AddDiskRows(setRows, row.File); continue; }
+                if (row.File?.Kind is FileKind.UnboundConfig or FileKind.DataFile) { setRows.Add(new KitVirtualRow(row.Key, 62f, rect => BindInfo(rect, row.Title, row.Info), Clear)); if (row.File.Kind == FileKind.UnboundConfig) AddDiskRows(setRows, row.File); continue; }
                 row.Index = setRows.Count;
                 rowModels[row.Key] = row;
                 float height = RowHeight(row);
@@ -176,7 +176,7 @@ namespace ZalraRia.Almanac.Runtime.UI
             var retained = new HashSet<string>(setRows.Select(row => row.Key));
             foreach (string key in settingRows.Keys.Where(key => !retained.Contains(key)).ToArray()) { settingRows.Remove(key); rowModels.Remove(key); }
             foreach (string key in rowModels.Keys.Where(key => !retained.Contains(key)).ToArray()) rowModels.Remove(key);
-            int pending = writes.Values.Count(w => w.Pending) + worldWrites.Values.Count(w => w.Error.Length == 0 && w.Watch.Pending);
+            int pending = writes.Values.Count(w => w.Pending) + worldWrites.Values.Count(w => w.Summary.Length == 0 && w.Watch.Pending);
             int changed = journal?.Count ?? session.Count(pair => SafeRaw(pair.Key) != pair.Value);
             this.footer.text = text("Changes are applied through each mod's owner") + " | " + text("Settings changed this session") + ": " + changed + (pending > 0 ? " | " + text("Pending owner responses") + ": " + pending : "") + (journal?.RestartCount > 0 ? " | " + text("Need a restart") + ": " + journal.RestartCount : "") + (actionMessage.Length > 0 ? " | " + actionMessage : "");
             RefreshToolbarHelp();

@@ -190,7 +190,7 @@ namespace ZalraRia.Almanac.Runtime
             if (!Ready) return;
             if (window == null)
             {
-                discovery?.Tick(allowSave: false);
+                discovery?.Tick(visible: false);
                 return;
             }
             journal?.Tick();

@@ -2,19 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
-using ZalraRia.Almanac.Authoring;
 using ZalraRia.Almanac.Display;
 using ZalraRia.Almanac.Index;
 using ZalraRia.Almanac.Coexistence;
-using ZalraRia.Almanac.Diagnostics;
 using ZalraRia.Almanac.Editors;
-using ZalraRia.Almanac.History;
-using ZalraRia.Almanac.Profiles;
-using ZalraRia.Almanac.Provenance;
-using ZalraRia.Almanac.Reporting;
 using ZalraRia.Almanac.Runtime.Discovery;
 using ZalraRia.Almanac.Runtime.Editing;
-using ZalraRia.Almanac.Validation;
 using ZalraRia.Almanac.World;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
@@ -274,7 +267,7 @@ namespace ZalraRia.Almanac.Runtime.UI
         private float RowHeight(RowModel row)
         {
             row.DescriptionExtra = DescriptionExtra(row);
-            return row.Header ? 34 : (rightWidth < 620 ? 144 : 112) - (InlineDescriptions ? 0 : 40) + ((row.Native?.Shape.HasRange == true || row.Native?.Editor.Kind == Editors.EditorKind.ChoiceFromList || row.Native?.Editor.Kind == Editors.EditorKind.BreakoutKeyboardShortcut) ? 40 : 0) + row.DescriptionExtra;
+            return row.Header ? 34 : (rightWidth < 620 ? 144 : 112) - (InlineDescriptions ? 0 : 40) + ((row.Native?.Shape.HasRange == true || row.Native?.Editor.Kind == Editors.EditorKind.UguiDrawer || row.Native?.Editor.Kind == Editors.EditorKind.CustomDrawer) ? 40 : 0) + row.DescriptionExtra;
         }
         private string DescriptionText(RowModel row)
         {
@@ -345,7 +338,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                 foreach (var group in discovery.Index.Groups)
                     foreach (var file in group.Files)
                     {
-                        if (file.Kind == FileKind.BepInExConfig || file.Kind == FileKind.SettingsFile) continue;
+                        if (file.Kind == FileKind.CoreConfig || file.Kind == FileKind.DataFile) continue;
                         foreach (var entry in discovery.Entries(file.Path))
                         {
                             if (entry.SettingType != typeof(BepInEx.Configuration.KeyboardShortcut) && entry.SettingType != typeof(KeyCode)) continue;

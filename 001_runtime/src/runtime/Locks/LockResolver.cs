@@ -51,7 +51,7 @@ public sealed class LockResolver : IDisposable {
   }
   private static bool Flag(object target, string name, bool fallback = false)
     => Read(target, name) is bool value ? value : fallback;
-  private bool Remote => Plugin.IsReady && Plugin.Session.Role == SessionRole.RemoteClient || (ZNet.instance && !ZNet.instance.IsServer() &&
+  private bool Remote => Cyribex.Crucible.Plugin.IsReady && Cyribex.Crucible.Plugin.Session.Role == SessionRole.RemoteClient || (ZNet.instance && !ZNet.instance.IsServer() &&
     (ZNet.instance.GetServerRPC()?.IsConnected() ?? false));
   private void Refresh() {
     if (disposed) throw new ObjectDisposedException(nameof(LockResolver));
@@ -198,10 +198,10 @@ public sealed class LockResolver : IDisposable {
     var rpc = net && !net.IsServer() ? net.GetServerRPC() : null;
     var receiver = Read(owner.System, "Receiver");
     var before = receiver == null ? null : Read(receiver, "PushCount");
-    var session = Plugin.Session; var generation = session.Generation; var world = session.WorldId;
+    var session = Cyribex.Crucible.Plugin.Session; var generation = session.Generation; var world = session.WorldId;
     var expected = TomlTypeConverter.ConvertToString(value, entry.SettingType);
     return () => {
-      var current = Plugin.Session;
+      var current = Cyribex.Crucible.Plugin.Session;
       return before is int previous && receiver != null && ZNet.instance == net &&
         net?.GetServerRPC() == rpc && Read(owner.System, "Receiver") == receiver &&
         current.Generation == generation && current.WorldId == world && CurrentOwner(owner, entry) &&

@@ -18,9 +18,9 @@ internal static class AlmanacSyntax
         return issue is null ? "" : T("Line") + " " + issue.Line + ": " + T(issue.Message);
     }
 
-    internal static KitTextEditorOptions Options(SyntaxKind kind, KitWindow parent, string title, bool table)
+    internal static KitTextEditorOptions Options(SyntaxKind kind, KitWindow parent, string title, bool table = false)
     {
-        var options = new KitTextEditorOptions { Highlight = kind == SyntaxKind.None ? (Func<string, string>)null : text => On ? TextSyntax.Highlight(text, kind) : null };
+        var options = new KitTextEditorOptions { Highlight = kind == SyntaxKind.Plain ? (Func<string, string>)null : text => On ? TextSyntax.Highlight(text, kind) : null };
         if (table)
         {
             options.ExtraLabel = T("Table");

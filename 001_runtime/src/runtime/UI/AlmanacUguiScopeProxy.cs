@@ -10,7 +10,7 @@ public class AlmanacUguiScopeProxy : DispatchProxy
 
     internal static object Create(Type contract, AlmanacUguiScope scope)
     {
-        var proxy = typeof(DispatchProxy).GetMethod(nameof(DispatchProxy.Create)).MakeGenericMethod(contract, typeof(AlmanacUguiScopeProxy)).Invoke(null, null);
+        var proxy = typeof(DispatchProxy).GetMethods().First(m => m.Name == nameof(DispatchProxy.Create) && m.IsGenericMethodDefinition).MakeGenericMethod(contract, typeof(AlmanacUguiScopeProxy)).Invoke(null, null);
         ((AlmanacUguiScopeProxy)proxy).target = scope;
         return proxy;
     }

@@ -3,15 +3,14 @@ using System.Collections.Generic;
 using ZalraRia.Almanac.Attributes;
 using ZalraRia.Almanac.Display;
 using ZalraRia.Almanac.Runtime.Editing;
-using ZalraRia.Almanac.UI;
 
 namespace ZalraRia.Almanac.Runtime.UI;
 
 internal static class EntryPresentation
 {
-    internal static global::ZalraRia.Meadworks.Crucible.ConfigPresentationText Resolve(NativeEntry entry, string language, Func<string, string> text)
+    internal static global::ZalraRia.Cyribex.Crucible.ConfigPresentationText Resolve(NativeEntry entry, string language, Func<string, string> text)
     {
-        return Meadworks.Crucible.MeadworksConfig.Presentation(entry.Entry, language, text(Presentation.DisplayName(entry.Attributes, entry.Entry.Definition.Key)), text(Presentation.Heading(entry.Attributes, entry.Entry.Definition.Section)), SettingNotes.WithoutSyncSuffix(entry.Attributes.Description ?? entry.Entry.Description.Description));
+        return Cyribex.Crucible.CyribexConfig.Presentation(entry.Entry, language, text(Presentation.DisplayName(entry.Attributes, entry.Entry.Definition.Key)), text(Presentation.Heading(entry.Attributes, entry.Entry.Definition.Section)), SettingNotes.WithoutSyncSuffix(entry.Attributes.Description ?? entry.Entry.Description.Description));
     }
 
     internal static string ChoiceDialogTitle(NativeEntry entry, string language, Func<string, string> text)

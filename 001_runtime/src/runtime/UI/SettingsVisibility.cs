@@ -1,5 +1,5 @@
 using ZalraRia.Almanac.Attributes;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Almanac.Runtime.UI;
 

@@ -4,22 +4,22 @@ using System.Linq;
 using System.Text;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Almanac.Runtime.Utilities;
 
 public sealed class LoggingTools
 {
     readonly int thread = System.Threading.Thread.CurrentThread.ManagedThreadId;
-    public LogVerbosity Level => MeadworksLogging.Policy.Level;
-    public IReadOnlyDictionary<string, LogVerbosity> ProductOverrides => MeadworksLogging.Policy.Overrides;
-    public bool Enabled => MeadworksLogging.ConsoleFilter.Enabled;
+    public LogVerbosity Level => CyribexLogging.Policy.Level;
+    public IReadOnlyDictionary<string, LogVerbosity> ProductOverrides => CyribexLogging.Policy.Overrides;
+    public bool Enabled => CyribexLogging.ConsoleFilter.Enabled;
 
     public IReadOnlyList<LoggingSource> Sources()
     {
         Check();
-        var rules = MeadworksLogging.ConsoleFilter.Rules;
-        var counts = MeadworksLogging.SourceCounters
+        var rules = CyribexLogging.ConsoleFilter.Rules;
+        var counts = CyribexLogging.SourceCounters
             .ToDictionary(row => row.Source, row => row, StringComparer.Ordinal);
         var names = Logger.Sources.Select(source => source.SourceName)
             .Concat(counts.Keys).Concat(rules.Keys).Append("*")
@@ -29,7 +29,7 @@ public sealed class LoggingTools
         return names.Select(name =>
         {
             counts.TryGetValue(name, out var observed);
-            return new LoggingSource(name, MeadworksLogging.ConsoleFilter.LevelFor(name),
+            return new LoggingSource(name, CyribexLogging.ConsoleFilter.LevelFor(name),
                 rules.ContainsKey(name), observed?.Written ?? 0, observed?.Hidden ?? 0);
         }).ToArray();
     }
@@ -37,7 +37,7 @@ public sealed class LoggingTools
     public void SetLevel(LogVerbosity value)
     {
         Check();
-        MeadworksLogging.SetLevel(value);
+        CyribexLogging.SetLevel(value);
     }
 
     public void SetProduct(string product, LogVerbosity? value)
@@ -49,35 +49,35 @@ public sealed class LoggingTools
         else if (string.IsNullOrWhiteSpace(product) || product.Length > 128 ||
             product.IndexOfAny(['=', ';', ',', '\r', '\n', '\0']) >= 0)
             throw new ArgumentException("Invalid product name.", nameof(product));
-        MeadworksLogging.SetProductLevel(product, value);
+        CyribexLogging.SetProductLevel(product, value);
     }
 
     public void SetEnabled(bool value)
     {
         Check();
-        MeadworksLogging.SetConsoleEnabled(value);
+        CyribexLogging.SetConsoleEnabled(value);
     }
 
     public void SetDisk(bool value)
     {
         Check();
-        MeadworksLogging.SetFilterDisk(value);
+        CyribexLogging.SetFilterDisk(value);
     }
 
     public void SetSource(string source, ConsoleFilterLevel? value)
     {
         Check();
         var rules = new ConsoleFilter();
-        rules.Load(MeadworksLogging.ConsoleFilter.Format());
+        rules.Load(CyribexLogging.ConsoleFilter.Format());
         if (value is { } level) rules.Set(source, level);
         else rules.Remove(source);
-        MeadworksLogging.SetConsoleRules(rules.Format());
+        CyribexLogging.SetConsoleRules(rules.Format());
     }
 
     public void SetRules(string text)
     {
         Check();
-        MeadworksLogging.SetConsoleRules(text);
+        CyribexLogging.SetConsoleRules(text);
     }
 
     void Check()
@@ -124,13 +124,13 @@ public sealed class ConversionTools
     public IReadOnlyList<ConversionOption> List()
     {
         Check();
-        return MeadworksConversion.Registered.Take(1_024).Select(registration =>
+        return CyribexConversion.Registered.Take(1_024).Select(registration =>
         {
             bool ready;
             try { ready = registration.Available(); }
             catch { ready = false; }
             string notice = "";
-            try { notice = MeadworksStepAside.Decide(registration.ProductId).Notice; } catch { }
+            try { notice = CyribexStepAside.Decide(registration.ProductId).Notice; } catch { }
             return new ConversionOption(registration, ready, notice);
         }).ToArray();
     }
@@ -157,7 +157,7 @@ public sealed class ConversionTools
 
     static void Current(ConversionRegistration registration)
     {
-        if (registration is null || !MeadworksConversion.Registered.Any(
+        if (registration is null || !CyribexConversion.Registered.Any(
             current => ReferenceEquals(current, registration))) throw new InvalidOperationException(
             "The conversion is no longer registered.");
     }
@@ -191,7 +191,7 @@ public sealed class DataFileTools
     public IReadOnlyList<DataFileRegistration> List()
     {
         Check();
-        return MeadworksDataFiles.Registered.Take(1_024).ToArray();
+        return CyribexDataFiles.Registered.Take(1_024).ToArray();
     }
 
     public DataFileDocument Read(DataFileRegistration registration)
@@ -231,7 +231,7 @@ public sealed class DataFileTools
 
     static void Current(DataFileRegistration registration)
     {
-        if (registration is null || !MeadworksDataFiles.Registered.Any(
+        if (registration is null || !CyribexDataFiles.Registered.Any(
             current => ReferenceEquals(current, registration))) throw new InvalidOperationException(
             "The data file is no longer registered.");
     }

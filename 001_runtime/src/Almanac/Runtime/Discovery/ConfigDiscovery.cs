@@ -128,7 +128,7 @@ namespace ZalraRia.Almanac.Runtime.Discovery
             }
             catch
             {
-                patches.UnpatchSelf();
+                patches.UnpatchAll(patches.Id);
                 patches = null;
                 active = null;
                 throw;
@@ -453,7 +453,7 @@ namespace ZalraRia.Almanac.Runtime.Discovery
         public void Dispose()
         {
             initialized = discovered = false;
-            patches?.UnpatchSelf();
+            patches?.UnpatchAll(patches.Id);
             patches = null;
             foreach (LiveRecord record in live.Values) record.Detach();
             live.Clear();

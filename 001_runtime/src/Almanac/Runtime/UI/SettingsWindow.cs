@@ -23,7 +23,7 @@ namespace ZalraRia.Almanac.Runtime.UI {
 
     // Runtime props unlike bounds or controls: tier/companion rules and write authority, signed in canonical order.
     string TierFingerprint() {
-        var s = Plugin.IsReady ? Plugin.Session : null;
+        var s = Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Session : null;
         return essentialView+"|"+string.Join(",", serverExpanded.OrderBy(k=>k,StringComparer.Ordinal))+"|"+s?.Role+"|"+s?.IsAdmin+"|"+s?.AuthorityReady+"|"+s?.Generation;
     }
     bool InProductScope(IndexGroup group)
@@ -34,7 +34,7 @@ namespace ZalraRia.Almanac.Runtime.UI {
     bool TierShows(SettingTier tier,NativeEntry native,IndexedFile file,bool match,string product=null)
         => SettingsVisibility.Shows(tier,UsesTiers(product??file?.GroupKey??""),native.Attributes,essentialView,showAdvanced,Searching&&match,file?.AllEntriesAdvanced??false);
     // Role/host policy for known write facts; unknown facts keep normal rows.
-    static bool ServerFolds(NativeWriteFacts facts) => facts is { Known: true } && Plugin.IsReady && SettingTierRules.CollapseHostOwned(Plugin.Session.Role,Plugin.Session.IsAdmin,facts.DeclaredScope);
+    static bool ServerFolds(NativeWriteFacts facts) => facts is { Known: true } && Cyribex.Crucible.Plugin.IsReady && SettingTierRules.CollapseHostOwned(Cyribex.Crucible.Plugin.Session.Role,Cyribex.Crucible.Plugin.Session.IsAdmin,facts.DeclaredScope);
     RowModel AllSettingsRow(IndexGroup group) => new RowModel{Key="all-settings:"+group.Key,Action="all-settings",Title=text("All settings in Almanac"),Info=text("This page lists the everyday settings. Open every setting of this mod in Almanac.")};
     void AddServerRows(IndexGroup group,List<RowModel> rows,List<RowModel> folded,int at) {
         if(folded.Count==0) return;
@@ -77,7 +77,7 @@ namespace ZalraRia.Almanac.Runtime.UI {
             string primary=display.Section+" / "+display.Label,value=WorldValue(metadata);
             bool match=Matches(group.DisplayName+" World "+metadata.Config.Definition+" "+primary+" "+value+" "+reason);
             var tier=Tier(group,metadata.Config);
-            if(!match || !TierShows(tier,native,null,match,group.Key) || filters.Any(metadata.MatchesFilter)) continue;
+            if(!match || !TierShows(tier,native,null,match,group.Key) || filters.Any(new de{metadata=metadata,reason=reason}.wd)) continue;
             string key=WorldRowKey(metadata);
             world.Add(new RowModel{Key=key,Title=primary,Info=display.Help,World=metadata});
             fingerprint.Append(key).Append(value).Append(reason).Append(WorldStatus(metadata)).Append(display.Label).Append(display.Section).Append(display.Help);
@@ -101,7 +101,7 @@ namespace ZalraRia.Almanac.Runtime.UI {
     string WorldStatus(WorldSettingMetadata metadata) {
         if(!worldWrites.TryGetValue(WorldRowKey(metadata),out var edit)) return "";
         edit.Watch.Observe(metadata.WorldId,metadata.Generation,metadata.WorldText,metadata.Decision.Allowed);
-        if(edit.Error.Length>0) return edit.Error;
+        if(edit.Summary.Length>0) return edit.Summary;
         return edit.Watch.Stale ? text("The world or session changed; reopen this edit.") : edit.Watch.Pending ? text("Queued; waiting for the world value.") : text("Applied");
     }
     string WorldInputError(WorldSettingMetadata metadata,string input) {
@@ -115,7 +115,7 @@ namespace ZalraRia.Almanac.Runtime.UI {
         var native=new NativeEntry(shown.Config);
         string access=WorldReason(live,native);
         if(access.Length>0) { SetActionLiteral(access); dirty=true; return; }
-        if(worldWrites.TryGetValue(WorldRowKey(shown),out var pending) && pending.Error.Length==0 && pending.Watch.Pending) {
+        if(worldWrites.TryGetValue(WorldRowKey(shown),out var pending) && pending.Summary.Length==0 && pending.Watch.Pending) {
             SetActionText("Queued; waiting for the world value.");
             dirty=true;
             return;

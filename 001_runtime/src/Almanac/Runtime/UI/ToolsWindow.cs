@@ -171,7 +171,7 @@ namespace ZalraRia.Almanac.Runtime.UI
         private void ProfileRows(List<KitVirtualRow> rows)
         {
             Add(rows, "scope", T("Capture:") + " " + ScopeLabel(captureScope), T("Change"), () => { string[] scopes = { "all", "Cyribex", "filter", "selected", "handpicked" }; captureScope = scopes[(Array.IndexOf(scopes, captureScope) + 1) % scopes.Length]; Render(); });
-            if (captureScope == "handpicked") foreach (Almanac.Index.IndexGroup group in discovery.Index.Groups.Where(group => group.Kind == Almanac.Index.GroupKind.Product))
+            if (captureScope == "handpicked") foreach (Almanac.Index.IndexGroup group in discovery.Index.Groups.Where(group => group.Kind == Almanac.Index.GroupKind.Plugin))
                 {
                     string plugin = group.Key; Toggle(rows, "pick:" + plugin, group.DisplayName, pickedPlugins.Contains(plugin), () => { if (!pickedPlugins.Add(plugin)) pickedPlugins.Remove(plugin); Render(); }); }
             Toggle(rows, "keys", T("Include keybinds"), includeKeys, () => { includeKeys = !includeKeys; Render(); });
@@ -259,7 +259,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                 string sourceId = source; ConsoleFilterLevel level = CyribexLogging.ConsoleFilter.LevelFor(sourceId); counters.TryGetValue(sourceId, out LogSourceCounts count);
                 Add(rows, "source:" + sourceId, sourceId + "  " + T("written") + " " + (count?.Written ?? 0) + " / " + T("hidden") + " " + (count?.Hidden ?? 0) + "  " + level, T("Change"), () => { Dictionary<string, ConsoleFilterLevel> rules = CyribexLogging.ConsoleFilter.Rules.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase); ConsoleFilterLevel[] levels = (ConsoleFilterLevel[])Enum.GetValues(typeof(ConsoleFilterLevel)); rules[sourceId] = levels[(Array.IndexOf(levels, level) + 1) % levels.Length]; CyribexLogging.SetConsoleRules(string.Join(";", rules.Select(pair => pair.Key + "=" + pair.Value))); Render(); });
             }
-            foreach (Almanac.Index.IndexGroup group in discovery.Index.Groups.Where(group => group.Kind == Almanac.Index.GroupKind.Product))
+            foreach (Almanac.Index.IndexGroup group in discovery.Index.Groups.Where(group => group.Kind == Almanac.Index.GroupKind.Plugin))
             {
                 string product = group.DisplayName; Add(rows, "product:" + product, product + " " + T("verbosity") + ": " + CyribexLogging.Policy.LevelFor(product), T("Change"), () => { LogVerbosity[] levels = (LogVerbosity[])Enum.GetValues(typeof(LogVerbosity)); CyribexLogging.SetProductLevel(product, levels[(Array.IndexOf(levels, CyribexLogging.Policy.LevelFor(product)) + 1) % levels.Length]); Render(); });
             }

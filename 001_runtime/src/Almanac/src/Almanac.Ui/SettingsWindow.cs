@@ -13,8 +13,8 @@ using ZalraRia.Almanac.Editors;
 using ZalraRia.Almanac.Runtime.Changes;
 using ZalraRia.Almanac.Runtime.Discovery;
 using ZalraRia.Almanac.Runtime.Editing;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -83,7 +83,7 @@ public sealed partial class SettingsWindow : IDisposable
       Help(button.gameObject, label, help);
     }
   }
-  string FilterLabel(string id) { var ids = new[] { "changed", "session", "locked", "synced", "restart", "keybinds", "meadworks", "errors" }; var labels = new[] { "Changed from default", "Changed this session", "Locked", "Synced", "Restart required", "Keybinds", "Meadworks", "Errors" }; var at = Array.IndexOf(ids, id); return at >= 0 ? text(labels[at]) : id; }
+  string FilterLabel(string id) { var ids = new[] { "changed", "session", "locked", "synced", "restart", "keybinds", "cyribex", "errors" }; var labels = new[] { "Changed from default", "Changed this session", "Locked", "Synced", "Restart required", "Keybinds", "Cyribex", "Errors" }; var at = Array.IndexOf(ids, id); return at >= 0 ? text(labels[at]) : id; }
   void LocalizedCaption(Button button, string key)
   {
     var caption = button?.GetComponentInChildren<TMP_Text>(true);
@@ -128,10 +128,10 @@ public sealed partial class SettingsWindow : IDisposable
       if (journal == null && session.TryGetValue(entry, out var memory)) previous = memory;
       return ChangeMarks.Of(current, defaultText, previous);
     }
-    catch { return ChangeMark.Unchanged; }
+    catch { return ChangeMark.Default; }
   }
-  internal Color MarkColor(NativeEntry native) { if (preferences?.HighlightChanges.Value == false) return Color.white; var mark = Mark(native); return mark == ChangeMark.DiskChanged ? ModifiedColor : mark == ChangeMark.SessionChanged ? SessionColor : Color.white; }
-  internal string MarkText(NativeEntry native) { if (preferences?.HighlightChanges.Value == false) return ""; var mark = Mark(native); return mark == ChangeMark.DiskChanged ? " · " + text("Changed from default") : mark == ChangeMark.SessionChanged ? " · " + text("Changed this session") : ""; }
+  internal Color MarkColor(NativeEntry native) { if (preferences?.HighlightChanges.Value == false) return Color.white; var mark = Mark(native); return mark == ChangeMark.Modified ? ModifiedColor : mark == ChangeMark.ChangedThisSession ? SessionColor : Color.white; }
+  internal string MarkText(NativeEntry native) { if (preferences?.HighlightChanges.Value == false) return ""; var mark = Mark(native); return mark == ChangeMark.Modified ? " · " + text("Changed from default") : mark == ChangeMark.ChangedThisSession ? " · " + text("Changed this session") : ""; }
   void BuildCollapseAll(RectTransform panel)
   {
     collapseAll = AlmanacButtons.Create(panel, "CollapseAll", text("Collapse all"), ToggleCollapseAll, Vector2.zero, new Vector2(130f, 28f));
@@ -235,7 +235,7 @@ public sealed partial class SettingsWindow : IDisposable
 
   string PresetAvailability(AlmanacPresetChoice choice)
   {
-    if (choice.Scope == ConfigScope.Server && (!Plugin.IsReady || !Plugin.Session.IsAuthority || !Plugin.Session.AuthorityReady)) return text("Host presets must be applied on the owning host.");
+    if (choice.Scope == ConfigScope.Server && (!Cyribex.Crucible.Plugin.IsReady || !Cyribex.Crucible.Plugin.Session.IsAuthority || !Cyribex.Crucible.Plugin.Session.AuthorityReady)) return text("Host presets must be applied on the owning host.");
     try { choice.Preview(PresetEntries(choice.Product)); return ""; }
     catch (Exception error) { return PresetFailureText(error); }
   }

@@ -2,7 +2,7 @@ using BepInEx.Configuration;
 using ZalraRia.Almanac.Runtime.Discovery;
 using ZalraRia.Almanac.Runtime.Editing;
 using ZalraRia.Almanac.Attributes;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Almanac.Display;
 using ZalraRia.Almanac.Editors;
 using ZalraRia.Almanac.Index;
@@ -28,7 +28,7 @@ public enum RestartClass
 public sealed class ChangeJournal : IDisposable
 {
     private readonly EntryWriter writer;
-    private readonly MeadworksLog? log;
+    private readonly CyribexLog? log;
     private readonly ConfigDiscovery discovery;
     private readonly Func<ConfigEntryBase, NativeWriteFacts> resolve;
     private readonly AlmanacPreferences preferences;
@@ -40,7 +40,7 @@ public sealed class ChangeJournal : IDisposable
     public event Action? Changed;
     public ChangeJournal(EntryWriter writer, ConfigDiscovery discovery,
         Func<ConfigEntryBase, NativeWriteFacts> resolver, string configdir,
-        AlmanacPreferences prefs, MeadworksLog? logger = null)
+        AlmanacPreferences prefs, CyribexLog? logger = null)
     {
         log = logger;
         this.writer = writer ?? throw new ArgumentNullException(nameof(writer));
@@ -69,7 +69,7 @@ public sealed class ChangeJournal : IDisposable
         var accepted = false;
         foreach (var write in pending.ToArray())
         {
-            var session = Plugin.Session;
+            var session = Cyribex.Crucible.Plugin.Session;
             if (!write.Entry.TryGetTarget(out var entry) || !Current(entry) ||
                 session.WorldId != write.World || session.Generation != write.Generation ||
                 !Equals(session.SessionId, write.Epoch))
@@ -125,13 +125,13 @@ public sealed class ChangeJournal : IDisposable
     {
         var native = new NativeEntry(entry);
         var file = discovery.Index.Find(entry.ConfigFile.ConfigFilePath);
-        var packFile = file?.Kind == FileKind.Pack;
+        var packFile = file?.Kind == FileKind.CoreConfig;
         if (native.Attributes.RequiresRestart || packFile)
             return RestartClass.Restart;
         var notes = preferences.RestartPhrases.Value.Split([',', ';', '\n'],
             StringSplitOptions.RemoveEmptyEntries);
         if (SettingNotes.Classify(native.Attributes.Description ?? entry.Description.Description ?? "", notes) ==
-            ChangeTiming.RequiresRestart)
+            ChangeTiming.RestartGame)
             return RestartClass.Restart;
         return Subscriber(entry) || Subscriber(entry.ConfigFile)
             ? RestartClass.Live : RestartClass.Maybe;
@@ -305,7 +305,7 @@ public sealed class ChangeJournal : IDisposable
     private bool Current(ConfigEntryBase entry) => discovery.Entries(entry.ConfigFile.ConfigFilePath)
         .Any(current => ReferenceEquals(current, entry));
     private static string Text(NativeEntry native, object? value) => EditorSelector.Codec(native.Shape, native.Attributes) ==
-        CodecChoice.Text ? (string?)native.Attributes.ObjToStr!.DynamicInvoke(value) ?? "" :
+        CodecChoice.ModDelegates ? (string?)native.Attributes.ObjToStr!.DynamicInvoke(value) ?? "" :
         TomlTypeConverter.ConvertToString(value, native.Entry.SettingType);
 
     private static ConfigEntryBase[] Selection(IEnumerable<ConfigEntryBase> entries)
@@ -425,9 +425,9 @@ public sealed class ChangeJournal : IDisposable
             Before = before;
             After = after;
             Confirm = confirm;
-            World = Plugin.Session.WorldId;
-            Generation = Plugin.Session.Generation;
-            Epoch = Plugin.Session.SessionId;
+            World = Cyribex.Crucible.Plugin.Session.WorldId;
+            Generation = Cyribex.Crucible.Plugin.Session.Generation;
+            Epoch = Cyribex.Crucible.Plugin.Session.SessionId;
         }
     }
 }

@@ -60,7 +60,7 @@ public sealed class EntryWriter
 			var isHost=facts.Known&&!facts.EntrySynced&&(facts.DeclaredScope==ConfigScope.Host||!facts.ConnectedAsClient||!facts.FileHasSyncedEntries);
 			var persistOwnValue=isHost||facts.ConnectedAsClient&&(facts.FileHasSyncedEntries||facts.EntrySynced);
 			decision=EntryWritePolicy.Decide(new(){ValueValid=parsed.Valid,Error=parsed.Error,Editable=facts.Known&&facts.Editable&&!readOnly&&(!ownerWrite||facts.OwnerWrite!=null),LockReason=!facts.Known?"Sync state unknown":readOnly?LockReasonPolicy.ForReadOnlyTag(facts.EntrySynced,facts.Known,facts.Editable,facts.Reason,"The mod marks this setting read-only."):ownerWrite&&facts.OwnerWrite==null?"No verified owner write path.":facts.Reason,SameAsCurrent=parsed.Valid&&String.Equals(before,parsed.Serialized,StringComparison.Ordinal),ConnectedAsClient=facts.ConnectedAsClient,FileHasSyncedEntries=facts.FileHasSyncedEntries,EntrySynced=facts.EntrySynced,SaveOnConfigSet=oldSave&&!persistOwnValue,PersistOwnValue=isHost});
-			if(decision.Verdict!=WriteVerdict.Accepted)return new(decision,decision.Verdict==WriteVerdict.Unchanged,false,false,decision.Reason,before,parsed.WasClamped);
+			if(decision.Verdict!=WriteVerdict.Write)return new(decision,decision.Verdict==WriteVerdict.NoChange,false,false,decision.Reason,before,parsed.WasClamped);
 			if(!String.Equals(native.RawSerialized(),before,StringComparison.Ordinal))return new(decision,false,false,true,"The entry changed while preparing this edit.");
 			dependency=EntryDependencies.Evaluate(entry);
 			if(!dependency.Visible||!dependency.Enabled)return new(decision,false,false,true,dependency.Reason,before);
@@ -88,7 +88,7 @@ public sealed class EntryWriter
 		catch(Exception error)
 		{
 			var text2=error is IOException?error.Message:error.GetBaseException().Message;
-			if(handlerRan&&before!=null&&EntryWritePolicy.AfterAssign(true,false)==HandlerOutcome.AcceptedWrite)
+			if(handlerRan&&before!=null&&EntryWritePolicy.AfterAssign(true,false)==HandlerOutcome.RestorePrevious)
 			{
 				try
 				{

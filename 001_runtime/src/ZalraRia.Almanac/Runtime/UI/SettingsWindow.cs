@@ -5,8 +5,6 @@ using UnityEngine.UI;
 using ZalraRia.Almanac.Attributes;
 using ZalraRia.Almanac.Editors;
 using ZalraRia.Almanac.Runtime;
-using ZalraRia.Almanac.Shapes;
-using ZalraRia.Almanac.Runtime.Apis;
 using ZalraRia.Almanac.Runtime.Changes;
 using ZalraRia.Almanac.Runtime.Discovery;
 using ZalraRia.Almanac.Runtime.Editing;
@@ -32,7 +30,7 @@ public sealed partial class SettingsWindow : System.IDisposable
 
     string Serialize(NativeEntry entry, object value) => EditorSelector.Codec(entry.Shape, entry.Attributes) switch
     {
-        CodecChoice.Json => (string)entry.Attributes.ObjToStr.DynamicInvoke(value) ?? "",
+        CodecChoice.ModDelegates => (string)entry.Attributes.ObjToStr.DynamicInvoke(value) ?? "",
         _ => TomlTypeConverter.ConvertToString(value, entry.Entry.SettingType),
     };
 
@@ -70,7 +68,7 @@ public sealed partial class SettingsWindow : System.IDisposable
         var result = writer.TryWrite(entry.Entry, value);
         if (writes.TryGetValue(entry.Entry, out var previous)
             && previous.Pending
-            && result.Decision?.Verdict == WriteVerdict.Pending
+            && result.Decision?.Verdict == WriteVerdict.Write
             && result.Serialized == previous.Requested)
         {
             _ = Status(entry);

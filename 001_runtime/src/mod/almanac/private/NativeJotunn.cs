@@ -40,7 +40,7 @@ namespace ZalraRia.Almanac.Runtime.Locks {
             listening = true;
             observer = this;
         } catch {
-            receivePatch.UnpatchSelf();
+            receivePatch.UnpatchAll(receivePatch.Id);
             if (syncEvent != null && syncHandler != null) { try { syncEvent.RemoveEventHandler(null, syncHandler); } catch { } }
             listening = false;
         }
@@ -143,6 +143,6 @@ namespace ZalraRia.Almanac.Runtime.Locks {
                 return true;
             } finally { entry.ConfigFile.SaveOnConfigSet = save; }
         }
-        public void Dispose() { if (listening && syncEvent != null && syncHandler != null) syncEvent.RemoveEventHandler(null, syncHandler); if (ReferenceEquals(observer, this)) observer = null; receivePatch.UnpatchSelf(); listening = false; received.Clear(); receipts.Clear(); network = null; server = null; }
+        public void Dispose() { if (listening && syncEvent != null && syncHandler != null) syncEvent.RemoveEventHandler(null, syncHandler); if (ReferenceEquals(observer, this)) observer = null; receivePatch.UnpatchAll(receivePatch.Id); listening = false; received.Clear(); receipts.Clear(); network = null; server = null; }
         private sealed class Receive : IEnumerator, IDisposable { private readonly NativeJotunn owner; private readonly IEnumerator original; private readonly long sender; private readonly ZNet net; private readonly ZRpc rpc; private readonly long generation, world; internal Receive(NativeJotunn owner, IEnumerator original, long sender) { this.owner = owner; this.original = original; this.sender = sender; net = owner.network; rpc = owner.server; var session = Crucible.Session; generation = session.Generation; world = session.WorldId; } public object Current { get { return original.Current; } } public bool MoveNext() { var latest = Crucible.Session; if (ReferenceEquals(NativeJotunn.observer, owner) && owner.listening && Thread.CurrentThread.ManagedThreadId == owner.thread && owner.ObserveConnection() && ReferenceEquals(net, owner.network) && ReferenceEquals(rpc, owner.server) && latest.Generation == generation && latest.WorldId == world && ZRoutedRpc.instance != null && sender == ZRoutedRpc.instance.GetServerPeerID()) { owner.receiveDepth++; try { return original.MoveNext(); } finally { owner.receiveDepth--; } } return original.MoveNext(); } public void Reset() { original.Reset(); } public void Dispose() { (original as IDisposable)?.Dispose(); } } }
 }

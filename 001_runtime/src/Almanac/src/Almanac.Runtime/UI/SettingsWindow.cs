@@ -5,11 +5,10 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Linq;
 using ZalraRia.Almanac.Attributes;
-using ZalraRia.Almanac.Commands;
 using ZalraRia.Almanac.Editors;
 using ZalraRia.Almanac.Runtime.Editing;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.UI;
@@ -75,7 +74,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                             next => owner.WriteValue(model.Native, next),
                             new Vector2(350, -3), new Vector2(220, 30), owner.text("On"), owner.text("Off"));
                     }
-                    else if (!rawMode && (kind == EditorKind.Configured || kind == EditorKind.Choice))
+                    else if (!rawMode && (kind == EditorKind.Dropdown || kind == EditorKind.Cycle))
                     {
                         cycle = AlmanacButtons.Create(rect, "Value", native.Text(), Cycle,
                             new Vector2(350, -3), new Vector2(220, 30));
@@ -122,14 +121,14 @@ namespace ZalraRia.Almanac.Runtime.UI
                 EditorKind kind = drawerFailed
                     ? EditorSelector.Fallback(native.Shape, native.Attributes, native.Text()).Kind
                     : native.Editor.Kind;
-                return kind == EditorKind.Toggle || kind == EditorKind.Configured || kind == EditorKind.Choice ||
-                    kind == EditorKind.Float || kind == EditorKind.Integer || kind == EditorKind.Hud ||
-                    kind == EditorKind.Preview;
+                return kind == EditorKind.Toggle || kind == EditorKind.Dropdown || kind == EditorKind.Cycle ||
+                    kind == EditorKind.Slider || kind == EditorKind.Spinner || kind == EditorKind.TextField ||
+                    kind == EditorKind.RawText;
             }
             private string DisplayText(NativeEntry native)
             {
                 return rawMode || native.Shape.Kind != SettingKind.String ||
-                    EditorSelector.Codec(native.Shape, native.Attributes) == CodecChoice.Toml
+                    EditorSelector.Codec(native.Shape, native.Attributes) == CodecChoice.TomlConverter
                         ? native.Text()
                         : native.Entry.BoxedValue as string ?? "";
             }
@@ -137,7 +136,7 @@ namespace ZalraRia.Almanac.Runtime.UI
             {
                 NativeEntry native = model.Native;
                 return rawMode || native.Shape.Kind != SettingKind.String ||
-                    EditorSelector.Codec(native.Shape, native.Attributes) == CodecChoice.Toml
+                    EditorSelector.Codec(native.Shape, native.Attributes) == CodecChoice.TomlConverter
                         ? value
                         : TomlTypeConverter.ConvertToString(value, typeof(string));
             }
@@ -171,7 +170,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                     string writeLocked = locked;
                     bool simple = locked.Length == 0 && (rawMode || Basic(native) || HasAdvanced) &&
                         EditorSelector.Codec(native.Shape, native.Attributes) !=
-                            CodecChoice.Unsupported;
+                            CodecChoice.None;
                     GameObject focus = EventSystem.current?.currentSelectedGameObject;
                     if (!simple && focus && focus.transform.IsChildOf(rect)) EventSystem.current.SetSelectedGameObject(null);
                     if (locked.Length == 0 && !simple) locked = owner.text("Edit this value as text.");
@@ -252,7 +251,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                 editor != null || drawer != null || ugui != null;
             private bool BuildAdvanced(NativeEntry native, EditorKind kind)
             {
-                if (kind == EditorKind.Integer || kind == EditorKind.Float)
+                if (kind == EditorKind.Spinner || kind == EditorKind.Slider)
                 {
                     EditorChoice choice = EditorSelector.Fallback(native.Shape, native.Attributes, native.Text());
                     number = KitAlmanacNumber.Create(rect, "Number", new Vector2(350, -3), new Vector2(220, 30),
@@ -271,7 +270,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                     }
                     return true;
                 }
-                if (kind == EditorKind.Vector)
+                if (kind == EditorKind.VectorRow)
                 {
                     int count = EditorSelector.Fallback(native.Shape, native.Attributes, native.Text()).Fields;
                     string[] labels = { "X", "Y", "Z", "W" };
@@ -294,7 +293,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                     }
                     return true;
                 }
-                if (kind == EditorKind.Image && !drawerFailed)
+                if (kind == EditorKind.UguiDrawer && !drawerFailed)
                 {
                     try
                     {
@@ -309,7 +308,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                             native.Shape, native.Attributes, native.Text()).Kind);
                     }
                 }
-                if (kind == EditorKind.Drawer && !drawerFailed)
+                if (kind == EditorKind.CustomDrawer && !drawerFailed)
                 {
                     GameObject custom = new GameObject("CustomDrawer", typeof(RectTransform));
                     custom.transform.SetParent(rect, false);
@@ -346,8 +345,8 @@ namespace ZalraRia.Almanac.Runtime.UI
                         return BuildAdvanced(native, EditorSelector.Fallback(native.Shape, native.Attributes, native.Text()).Kind);
                     }
                 }
-                if (kind == EditorKind.String || kind == EditorKind.Addon || kind == EditorKind.File ||
-                    kind == EditorKind.Directory || kind == EditorKind.Date || kind == EditorKind.Path)
+                if (kind == EditorKind.MultilineText || kind == EditorKind.ListEditor || kind == EditorKind.FlagsDropdown ||
+                    kind == EditorKind.KeyCapture || kind == EditorKind.ShortcutCapture || kind == EditorKind.ColorPicker)
                 {
                     editor = AlmanacButtons.Create(rect, "Edit", owner.text("Edit..."), OpenEditor,
                         new Vector2(350, -3), new Vector2(220, 30));

@@ -171,17 +171,17 @@ namespace ZalraRia.Almanac.Runtime.UI
 
         void TextEditor(NativeEntry native, bool raw)
         {
-            bool decoded = !raw && native.Shape.Kind == SettingKind.Text && EditorSelector.Codec(native.Shape, native.Attributes) != CodecChoice.Raw;
+            bool decoded = !raw && native.Shape.Kind == SettingKind.String && EditorSelector.Codec(native.Shape, native.Attributes) != CodecChoice.None;
             string current = decoded ? native.Entry.BoxedValue as string ?? "" : native.Text();
             string name = Presentation.DisplayName(native.Attributes, native.Entry.Definition.Key);
-            TextKind kind = TextSyntax.Detect(null, current);
+            SyntaxKind kind = TextSyntax.Detect(null, current);
             KitAlmanacTextEditor.Open(window, name, current, candidate =>
             {
-                if (!decoded) return native.Valid(candidate) ? null : text("Invalid value.");
+                if (!decoded) return native.Parse(candidate).Valid ? null : text("Invalid value.");
                 try
                 {
                     object value = TomlTypeConverter.ConvertToValue(candidate, native.Entry.SettingType);
-                    return native.LiveValid(value) ? null : text("Invalid value.");
+                    return native.Parse(Serialize(native, value)).Valid ? null : text("Invalid value.");
                 }
                 catch (Exception e)
                 {
@@ -189,7 +189,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                 }
             }, value =>
             {
-                WriteValue(native, decoded ? value : native.Attributes.StrToValue?.Call(value) ?? value);
+                WriteValue(native, decoded ? value : native.Attributes.StrToObj?.DynamicInvoke(value) ?? value);
             }, Locked(native, Facts(native.Entry)).Length > 0, AlmanacSyntax.Options(kind, window, name, AlmanacSyntax.HasTable(current)));
             FollowDependency(native);
         }
@@ -276,7 +276,7 @@ namespace ZalraRia.Almanac.Runtime.UI
 
             List<string> rows = separator == null
                 ? (native.Entry.BoxedValue as System.Collections.IEnumerable)?.Cast<object>().Select(item =>
-                  native.Attributes.ObjToStr != null ? native.Attributes.ObjToStr.Call(item) as string ?? "" : TomlTypeConverter.ConvertToString(item, element)).ToList() ?? new List<string>()
+                  native.Attributes.ObjToStr != null ? native.Attributes.ObjToStr.DynamicInvoke(item) as string ?? "" : TomlTypeConverter.ConvertToString(item, element)).ToList() ?? new List<string>()
                 : (native.Entry.BoxedValue as string ?? "").Split(new[] { separator }, StringSplitOptions.None).ToList();
             TableShape table = element == typeof(string) ? TableText.Detect(rows, separator) : null;
             if (table != null) AlmanacSyntax.OpenTable(window, native.Entry.Definition.Key, table, separator, raw =>
@@ -284,7 +284,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                 try
                 {
                     object value = separator == null ? TomlTypeConverter.ConvertToValue(raw, native.Entry.SettingType) : raw;
-                    return native.LiveValid(value) ? null : text("Invalid value.");
+                    return native.Parse(Serialize(native, value)).Valid ? null : text("Invalid value.");
                 }
                 catch (Exception e) { return e.GetBaseException().Message; }
             }, values =>
@@ -302,6 +302,12 @@ namespace ZalraRia.Almanac.Runtime.UI
             if (dialog == null || dialog.Parent != window) return;
             dialog.Tick += () => { if (dialog.Panel != null) Locked(native, Facts(native.Entry)); };
             dialog.Closed += () => { if (IsOpen && !disposed) Render(true); };
+        }
+
+        void Render(bool force)
+        {
+            if (force) lastFingerprint = "";
+            Refresh();
         }
 
         void AddFeatureRows(IndexGroup group, List<RowModel> rows, StringBuilder fingerprint)

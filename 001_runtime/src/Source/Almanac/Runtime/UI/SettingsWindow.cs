@@ -5,7 +5,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using ZalraRia.Almanac.Attributes;
 using ZalraRia.Almanac.Display;
-using ZalraRia.Almanac.Editing;
 using ZalraRia.Almanac.Index;
 using ZalraRia.Almanac.Runtime.Changes;
 using ZalraRia.Almanac.Runtime.Discovery;
@@ -25,8 +24,6 @@ namespace ZalraRia.Almanac.Runtime.UI;
 /// </summary>
 public sealed partial class SettingsWindow : IDisposable
 {
-    private readonly ConfigDiscovery discovery;
-    private readonly CyribexLog log;
 
     private ChangeJournal journal;
     private ConfigFileActions fileActions;
@@ -53,28 +50,8 @@ public sealed partial class SettingsWindow : IDisposable
         actionMessage = value;
     }
 
-    private readonly EntryWriter writer;
-    private readonly Func<ConfigEntryBase, NativeWriteFacts> resolve;
-    private readonly Func<ConfigEntryBase, bool> hidden;
-    private readonly Func<string, string> text;
-    private readonly Func<string, string, bool> searchMatch;
-    private KitWindow window;
     private Action deferredAction;
-    private AlmanacPreferences preferences;
-    private KitTextField search;
-    private KitToggle advanced;
-    private KitVirtualList plugins;
-    private KitVirtualList settings;
-    private TMP_Text title;
-    private TMP_Text heading;
-    private TMP_Text footer;
-    private Button close;
-    private TMP_Text measure;
     private GameObject hiddenMainMenu;
-    private bool showAdvanced;
-    private bool disposed;
-    private float nextPoll;
-    private float nextRebuild;
     private const float RebuildFallback = 3;
     private long revision;
     private NativeEntry choiceEntry;
@@ -82,7 +59,6 @@ public sealed partial class SettingsWindow : IDisposable
     private CyribexMenuReturn.Suspension rosterReturn;
     private KitWindow featureParent;
     private Button collapseAll;
-    private bool essentialView;
 
     /// <summary>Occurs when a quit is requested.</summary>
     public event Action QuitRequested;
@@ -294,7 +270,29 @@ public sealed partial class SettingsWindow : IDisposable
 
         RunAction(() =>
         {
-            ShowOutcome(journal.MakeAllDefault(entries, false));
+            new dk { entries = entries, wn = this }.ws();
+        });
+    }
+
+    private void CloseWithSummary()
+    {
+        string[] restart = journal == null ? [] : [.. journal.Records
+            .Where(row => row.Changed && row.Restart == RestartClass.Restart)
+            .Select(row => row.Section + " / " + row.Key)];
+        if (closeSummary || restart.Length == 0 || window?.Panel == null)
+        {
+            closeSummary = false;
+            window?.Close();
+            return;
+        }
+
+        closeSummary = true;
+        string[] choices = [text("Close"), text("Quit")];
+        KitAlmanacChoice.Open(window, text("Need a restart") + ": " + string.Join(", ", restart), choices, [], false, chosen =>
+        {
+            closeSummary = false;
+            window?.Close();
+            if (chosen[0] == choices[1]) QuitRequested?.Invoke();
         });
     }
 
@@ -354,7 +352,7 @@ public sealed partial class SettingsWindow : IDisposable
             {
                 try
                 {
-                    fileActions.OpenInGameEditor(path);
+                    EditAsText(path);
                 }
                 catch (Exception error)
                 {
@@ -367,8 +365,7 @@ public sealed partial class SettingsWindow : IDisposable
                 RunAction(() =>
                 {
                     fileActions.KeepMine(path);
-                    ShowOutcome(ChangeActionResult.Combine(journal.DiscardDiskChanges(path),
-                    journal.RemoveHiddenRecords(path, file => !discovery.Entries(file).Any(Hidden))));
+                    SetActionText("Kept current values");
                 });
             }
             else if (choice == "Reset filtered settings")
@@ -380,7 +377,7 @@ public sealed partial class SettingsWindow : IDisposable
                 RunAction(() =>
                 {
                     fileActions.Reload(path);
-                    ProcessHiddenCleanup(journal.DiscardDiskChanges(path));
+                    SetActionText("Reloaded");
                 });
             }
             else if (choice == "Save")
@@ -389,7 +386,7 @@ public sealed partial class SettingsWindow : IDisposable
             }
             else if (choice == "Remove unused")
             {
-                RunAction(() => fileActions.RemoveHidden(path));
+                RunAction(() => fileActions.RemoveUnused(path));
             }
             else if (choice == "Undo session" || choice == "Undo all this session")
             {
@@ -397,7 +394,7 @@ public sealed partial class SettingsWindow : IDisposable
                 {
                     ConfigEntryBase[] entries = [.. discovery.Entries(path).Where(entry => choice.Contains("all", StringComparison.OrdinalIgnoreCase) || ChangedInSession(entry))];
                     ShowOutcome(journal == null
-                        ? UndoFile(entries)
+                        ? new ChangeActionResult()
                         : journal.Undo(entries));
                 });
             }
@@ -407,7 +404,7 @@ public sealed partial class SettingsWindow : IDisposable
                 dirty = true;
             }
         }, 
-        file => labels[choices.IndexOf(file)], file => Descriptions[choices.IndexOf(file)]);
+        file => labels[choices.IndexOf(file)]);
     }
 
     private string FileActionLabel(string id) => id switch

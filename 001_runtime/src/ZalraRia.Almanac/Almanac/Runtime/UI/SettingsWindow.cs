@@ -19,6 +19,14 @@ public sealed partial class SettingsWindow : IDisposable
 {
     private sealed partial class cl
     {
+        public Action<string> changed;
+
+        public KitWindow parent;
+
+        public ck up;
+
+        public string value;
+
         internal void us(KitFieldEdit edit)
         {
             if (edit.Commit)
@@ -26,6 +34,11 @@ public sealed partial class SettingsWindow : IDisposable
                 changed(edit.Text);
             }
         }
+    }
+
+    private sealed class ck
+    {
+        public Type element;
     }
 
     private sealed class cm
@@ -142,6 +155,25 @@ public sealed partial class SettingsWindow : IDisposable
                 return false;
             }
             return false;
+        }
+    }
+
+    private sealed class bq
+    {
+        public static readonly bq pm = new bq();
+
+        public static Func<ResetItem, string> pq;
+
+        public static Func<ChangeSkip, string> pr;
+
+        internal string ra(ResetItem item)
+        {
+            return item.Entry.Definition + ": " + item.Before + " → " + item.Value;
+        }
+
+        internal string rb(ChangeSkip skip)
+        {
+            return skip.Entry.Definition + ": " + skip.Reason;
         }
     }
 

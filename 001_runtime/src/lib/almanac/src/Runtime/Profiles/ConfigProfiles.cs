@@ -14,7 +14,7 @@ using ZalraRia.Almanac.Index;
 using ZalraRia.Almanac.Runtime.Discovery;
 using ZalraRia.Almanac.Runtime.Editing;
 using ZalraRia.Almanac.Writing;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Almanac.Runtime.Profiles
 {
@@ -80,7 +80,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
             var values = new List<ProfileValue>();
             foreach (var file in discovery.Index.Files.ToArray())
             {
-                if (!file.EntriesEditable || (file.Owner is null && file.Kind != FileKind.BepInExCore) || selection.File?.Invoke(file) == false)
+                if (!file.EntriesEditable || (file.Owner is null && file.Kind != FileKind.CoreConfig) || selection.File?.Invoke(file) == false)
                     continue;
                 foreach (var entry in discovery.Entries(file.Path).ToArray())
                 {
@@ -120,7 +120,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
         }
         private ProfilePreviewRow PreviewOne(ProfileValue value)
         {
-            var plugin = discovery.Index.Files.Where(f => f.EntriesEditable && LegacyPluginIds.Same(f.Owner?.Guid ?? (f.Kind == FileKind.BepInExCore ? "bepinex:core" : ""), value.Plugin)).ToArray();
+            var plugin = discovery.Index.Files.Where(f => f.EntriesEditable && LegacyPluginIds.Same(f.Owner?.Guid ?? (f.Kind == FileKind.CoreConfig ? "bepinex:core" : ""), value.Plugin)).ToArray();
             if (plugin.Length == 0) return new(value, ProfileOutcome.MissingPlugin, "Plugin is not indexed.");
             var matches = plugin.Where(f => string.Equals(LegacyPluginIds.CurrentFile(FileKey(f.Path)), LegacyPluginIds.CurrentFile(value.File), StringComparison.OrdinalIgnoreCase))
                 .SelectMany(f => discovery.Entries(f.Path)).Where(e => e.Definition.Section == value.Section && e.Definition.Key == value.Key).ToArray();
@@ -142,7 +142,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                 var parsed = native.Parse(writerText);
                 if (!parsed.Valid)
                     return new(value, ProfileOutcome.InvalidValue, parsed.Error, null, currentText, null, null, restart);
-                return new(value, string.Equals(currentText, parsed.Serialized, StringComparison.Ordinal) ? ProfileOutcome.Applied : ProfileOutcome.WillWrite, null, entry, currentText, writerText, parsed.Serialized, restart, parsed.WasClamped);
+                return new(value, string.Equals(currentText, parsed.Serialized, StringComparison.Ordinal) ? ProfileOutcome.Same : ProfileOutcome.Apply, null, entry, currentText, writerText, parsed.Serialized, restart, parsed.WasClamped);
             }
             catch (Exception error) { return new(value, ProfileOutcome.InvalidValue, error.GetBaseException().Message); }
         }
@@ -163,7 +163,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
         private static string WriterText(NativeEntry native, string toml)
         {
             var value = TomlTypeConverter.ConvertToValue(toml, native.Entry.SettingType);
-            return EditorSelector.Codec(native.Shape, native.Attributes) == CodecChoice.ObjToStr ? (string)native.Attributes.ObjToStr.DynamicInvoke(new object[] { value }) ?? "" : toml;
+            return EditorSelector.Codec(native.Shape, native.Attributes) == CodecChoice.ModDelegates ? (string)native.Attributes.ObjToStr.DynamicInvoke(new object[] { value }) ?? "" : toml;
         }
 
         /// <summary>Applies a freshly checked plan, making a per-file backup once before writing.</summary>
@@ -173,7 +173,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
             if (preview is null || !ReferenceEquals(preview.Owner, this))
                 throw new ArgumentException("Preview belongs to another profile controller.", nameof(preview));
             if (applying) return Failure("A profile operation is already in progress.");
-            var requested = preview.Rows.Where(r => r.Outcome == ProfileOutcome.WillWrite && (selected == null || selected(r))).ToList();
+            var requested = preview.Rows.Where(r => r.Outcome == ProfileOutcome.Apply && (selected == null || selected(r))).ToList();
             var result = ApplyRows(requested, preview.Rows.Count - requested.Count, false);
             return result;
         }
@@ -188,7 +188,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
             {
                 var value = new ProfileValue(row.Value.Plugin, row.Value.PluginVersion, row.Value.File, row.Value.Section, row.Value.Key, row.Value.Type, row.Current);
                 var again = PreviewOne(value);
-                if (again.Outcome != ProfileOutcome.WillWrite || !ReferenceEquals(again.Entry, row.Entry) || again.Current != row.Target)
+                if (again.Outcome != ProfileOutcome.Apply || !ReferenceEquals(again.Entry, row.Entry) || again.Current != row.Target)
                     return Failure("Undo refused: an entry changed, was replaced, or is now locked.");
                 requested.Add(again);
             }
@@ -206,7 +206,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                 {
                     var row = PreviewOne(request.Value);
                     if (!isUndo && row.Outcome == ProfileOutcome.Locked) { skipped++; continue; }
-                    if (row.Outcome != ProfileOutcome.WillWrite || !ReferenceEquals(row.Entry, request.Entry) || row.Current != request.Current || row.Target != request.Target)
+                    if (row.Outcome != ProfileOutcome.Apply || !ReferenceEquals(row.Entry, request.Entry) || row.Current != request.Current || row.Target != request.Target)
                         return new(false, 0, skipped, warnings, "Profile preview changed; review it again.");
                     plan.Add(row);
                 }
@@ -221,7 +221,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                 foreach (var row in plan)
                 {
                     var current = PreviewOne(row.Value);
-                    if (current.Outcome != ProfileOutcome.WillWrite || !ReferenceEquals(current.Entry, row.Entry) || current.Current != row.Current || current.Target != row.Target)
+                    if (current.Outcome != ProfileOutcome.Apply || !ReferenceEquals(current.Entry, row.Entry) || current.Current != row.Current || current.Target != row.Target)
                         throw new InvalidOperationException("A planned entry changed during profile apply.");
                     var result = writer.TryWrite(row.Entry, current.Input);
                     if (!result.Accepted || result.PendingAuthority) throw new InvalidOperationException(result.Error ?? "The mod refused a profile value.");
@@ -388,7 +388,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
         private static ConfigProfile Decode(string json, string name)
         {
             if (Encoding.UTF8.GetByteCount(json) > MaxBytes) throw new FormatException("Profile exceeds 1 MiB.");
-            var parser = typeof(ConfigConverter).Assembly.GetType("ZalraRia.Meadworks.Crucible.MiniJson")?.GetMethod("Parse", BindingFlags.Public | BindingFlags.Static);
+            var parser = typeof(ConfigConverter).Assembly.GetType("ZalraRia.Cyribex.Crucible.MiniJson")?.GetMethod("Parse", BindingFlags.Public | BindingFlags.Static);
             if (parser == null) throw new InvalidOperationException("The Crucible strict JSON reader is unavailable.");
             object value;
             try { value = parser.Invoke(null, new object[] { json }); }

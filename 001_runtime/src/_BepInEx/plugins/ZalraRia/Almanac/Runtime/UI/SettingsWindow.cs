@@ -2,13 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using ZalraRia.Almanac.Attributes;
-using ZalraRia.Almanac.Discovery;
 using ZalraRia.Almanac.Display;
 using ZalraRia.Almanac.Editors;
-using ZalraRia.Almanac.Environments;
-using ZalraRia.Almanac.Events;
-using ZalraRia.Almanac.Generics;
-using ZalraRia.Almanac.Resolvers;
 using ZalraRia.Almanac.Runtime.Editing;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
@@ -27,20 +22,20 @@ namespace ZalraRia.Almanac.Runtime.UI
             {
                 var native = model.Native; var drawerEditor = drawerFailed;
                 var kind = drawerEditor ? EditorSelector.Fallback(native.Shape, native.Attributes, native.Text()).Kind : native.Editor.Kind;
-                if (rawMode || kind == EditorKind.RawText) owner.TextEditor(native, rawMode);
-                else if (kind == EditorKind.Enum || kind == EditorKind.Bitfield || kind == EditorKind.LayerMask) owner.Choices(native, kind == EditorKind.LayerMask);
-                else if (kind == EditorKind.Key || kind == EditorKind.KeyboardShortcut)
+                if (rawMode || kind == EditorKind.MultilineText) owner.TextEditor(native, rawMode);
+                else if (kind == EditorKind.Cycle || kind == EditorKind.Dropdown || kind == EditorKind.FlagsDropdown) owner.Choices(native, kind == EditorKind.FlagsDropdown);
+                else if (kind == EditorKind.KeyCapture || kind == EditorKind.ShortcutCapture)
                 {
                     if (SettingsWindow.Locked(native, owner.Facts(native.Entry)).Length != 0) return;
-                    KitAlmanacKeyCapture.Open(owner.window, model.Title, kind == EditorKind.KeyboardShortcut, chord => owner.WriteValue(native,
-                        kind == EditorKind.KeyboardShortcut ? (object)chord : chord.MainKey)); owner.FollowDependency(native);
+                    KitAlmanacKeyCapture.Open(owner.window, model.Title, kind == EditorKind.ShortcutCapture, chord => owner.WriteValue(native,
+                        kind == EditorKind.ShortcutCapture ? (object)chord : chord.MainKey)); owner.FollowDependency(native);
                 }
-                else if (kind == EditorKind.Color)
+                else if (kind == EditorKind.ColorPicker)
                 {
                     if (SettingsWindow.Locked(native, owner.Facts(native.Entry)).Length != 0) return;
                     KitAlmanacColor.Open(owner.window, model.Title, (Color)native.Entry.BoxedValue, value => owner.WriteValue(native, value)); owner.FollowDependency(native);
                 }
-                else if (kind == EditorKind.StringList) owner.ListEditor(native);
+                else if (kind == EditorKind.ListEditor) owner.ListEditor(native);
                 else owner.TextEditor(native, true);
             }
             private float[] Vector()
@@ -69,9 +64,9 @@ namespace ZalraRia.Almanac.Runtime.UI
                 if (undo == null && model.Native != null && !model.Header) undo = AlmanacButtons.Create(rect, "Undo", owner.text.Invoke("Undo"), () => owner.UndoEntry(model.Native), Vector2.zero, new Vector2(68, 30));
                 var rawWidth = RowButtons.Width(56f, AlmanacButtons.CaptionWidth(raw)); var resetWidth = RowButtons.Width(68f, AlmanacButtons.CaptionWidth(reset));
                 var undoWidth = RowButtons.Width(68f, AlmanacButtons.CaptionWidth(undo)); var buttons = RowButtons.Cluster(rawWidth, resetWidth, undoWidth);
-                var layout = stacked ? (Left: 8f, Width: Mathf.Max(100f, content - 8f - buttons))
+                var layout = stacked ? (tag: 8f, value: Mathf.Max(100f, content - 8f - buttons))
                                      : RowButtons.Columns(content, buttons);
-                var left = layout.Left; var top = stacked ? -38f : -3f; var width = layout.Width;
+                var left = layout.tag; var top = stacked ? -38f : -3f; var width = layout.value;
                 Set(name.rectTransform, new Vector2(8, -4), new Vector2(stacked ? content : Mathf.Max(220f, left - 20f), 30));
                 if (model.Header)
                 {
@@ -300,6 +295,67 @@ namespace ZalraRia.Almanac.Runtime.UI
                 if (number != null && EventSystem.current?.currentSelectedGameObject == number.Field.Input.gameObject)
                 { number.Field.Focus(); return true; }
                 return false;
+            }
+            internal WorldRowView(SettingsWindow owner, RectTransform rect, RowModel row)
+            {
+                this.owner = owner; this.rect = rect; shown = row.World; Key = row.Key;
+                var native = new NativeEntry(shown.Config); var value = WorldValue(shown);
+                var content = owner.rightWidth - 20f; var stacked = owner.rightWidth < 620f;
+                var layout = stacked ? (tag: 8f, value: Mathf.Max(100f, content - 154f)) : RowButtons.Columns(content, 150f);
+                var left = layout.tag; var top = stacked ? -38f : -3f; var width = layout.value;
+                label = Label(rect, "Name", row.Title, new Vector2(8, -4), new Vector2(stacked ? content : Mathf.Max(220f, left - 20f), 30), 16);
+                if (native.Shape.Kind == SettingKind.Bool)
+                    toggle = KitToggle.Create(rect, "Value", bool.TryParse(value, out var flag) && flag, on => owner.WriteWorld(shown, on ? "true" : "false"),
+                        new Vector2(left, top), new Vector2(Mathf.Clamp(width, 80f, 110f), 30), owner.text("On"), owner.text("Off"));
+                else if (native.Shape.Kind == SettingKind.Integer || native.Shape.Kind == SettingKind.Floating)
+                {
+                    number = KitAlmanacNumber.Create(rect, "Number", new Vector2(left, top), new Vector2(width, 30), value,
+                        text => owner.WorldInputError(shown, text).Length == 0, text => owner.WriteWorld(shown, text), Step,
+                        native.Shape.HasRange ? native.Shape.RangeMin : (double?)null, native.Shape.HasRange ? native.Shape.RangeMax : (double?)null,
+                        native.Attributes.Step ?? 1);
+                    number.Place(new Vector2(left, top), width);
+                }
+                else edit = AlmanacButtons.Create(rect, "Edit", owner.text("Edit..."), () => KitAlmanacTextEditor.Open(owner.window, row.Title,
+                    WorldValue(owner.LiveWorldRow(shown) ?? shown), text => owner.WorldInputError(shown, text), text => owner.WriteWorld(shown, text)),
+                    new Vector2(left, top), new Vector2(width, 30));
+                clear = AlmanacButtons.Create(rect, "Clear", owner.text("Use config value"), () => owner.WriteWorld(shown, null),
+                    new Vector2(left + width + 6f, top), new Vector2(140, 30));
+                var below = number?.Slider != null ? 40f : 0f;
+                detail = Label(rect, "Description", row.Info, new Vector2(8, (stacked ? -76f : -40f) - below), new Vector2(content, 36), 14);
+                status = Label(rect, "State", "", new Vector2(8, (stacked ? -116f : -80f) - below), new Vector2(content, 24), 14);
+                int index = 2 + row.Index;
+                if (toggle != null) owner.window.Focusable(toggle.Button, 1, index);
+                if (number != null) { owner.window.Focusable(number.Field.Input, 1, index); owner.window.Focusable(number.Less, 2, index); owner.window.Focusable(number.More, 3, index); }
+                if (edit != null) owner.window.Focusable(edit, 1, index);
+                owner.window.Focusable(clear, 4, index);
+            }
+            internal void Refresh()
+            {
+                var live = owner.LiveWorldRow(shown);
+                var reason = live == null ? owner.text("The world or session changed; reopen this edit.") : owner.WorldReason(live, new NativeEntry(live.Config));
+                var value = WorldValue(live ?? shown); var usable = reason.Length == 0;
+                toggle?.SetUsable(usable, reason);
+                toggle?.SetValue(bool.TryParse(value, out var flag) && flag);
+                if (number != null) { number.SetUsable(usable); if (!number.Field.Focused) number.Set(value, double.TryParse(value, System.Globalization.NumberStyles.Float, Inv, out var parsed) ? parsed : 0); }
+                if (edit != null) edit.interactable = usable;
+                clear.interactable = usable && live?.WorldText != null;
+                status.text = owner.text("World") + ": " + value + " | " + (reason.Length > 0 ? reason : owner.WorldStatus(live));
+                KitTooltip.Set(label.gameObject, label.text, detail.text + "\n" + status.text);
+            }
+            private string Step(int direction)
+            {
+                var native = new NativeEntry(shown.Config);
+                var step = native.Attributes.Step ?? (native.Shape.HasRange ? (native.Shape.RangeMax - native.Shape.RangeMin) / 100d : 1d);
+                if (native.Shape.Kind == SettingKind.Integer) step = System.Math.Max(1, step);
+                double.TryParse(WorldValue(owner.LiveWorldRow(shown) ?? shown), System.Globalization.NumberStyles.Float, Inv, out var current);
+                return (current + step * direction).ToString("R", Inv);
+            }
+            public void Dispose()
+            {
+                if (owner.window != null) foreach (var control in rect.GetComponentsInChildren<Selectable>(true)) owner.window.Unfocusable(control);
+                number?.Dispose(); number = null;
+                toggle?.Dispose(); toggle = null;
+                edit = null;
             }
         }
     }

@@ -1,9 +1,0 @@
-namespace ZalraRia.Almanac.Runtime.UI;
-
-internal enum PresetBindingFailure
-{
-    Missing,
-    Ambiguous,
-    MixedFile,
-    Metadata
-}
