@@ -116,8 +116,9 @@ internal static class Program
         {
             var matches = Tree(scope).Where(t => t.gameObject.activeInHierarchy && t.name == name && t.GetComponent<T>() != null).ToList();
             if (row == null && matches.Count > 0) return matches[0].GetComponent<T>();
+            // A row is the largest ancestor that holds no other control of that name.
             foreach (var match in matches)
-                for (var up = match.parent; up != null && up != scope.parent; up = up.parent)
+                for (var up = match.parent; up != null && up != scope.parent && !matches.Any(other => other != match && other.IsChildOf(up)); up = up.parent)
                     if (Texts(up).Any(text => text.IndexOf(row, StringComparison.OrdinalIgnoreCase) >= 0)) return match.GetComponent<T>();
         }
         return null;
@@ -135,14 +136,22 @@ internal static class Program
             Console.WriteLine("main menu: " + string.Join(" | ", Tree(FejdStartup.instance.m_menuList.transform).Where(t => t.gameObject.activeInHierarchy && t.GetComponent<Button>() != null).Select(t => t.name)));
     }
 
-    /// <summary>Each active control with text, one a line: buttons in brackets, fields as name=text.</summary>
+    /// <summary>
+    /// Each active control with text, one a line: buttons in brackets, fields as name = text; a list's rows one a
+    /// line as their texts joined by " | ", with the row's buttons after them.
+    /// </summary>
     private static void Print(string kind, Transform panel)
     {
         Console.WriteLine("== " + kind + " " + panel.name);
-        foreach (var t in Tree(panel).Skip(1).Where(t => t.gameObject.activeInHierarchy))
+        var rows = new HashSet<Transform>(Tree(panel).Where(t => t.name == "Content" && t.parent?.GetComponentInParent<ScrollRect>() != null)
+            .SelectMany(content => Enumerable.Range(0, content.childCount).Select(content.GetChild)));
+        foreach (var t in Tree(panel).Skip(1).Where(t => t.gameObject.activeInHierarchy && !rows.Any(row => t != row && t.IsChildOf(row))))
         {
             string indent = new string(' ', Math.Min(Depth(t, panel), 8));
-            if (t.GetComponent<TMP_InputField>() is { } field) Console.WriteLine(indent + t.name + " = " + field.text);
+            if (rows.Contains(t))
+                Console.WriteLine(indent + string.Join(" | ", Tree(t).Where(c => c.gameObject.activeInHierarchy && c.GetComponent<TMP_Text>() is { } text && !string.IsNullOrEmpty(text.text) && c.parent.GetComponent<Button>() == null).Select(c => c.GetComponent<TMP_Text>().text))
+                    + "  " + string.Join(" ", Tree(t).Where(c => c.gameObject.activeInHierarchy && c.GetComponent<Button>() != null).Select(c => "[" + string.Join(" ", new[] { c.name }.Concat(Texts(c))) + "]")));
+            else if (t.GetComponent<TMP_InputField>() is { } field) Console.WriteLine(indent + t.name + " = " + field.text);
             else if (t.GetComponent<Button>() != null) Console.WriteLine(indent + "[" + t.name + "] " + string.Join(" ", Texts(t)));
             else if (t.GetComponent<TMP_Text>() is { } label && !string.IsNullOrEmpty(label.text) && t.parent.GetComponent<Button>() == null && t.parent.GetComponent<TMP_InputField>() == null)
                 Console.WriteLine(indent + label.text);

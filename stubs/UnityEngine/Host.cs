@@ -43,20 +43,13 @@ namespace UnityEngine
         /// <summary>Makes these keys down (GetKeyDown and GetKey true) during the next frame.</summary>
         public static void Press(params KeyCode[] keys) => Input.Queue(keys);
 
-        /// <summary>Clicks a button the way a pointer would; false when it is inactive or not interactable.</summary>
+        /// <summary>Clicks a button the way a pointer would (its click handlers run); false when it is inactive or not interactable.</summary>
         public static bool Click(Button button)
         {
             if (!button || !button.IsActive() || !button.IsInteractable()) return false;
-            Click(button.gameObject);
-            return true;
-        }
-
-        /// <summary>Sends a pointer click to a GameObject's click handlers (toggles, kit controls).</summary>
-        public static bool Click(GameObject target)
-        {
-            bool handled = target && ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
             Flush();
-            return handled;
+            return true;
         }
 
         /// <summary>Sets EventSystem.current's selected GameObject (creating an EventSystem if none exists).</summary>
@@ -70,7 +63,7 @@ namespace UnityEngine
         /// <summary>Types text into an input field (raising onValueChanged); with submit, raises onSubmit then onEndEdit.</summary>
         public static bool Type(TMP_InputField field, string text, bool submit)
         {
-            if (!field || !field.IsActive() || !field.IsInteractable() || field.readOnly) return false;
+            if (!field || !field.IsActive() || !field.IsInteractable()) return false;
             if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(field.gameObject);
             if (!field.isFocused) field.ActivateInputField();
             field.text = text;
@@ -195,16 +188,17 @@ namespace UnityEngine
             public int GetHashCode(object o) => RuntimeHelpers.GetHashCode(o);
         }
 
-        internal static Object Clone(Object original, Transform parent, bool worldPositionStays)
+        /// <summary>Instantiate: copies the GameObject of original with its components (fields copied, references into
+        /// the copied tree pointed at the copies) and children, then wakes the active ones.</summary>
+        internal static Object Clone(Object original, Transform parent)
         {
-            if (original is null || original.m_Destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source is null) { Object copy = original.ShallowCopy(); copy.NewId(); copy.name = original.name + "(Clone)"; return copy; }
+            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
+            GameObject source = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<object, object>(new SameReference());
             var made = new List<Component>();
             GameObject CloneTree(GameObject src, Transform into)
             {
-                var dst = new GameObject(true) { name = src.name, layer = src.layer, tag = src.tag, hideFlags = src.hideFlags, m_ActiveSelf = src.activeSelf };
+                var dst = new GameObject(true) { name = src.name, layer = src.layer, m_ActiveSelf = src.activeSelf };
                 foreach (Component c in src.components.Where(c => !c.m_Destroyed))
                 {
                     var copy = (Component)c.ShallowCopy();
@@ -224,7 +218,6 @@ namespace UnityEngine
             }
             GameObject clone = CloneTree(source, parent);
             clone.name = source.name + "(Clone)";
-            if (worldPositionStays && parent is not null) clone.m_Transform.position = source.m_Transform.position;
             foreach (Component c in made) Remap(c, map);
             foreach (GameObject g in Tree(clone)) if (g.activeInHierarchy) foreach (Component c in g.components.ToArray()) Wake(c);
             return (Object)map[original];
@@ -260,98 +253,39 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup { get; private set; }
-        public static double timeAsDouble => time;
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        internal static void Advance(float dt)
-        {
-            frameCount++;
-            unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
-            unscaledTime += dt;
-            realtimeSinceStartup += dt;
-            time += deltaTime;
-        }
+        internal static void Advance(float dt) { frameCount++; deltaTime = dt; time += dt; unscaledTime += dt; }
     }
 
+    /// <summary>Keys the host pressed are down (GetKey and GetKeyDown) during the next frame.</summary>
     public static class Input
     {
-        private static readonly HashSet<KeyCode> queued = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
-        internal static void Queue(KeyCode[] keys) { foreach (KeyCode k in keys) queued.Add(k); }
-        internal static void BeginFrame()
-        {
-            down.Clear(); down.UnionWith(queued); queued.Clear();
-            inputString = new string(down.Select(Character).Where(ch => ch != '\0').ToArray());
-        }
-        internal static void EndFrame() { up.Clear(); up.UnionWith(down); down.Clear(); inputString = ""; }
-        private static char Character(KeyCode k)
-        {
-            bool shift = down.Contains(KeyCode.LeftShift) || down.Contains(KeyCode.RightShift);
-            if (k >= KeyCode.A && k <= KeyCode.Z) return (char)((shift ? 'A' : 'a') + (k - KeyCode.A));
-            if (k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9) return (char)('0' + (k - KeyCode.Alpha0));
-            return k == KeyCode.Space ? ' ' : k == KeyCode.Return || k == KeyCode.KeypadEnter ? '\n' : k == KeyCode.Backspace ? '\b' : '\0';
-        }
-
+        private static readonly HashSet<KeyCode> queued = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
+        internal static void Queue(KeyCode[] keys) => queued.UnionWith(keys);
+        internal static void BeginFrame() { down.Clear(); down.UnionWith(queued); queued.Clear(); }
+        internal static void EndFrame() => down.Clear();
         public static bool GetKey(KeyCode key) => down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => down.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
-        public static string inputString { get; private set; } = "";
-        public static Vector3 mousePosition { get; set; }
     }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 96f;
+        public static int width => 1920;
+        public static int height => 1080;
     }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        public static event Action quitting;
-        public static string version { get; set; } = "0.221.4";
-        public static string unityVersion => "2022.3.62f1";
-        public static string productName { get; set; } = "Valheim";
-        public static bool isPlaying => true;
-        public static bool isFocused { get; set; } = true;
+        public static string version => "0.221.4";
         public static bool isBatchMode => EngineHost.Headless;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; } = -1;
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "valheim");
-        public static void Quit() { EngineHost.QuitRequested = true; quitting?.Invoke(); }
-        internal static void Log(string text, string trace, LogType type)
-        {
-            if (logMessageReceived != null) logMessageReceived(text, trace, type);
-            else Console.Error.WriteLine("[" + type + "] " + text);
-        }
+        public static void Quit() => EngineHost.QuitRequested = true;
     }
 
+    /// <summary>The engine's log, written to standard error.</summary>
     public static class Debug
     {
-        public static void Log(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarning(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogError(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void LogException(Exception exception) => Application.Log(exception.GetType().FullName + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
+        public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
+        public static void LogException(Exception exception) => Console.Error.WriteLine("[Exception] " + exception);
     }
 }
