@@ -33,6 +33,11 @@ internal static class Program
         plugins.Add(Chainloader.Load(typeof(ZalraRia.Cyribex.Crucible.Plugin), "Crucible.dll"));
         if (!server) plugins.Add(Chainloader.Load(typeof(CrucibleUiPlugin), "Crucible.dll"));
         plugins.Add(Chainloader.Load(typeof(SampleMod), "Example.dll"));
+        plugins.Add(Chainloader.Load(typeof(SampleProduct), "Example.dll"));
+        plugins.Add(Chainloader.Load(typeof(SampleCompanion), "Example.dll"));
+        plugins.Add(Chainloader.Load(typeof(ZalraRia.Burrow.Plugin), "Burrow.dll"));
+        plugins.Add(Chainloader.Load(typeof(SyncedMod), "Example.dll"));
+        if (args.Contains("--other-manager")) plugins.Add(Chainloader.Load(typeof(OtherManager), "ConfigurationManager.dll"));
         plugins.Add(Chainloader.Load(typeof(ZalraRia.Almanac.Runtime.Plugin), "Almanac.dll"));
         if (!server) new GameObject("StartGui").AddComponent<FejdStartup>();
         EngineHost.Frame();
@@ -45,6 +50,7 @@ internal static class Program
             Console.WriteLine("> " + line);
             try { if (!Run(line)) break; }
             catch (Exception exception) { Console.WriteLine("! " + exception.GetBaseException().Message); }
+            if (EngineHost.QuitRequested) { Console.WriteLine("the game quits"); break; }
         }
         foreach (var plugin in Enumerable.Reverse(plugins)) if (plugin) Object.DestroyImmediate(plugin);
         return 0;
@@ -79,11 +85,34 @@ internal static class Program
                 Console.WriteLine(field == null ? "! no field " + name : EngineHost.Type(field, text, true) ? "typed into " + name : "! " + name + " is not usable");
                 EngineHost.Frame();
                 break;
+            case "paste": rest = rest.Replace(" | ", "\n"); goto case "type"; // type with " | " as line breaks
+            case "slide":
+                int cut = rest.LastIndexOf(' ');
+                var slider = Find<Slider>(rest.Substring(0, cut));
+                if (slider == null || !slider.IsInteractable()) Console.WriteLine("! no usable slider " + rest.Substring(0, cut));
+                else slider.value = float.Parse(rest.Substring(cut + 1), System.Globalization.CultureInfo.InvariantCulture);
+                EngineHost.Frame();
+                break;
+            case "append": File.AppendAllText(Path.Combine(Paths.ConfigPath, rest.Split(' ')[0]), "\n" + rest.Substring(rest.IndexOf(' ') + 1).Replace(" | ", "\n") + "\n"); break; // another program edits a file
             case "show": Show(); break;
+            case "scroll": var scroll = Find<ScrollRect>(rest.Split(' ')[0]); scroll.content.anchoredPosition += new Vector2(0, float.Parse(rest.Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture)); EngineHost.Frame(); break;
+            case "rect": // how a control is laid out: its size, scale and see-through
+                var rect = Find<RectTransform>(rest);
+                Console.WriteLine(rect == null ? "! no " + rest : FormattableString.Invariant($"{rest}: size {rect.sizeDelta.x}x{rect.sizeDelta.y} scale {rect.localScale.x} alpha {rect.GetComponentInParent<CanvasGroup>()?.alpha ?? 1f}"));
+                break;
+            case "modsettings": // the game menu's Mod settings list: its products, and the one named opened
+                Console.WriteLine("mod settings: " + string.Join(" | ", ZalraRia.Cyribex.Crucible.CyribexMenuSettings.Products().Select(p => p.Id)));
+                if (rest.Length > 0) Console.WriteLine(ZalraRia.Cyribex.Crucible.CyribexMenuSettings.Open(rest) ? "opened " + rest : "! cannot open " + rest);
+                EngineHost.Frame(); break;
+            case "menu": // Crucible's menu: its entries, and the one named opened
+                Console.WriteLine("crucible menu: " + string.Join(" | ", ZalraRia.Cyribex.Crucible.CyribexMenu.Registry.Choices().Select(c => c.Id + " " + c.Caption)));
+                if (rest.Length > 0) Console.WriteLine(ZalraRia.Cyribex.Crucible.CyribexMenu.Registry.Open(rest) ? "opened " + rest : "! cannot open " + rest);
+                EngineHost.Frame(); break;
+            case "world": ZNet.StandInStartLocal(); EngineHost.Frame(); break; // load a single-player world
             case "connect": ZNet.StandInConnect(rest == "admin"); EngineHost.Frame(); break;
             case "disconnect": ZNet.StandInDisconnect(); EngineHost.Frame(); break;
             case "quit": return false;
-            default: Console.WriteLine("! commands: frames N, wait S, key CHORD, click [ROW::]NAME, type [ROW::]NAME TEXT, show, connect client|admin, disconnect, quit"); break;
+            default: Console.WriteLine("! commands: frames N, wait S, key CHORD, click [ROW::]NAME, type [ROW::]NAME TEXT, paste NAME L1 | L2, append FILE L1 | L2, slide [ROW::]NAME VALUE, show, scroll LIST PIXELS, modsettings [GUID], menu [ID], rect NAME, world, connect client|admin, disconnect, quit"); break;
         }
         return true;
     }
@@ -134,6 +163,8 @@ internal static class Program
         foreach (var window in Windows()) Print("window", window.Panel);
         if (FejdStartup.instance != null && FejdStartup.instance.m_menuList.activeInHierarchy)
             Console.WriteLine("main menu: " + string.Join(" | ", Tree(FejdStartup.instance.m_menuList.transform).Where(t => t.gameObject.activeInHierarchy && t.GetComponent<Button>() != null).Select(t => t.name)));
+        if (UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject is { } selected) Console.WriteLine("selected: " + string.Join(" ", new[] { selected.name }.Concat(Texts(selected.transform))));
+        if (Game.instance != null) Console.WriteLine("game: " + (Game.m_pause ? "paused" : "running") + (Menu.IsVisible() ? ", pause menu open" : ""));
     }
 
     /// <summary>

@@ -25,12 +25,13 @@ public static class CyribexBlockedOptions
         if (value) blocked.Add(productId + "|" + option); else blocked.Remove(productId + "|" + option);
     }
 
-    /// <summary>May this session edit the option? Host-owned scopes need the authority or an admin; adminOnly needs an admin.</summary>
+    /// <summary>May this session edit the option? Host-owned scopes need the authority or an admin (a cheat is each
+    /// player's, gated by CyribexMischief); adminOnly needs an admin.</summary>
     public static EditDecision QueryEdit(string productId, string option, ConfigScope scope, bool adminOnly)
     {
         if (blocked.Contains(productId + "|" + option)) return new EditDecision(false, EditBlockReason.Blocked);
         var session = Plugin.Session;
-        if (scope != ConfigScope.Local && !session.IsAuthority && !session.IsAdmin) return new EditDecision(false, EditBlockReason.HostOwned);
+        if (scope != ConfigScope.Local && scope != ConfigScope.LockedCheat && !session.IsAuthority && !session.IsAdmin) return new EditDecision(false, EditBlockReason.HostOwned);
         if (adminOnly && !session.IsAdmin) return new EditDecision(false, EditBlockReason.AdminOnly);
         return new EditDecision(true, EditBlockReason.None);
     }

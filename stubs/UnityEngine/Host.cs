@@ -2,7 +2,6 @@
 // plus EngineHost: the host-only handle (not part of Unity) that drives frames, presses keys, clicks buttons,
 // selects controls, types into input fields and lists the root GameObjects.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -27,7 +26,7 @@ namespace UnityEngine
         /// <summary>The root GameObjects in order, without destroyed ones.</summary>
         public static IReadOnlyList<GameObject> Roots => roots.Where(t => !t.m_Destroyed).Select(t => t.gameObject).ToList();
 
-        /// <summary>Runs one frame: Start (once) then Update and LateUpdate on enabled behaviours of active GameObjects.</summary>
+        /// <summary>Runs one frame: Start (once) then Update on enabled behaviours of active GameObjects.</summary>
         public static void Frame(float deltaSeconds = 1f / 60f)
         {
             Time.Advance(deltaSeconds);
@@ -35,7 +34,6 @@ namespace UnityEngine
             var behaviours = AllObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.components.ToArray()).OfType<Behaviour>().Where(b => b.m_Awoken).ToList();
             foreach (Behaviour b in behaviours) if (!b.m_Started && b.isActiveAndEnabled) { b.m_Started = true; Send(b, "Start"); }
             foreach (Behaviour b in behaviours) if (b.m_Started && b.isActiveAndEnabled) Send(b, "Update");
-            foreach (Behaviour b in behaviours) if (b.m_Started && b.isActiveAndEnabled) Send(b, "LateUpdate");
             Input.EndFrame();
             Flush();
         }
@@ -92,7 +90,7 @@ namespace UnityEngine
                 messages[(type, message)] = method;
             }
             if (method == null) return;
-            try { object result = method.Invoke(c, null); }
+            try { method.Invoke(c, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
@@ -124,20 +122,6 @@ namespace UnityEngine
                     else if (c is Behaviour b && b.m_Awoken && b.enabled) Send(c, "OnDisable");
                 }
             }
-        }
-
-        internal static RectTransform MakeRect(GameObject go)
-        {
-            Transform old = go.m_Transform;
-            var rect = new RectTransform { m_GameObject = go, m_Parent = old.m_Parent, m_Children = old.m_Children };
-            rect.CopyPlacement(old);
-            foreach (Transform child in rect.m_Children) child.m_Parent = rect;
-            if (old.m_Parent is not null) old.m_Parent.m_Children[old.m_Parent.m_Children.IndexOf(old)] = rect;
-            else if (roots.IndexOf(old) is int i && i >= 0) roots[i] = rect;
-            go.components[go.components.IndexOf(old)] = rect;
-            go.m_Transform = rect;
-            old.m_Destroyed = true;
-            return rect;
         }
 
         internal static void DestroyObject(Object obj, bool immediate)
@@ -228,22 +212,10 @@ namespace UnityEngine
             for (System.Type t = c.GetType(); t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(Transform) || f.IsInitOnly && f.FieldType.IsValueType) continue;
+                    if (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(Transform)) continue;
                     object value = f.GetValue(c);
                     if (value is Object o && map.TryGetValue(o, out object mapped)) f.SetValue(c, mapped);
                     else if (value is UnityEventBase e) f.SetValue(c, e.CloneForInstantiate(map));
-                    else if (value is Array array && typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
-                    {
-                        var copy = (Array)array.Clone();
-                        for (int i = 0; i < copy.Length; i++) if (copy.GetValue(i) is Object item && map.TryGetValue(item, out object m)) copy.SetValue(m, i);
-                        f.SetValue(c, copy);
-                    }
-                    else if (value is IList list && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>) && typeof(Object).IsAssignableFrom(value.GetType().GetGenericArguments()[0]))
-                    {
-                        var copy = (IList)Activator.CreateInstance(value.GetType());
-                        foreach (object item in list) copy.Add(item is Object io && map.TryGetValue(io, out object m) ? m : item);
-                        f.SetValue(c, copy);
-                    }
                 }
         }
     }

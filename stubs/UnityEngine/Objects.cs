@@ -1,6 +1,6 @@
-// Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, Behaviour, MonoBehaviour):
-// a GameObject tree with names, active flags and components, the MonoBehaviour messages (Awake, OnEnable,
-// OnDisable, Start, Update, LateUpdate, OnDestroy) called by name, Instantiate and Destroy. Nothing renders.
+// Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, Behaviour, MonoBehaviour, and the
+// Sprite/Texture2D types an Image holds): a GameObject tree with names, active flags and components, the messages
+// (Awake, OnEnable, OnDisable, Start, Update, OnDestroy) called by name, Instantiate and Destroy. Nothing renders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,7 +29,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => EngineHost.DestroyObject(obj, false);
         public static void DestroyImmediate(Object obj) => EngineHost.DestroyObject(obj, true);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)EngineHost.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)EngineHost.Clone(original, parent);
     }
 
@@ -67,11 +66,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
-            if (typeof(Transform).IsAssignableFrom(componentType))
-            {
-                if (componentType == typeof(RectTransform) && !(m_Transform is RectTransform)) return EngineHost.MakeRect(this);
-                return m_Transform;
-            }
+            if (typeof(Transform).IsAssignableFrom(componentType)) return m_Transform;
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.m_GameObject = this;
             components.Add(component);

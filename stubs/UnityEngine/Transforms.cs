@@ -80,7 +80,6 @@ namespace UnityEngine
             Vector3 v = (m_Parent is null ? p : m_Parent.InverseTransformPoint(p)) - LocalPosition;
             return new Vector3(Div(v.x, m_LocalScale.x), Div(v.y, m_LocalScale.y), Div(v.z, m_LocalScale.z));
         }
-        internal void CopyPlacement(Transform from) { m_LocalPosition = from.m_LocalPosition; m_LocalScale = from.m_LocalScale; }
     }
 
     public sealed class RectTransform : Transform

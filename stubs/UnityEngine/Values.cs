@@ -1,4 +1,4 @@
-// Stand-in for Unity's value types (UnityEngine.Vector2/3/4, Quaternion, Color, Color32, Rect, Mathf, KeyCode):
+// Stand-in for Unity's value types (UnityEngine.Vector2/3/4, Quaternion, Color, Color32, Rect, Bounds, Mathf, KeyCode):
 // plain structs with the fields, constants and arithmetic the plugin and its stand-ins use.
 using System;
 using System.Globalization;
@@ -101,7 +101,6 @@ namespace UnityEngine
         public float yMin => Math.Min(y, y + height);
         public float xMax => Math.Max(x, x + width);
         public float yMax => Math.Max(y, y + height);
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 

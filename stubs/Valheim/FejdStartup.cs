@@ -21,6 +21,7 @@ public class FejdStartup : MonoBehaviour
     {
         instance = this;
         if (ZInput.instance == null) ZInput.Initialize();
+        if (EventSystem.current == null) new GameObject("EventSystem", typeof(EventSystem)); // the menu scene has one
         m_mainMenu = Child("MainMenu", transform);
         m_menuList = Child("MenuList", m_mainMenu.transform);
         m_menuButtons = new[] { MenuButton("Settings", OnButtonSettings), MenuButton("Exit", OnAbort) };

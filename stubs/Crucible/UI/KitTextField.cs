@@ -1,4 +1,4 @@
-// Stand-in for Crucible's UI kit text fields and on/off toggles: a TMP_InputField (with "Text" and "Placeholder"
+// Stand-in for Crucible's UI kit text fields and on/off toggles: the game's GuiInputField, a TMP_InputField (with "Text" and "Placeholder"
 // labels) and a Button whose caption shows the on or off label.
 using System;
 using TMPro;
@@ -49,7 +49,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             var rect = KitCanvas.Rect(name, parent, at, size);
             rect.gameObject.AddComponent<Image>();
-            var input = rect.gameObject.AddComponent<TMP_InputField>();
+            var input = rect.gameObject.AddComponent<GUIFramework.GuiInputField>();
             input.textComponent = KitCanvas.Text(rect, "Text", "", 16, Color.white, TextAlignmentOptions.MidlineLeft);
             input.placeholder = KitCanvas.Text(rect, "Placeholder", placeholder, 16, Color.gray, TextAlignmentOptions.MidlineLeft);
             input.text = text ?? "";

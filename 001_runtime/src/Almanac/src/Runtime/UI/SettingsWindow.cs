@@ -189,7 +189,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                 }
             }, value =>
             {
-                WriteValue(native, decoded ? value : native.Attributes.StrToObj?.DynamicInvoke(value) ?? value);
+                if (decoded) WriteValue(native, value); else Write(native, value);
             }, Locked(native, Facts(native.Entry)).Length > 0, AlmanacSyntax.Options(kind, window, name, AlmanacSyntax.HasTable(current)));
             FollowDependency(native);
         }
@@ -217,7 +217,7 @@ namespace ZalraRia.Almanac.Runtime.UI
             string dialogTitle = ChoiceDialogTitle(native);
             KitAlmanacChoice.Open(window, dialogTitle, options, current, flags, values =>
             {
-                string none = options.FirstOrDefault(option => Enum.Parse(native.Entry.SettingType, option).Equals(Enum.ToObject(native.Entry.SettingType, 0))) ?? "0";
+                string none = !flags ? "" : options.FirstOrDefault(option => Enum.Parse(native.Entry.SettingType, option).Equals(Enum.ToObject(native.Entry.SettingType, 0))) ?? "0";
                 string chosen = flags ? values.Count > 0 ? string.Join(", ", values) : none : values[0];
                 WriteValue(native, TomlTypeConverter.ConvertToValue(chosen, native.Entry.SettingType));
             }, caption);
@@ -291,16 +291,24 @@ namespace ZalraRia.Almanac.Runtime.UI
             {
                 string separated = string.Join(separator, values.ToArray());
                 WriteValue(native, separator == null ? TomlTypeConverter.ConvertToValue(separated, native.Entry.SettingType) : separated);
-            }, values => ListEditor(native));
-            else ListEditor(native);
+            }, values => ListRows(native, separator, values));
+            else ListRows(native, separator, rows);
             FollowDependency(native);
         }
+
+        void ListRows(NativeEntry native, string separator, IReadOnlyList<string> rows) =>
+            KitAlmanacTable.Open(window, native.Entry.Definition.Key, new[] { text("Value") }, rows.Select(row => new[] { row }).ToArray(),
+                cell => separator != null && cell.Contains(separator) ? text("A cell cannot contain the list separator") : "", null, values =>
+                {
+                    string joined = string.Join(separator, values.Select(row => row[0]));
+                    WriteValue(native, separator == null ? TomlTypeConverter.ConvertToValue(joined, native.Entry.SettingType) : joined);
+                }, text("Add"), text("Remove"));
 
         void FollowDependency(NativeEntry native)
         {
             KitAlmanacDialog dialog = KitAlmanacDialog.Active;
             if (dialog == null || dialog.Parent != window) return;
-            dialog.Tick += () => { if (dialog.Panel != null) Locked(native, Facts(native.Entry)); };
+            var follow = new co { native = native, uz = this, dialog = dialog }; dialog.Tick += follow.va; dialog.Closed += follow.vb;
             dialog.Closed += () => { if (IsOpen && !disposed) Render(true); };
         }
 

@@ -42,12 +42,14 @@ public sealed partial class SettingsWindow : IDisposable
     {
         actionMessageText = format;
         actionMessage = format();
+        lastFingerprint = "";
     }
 
     private void SetActionLiteral(string value)
     {
         actionMessageText = null;
         actionMessage = value;
+        lastFingerprint = "";
     }
 
     private Action deferredAction;
@@ -345,66 +347,7 @@ public sealed partial class SettingsWindow : IDisposable
 
         string[] labels = [.. choices.Select(FileActionLabel)];
 
-        deferredAction = () => KitAlmanacChoice.Open(window, text("Configuration file actions"), choices, [], false, selected =>
-        {
-            string choice = selected[0];
-            if (choice == "Edit as text")
-            {
-                try
-                {
-                    EditAsText(path);
-                }
-                catch (Exception error)
-                {
-                    SetActionLiteral(error.GetBaseException().Message);
-                    dirty = true;
-                }
-            }
-            else if (choice == "Keep mine")
-            {
-                RunAction(() =>
-                {
-                    fileActions.KeepMine(path);
-                    SetActionText("Kept current values");
-                });
-            }
-            else if (choice == "Reset filtered settings")
-            {
-                ResetSelection(SelectedEntries());
-            }
-            else if (choice == "Reload")
-            {
-                RunAction(() =>
-                {
-                    fileActions.Reload(path);
-                    SetActionText("Reloaded");
-                });
-            }
-            else if (choice == "Save")
-            {
-                RunAction(() => fileActions.Save(path));
-            }
-            else if (choice == "Remove unused")
-            {
-                RunAction(() => fileActions.RemoveUnused(path));
-            }
-            else if (choice == "Undo session" || choice == "Undo all this session")
-            {
-                RunAction(() =>
-                {
-                    ConfigEntryBase[] entries = [.. discovery.Entries(path).Where(entry => choice.Contains("all", StringComparison.OrdinalIgnoreCase) || ChangedInSession(entry))];
-                    ShowOutcome(journal == null
-                        ? new ChangeActionResult()
-                        : journal.Undo(entries));
-                });
-            }
-            else
-            {
-                SetActionLiteral(text(choice));
-                dirty = true;
-            }
-        }, 
-        file => labels[choices.IndexOf(file)]);
+        deferredAction = new dm { xb = this, labels = labels, choices = choices, path = path }.xk;
     }
 
     private string FileActionLabel(string id) => id switch
