@@ -1,4 +1,4 @@
-// Stand-in for Valheim's FejdStartup, the main menu scene: the main menu object with its button list
+// Stand-in for Valheim's FejdStartup, the main menu scene (with its EventSystem): the main menu object with its button list
 // (m_menuList, m_menuButtons, the Settings button's persistent "OnButtonSettings" listener), the "modded" notice,
 // UpdateKeyboard called from Update (Escape backs out of Settings; arrows follow the buttons' explicit navigation;
 // Return clicks the selected button),
