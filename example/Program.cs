@@ -145,9 +145,9 @@ internal static class Program
         {
             var matches = Tree(scope).Where(t => t.gameObject.activeInHierarchy && t.name == name && t.GetComponent<T>() != null).ToList();
             if (row == null && matches.Count > 0) return matches[0].GetComponent<T>();
-            // A row is the largest ancestor that holds no other control of that name.
+            // A row is the largest ancestor that holds no other control of that name, and no more than a list's row.
             foreach (var match in matches)
-                for (var up = match.parent; up != null && up != scope.parent && !matches.Any(other => other != match && other.IsChildOf(up)); up = up.parent)
+                for (var up = match.parent; up != null && up != scope.parent && !ListContent(up) && !matches.Any(other => other != match && other.IsChildOf(up)); up = up.parent)
                     if (Texts(up).Any(text => text.IndexOf(row, StringComparison.OrdinalIgnoreCase) >= 0)) return match.GetComponent<T>();
         }
         return null;
@@ -174,7 +174,7 @@ internal static class Program
     private static void Print(string kind, Transform panel)
     {
         Console.WriteLine("== " + kind + " " + panel.name);
-        var rows = new HashSet<Transform>(Tree(panel).Where(t => t.name == "Content" && t.parent?.GetComponentInParent<ScrollRect>() != null)
+        var rows = new HashSet<Transform>(Tree(panel).Where(ListContent)
             .SelectMany(content => Enumerable.Range(0, content.childCount).Select(content.GetChild)));
         foreach (var t in Tree(panel).Skip(1).Where(t => t.gameObject.activeInHierarchy && !rows.Any(row => t != row && t.IsChildOf(row))))
         {
@@ -188,6 +188,9 @@ internal static class Program
                 Console.WriteLine(indent + label.text);
         }
     }
+
+    /// <summary>The content of a scrolled list, whose children are its rows.</summary>
+    private static bool ListContent(Transform t) => t.GetComponentInParent<ScrollRect>()?.content == t;
 
     private static int Depth(Transform t, Transform root) { int depth = 0; for (; t != root && t != null; t = t.parent) depth++; return depth; }
 

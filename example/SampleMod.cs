@@ -70,6 +70,9 @@ public sealed class SampleMod : BaseUnityPlugin
         Config.Bind("Locked", "Hidden", "secret", new ConfigDescription("Never shown.", null, new ConfigurationManagerAttributes { Browsable = false }));
         Extra = new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, "example.sample.extra.cfg"), true);
         Extra.Bind("Extra", "Volume", 0.8f, "A setting in a second file.");
+        // A type of the mod's own that it teaches BepInEx's converter: Almanac edits it as raw text.
+        TomlTypeConverter.AddConverter(typeof(TimeSpan), new TypeConverter { ConvertToString = (value, _) => ((TimeSpan)value).ToString("c"), ConvertToObject = (text, _) => TimeSpan.Parse(text) });
+        Extra.Bind("Extra", "Cooldown", TimeSpan.FromSeconds(90), "A duration.");
         // A data file the mod owns and checks (item counts are whole numbers), and a part it turns off while Almanac is installed.
         string loot = System.IO.Path.Combine(Paths.ConfigPath, "example.sample.loot.json");
         if (!System.IO.File.Exists(loot)) System.IO.File.WriteAllText(loot, "{\"Wood\": 2, \"Stone\": 4}");

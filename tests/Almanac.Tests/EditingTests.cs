@@ -20,8 +20,9 @@ public class EditingTests
         string output = Run(host, "slide Speed::Slider 2.26", "click Enabled::Value", "click Count::More", "type Count::Field 42", "wait 0.5", "show",
             "type Greeting::Value Hi there", "type Search Choices", "click Mode::Value", "click Quality::Choices", "click Option2",
             "type Search Position", "type Position::Component1 5.5", "click Advanced", "type Search Glow", "key PageUp", "key PageUp", "key PageUp",
-            "wait 0.5", "show", "type Search Level", "show");
+            "wait 0.5", "show", "type Search Level", "show", "type Search Cooldown", "type Cooldown::Value 00:02:15");
         Assert.Contains("Count | Owner: Each player | Mod: Sample Mod | Applied within the allowed range", output);
+        Assert.Contains("Cooldown = 00:02:15", host.Text("example.sample.extra.cfg")); // raw text, for a type the mod taught the converter
         // The mods' own drawers: once they fail, the plain number editor takes their place.
         Assert.Contains("Glow | Owner: Each player | Mod: Sample Mod | Glow above 1 cannot be drawn. · Changed this session | 1.25  [Less -] [More +]", output);
         Assert.Contains("Level | Owner: Each player | Mod: Sample Mod | Level 3 cannot be drawn. · Changed from default | 3  [Less -] [More +]", output);
@@ -55,7 +56,9 @@ public class EditingTests
         using var host = new Host();
         string output = Run(host, "click Count::TextMode", "type Text abc", "show", "click Save", "click Cancel",
             "type Seed::Field -5", "type Greeting::Value", "click Speed::TextMode", "click Enabled::Value", "wait 0.5", "show", "click Speed::More",
-            "type Search Build", "click Build Id::TextMode", "wait 0.5", "show");
+            "type Search Build", "click Build Id::TextMode", "wait 0.5", "show", "type Search Cooldown", "type Cooldown::Value soon", "wait 0.5", "show");
+        Assert.Contains("Cooldown | Owner: Each player | Mod: Sample Mod | String 'soon' was not recognized as a valid TimeSpan.", output);
+        Assert.Contains("Cooldown = 00:01:30", host.Text("example.sample.extra.cfg"));
         Assert.Contains(" Invalid value.", output);
         Assert.Contains("Seed | Owner: Each player | Mod: Sample Mod | The mod did not retain the requested serialized value. | 42", output);
         Assert.Contains("Greeting | Owner: Each player | Mod: Sample Mod | A greeting cannot be empty. | Hello", output);

@@ -36,6 +36,14 @@ namespace BepInEx.Configuration
 
         public static bool CanConvert(Type type) => type.IsEnum || Converters.ContainsKey(type);
 
+        /// <summary>A mod teaches the converter its own type.</summary>
+        public static bool AddConverter(Type type, TypeConverter converter)
+        {
+            if (Converters.ContainsKey(type)) return false;
+            Converters[type] = (value => converter.ConvertToString(value, type), converter.ConvertToObject);
+            return true;
+        }
+
         public static string ConvertToString(object value, Type valueType)
         {
             if (valueType.IsEnum) return value.ToString();
@@ -145,5 +153,12 @@ namespace BepInEx.Configuration
             }
             return builder.ToString();
         }
+    }
+
+    /// <summary>A mod's own text form of its type, for AddConverter.</summary>
+    public sealed class TypeConverter
+    {
+        public Func<object, Type, string> ConvertToString { get; set; }
+        public Func<string, Type, object> ConvertToObject { get; set; }
     }
 }
