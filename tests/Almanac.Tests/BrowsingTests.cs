@@ -18,7 +18,8 @@ public class BrowsingTests
         File.WriteAllText(host.File("com.cyribex.almanac.cfg"), "[Changes]\n\nRestart Phrases = many\n");
         var shows = Shows(host.Run(Open, "click Almanac::Plugin", "click Toggle Key::Edit", "key F9", "click Close", "show",
             "key F9", "frames 1", "click Filters", "key Escape", "show", "key Escape", "show",
-            "modsettings example.sample", "show", "click Count::More", "click Close", "show", "click Option0", "show"));
+            "modsettings example.sample", "show", "click Count::More", "click Close", "show", "click Close", "show",
+            "modsettings example.sample", "show"));
         Assert.DoesNotContain("== window", shows[1]);
         Assert.Contains("== window Almanac", shows[2]);
         Assert.DoesNotContain("== dialog", shows[2]);
@@ -27,6 +28,8 @@ public class BrowsingTests
         Assert.Contains("Count | How many. | Owner: Each player", shows[4]);
         Assert.Contains("== dialog Need a restart: General / Count", shows[5]);
         Assert.DoesNotContain("== window", shows[6]);
+        Assert.Contains("== window Almanac", shows[7]); // the second Close closed the summary with the window
+        Assert.DoesNotContain("== dialog", shows[7]);
         Assert.Contains("Toggle Key = F9", host.Text("com.cyribex.almanac.cfg"));
     }
 

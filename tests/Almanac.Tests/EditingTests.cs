@@ -106,7 +106,7 @@ public class EditingTests
     {
         using var host = new Host();
         File.WriteAllText(host.File("com.cyribex.almanac.cfg"), "[Changes]\n\nJournal Size KB = 64\n");
-        string journal = host.File(Path.Combine("Meadworks", "almanac", "journal.log"));
+        string journal = host.File(Path.Combine("Cyribex", "almanac", "journal.log"));
         Directory.CreateDirectory(Path.GetDirectoryName(journal)!);
         File.WriteAllText(journal, string.Concat(Enumerable.Repeat("old line of an earlier session\n", 3000)));
         Run(host, "type Count::Field 3", "click Advanced", "type Search Token", "type Token::Value abc123");

@@ -37,7 +37,7 @@ public class OwnershipTests
         Assert.DoesNotContain("Boss Seed", output);
         string actions = output.Substring(output.LastIndexOf("== dialog File actions"));
         Assert.DoesNotContain("Reload", actions.Substring(0, actions.IndexOf("[Cancel]")));
-        string profile = host.Text("Meadworks/almanac/profiles/Mine.json");
+        string profile = host.Text("Cyribex/almanac/profiles/Mine.json");
         Assert.Contains("Music Volume", profile);
         Assert.DoesNotContain("Max Players", profile);
     }

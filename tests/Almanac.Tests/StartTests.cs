@@ -19,8 +19,8 @@ public class StartTests
     public void A_dedicated_server_registers_without_ui()
     {
         using var host = new Host();
-        string output = host.Run("--server", "show");
+        string output = host.Run("--server", "modsettings com.cyribex.almanac");
         Assert.Contains("Almanac registered on a headless process; no UI is created.", output);
-        Assert.DoesNotContain("== window", output);
+        Assert.Contains("! cannot open com.cyribex.almanac", output);
     }
 }

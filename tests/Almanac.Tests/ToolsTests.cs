@@ -21,19 +21,20 @@ public class ToolsTests
         Assert.Contains("Apply: 7 → 5", output);
         Assert.Matches("Applied: 1 · Skipped: [1-9]", output);
         Assert.Contains("Applied: 1 · Skipped: 0", output);
-        Assert.DoesNotContain("com.cyribex", host.Text("Meadworks/almanac/profiles/Mine.json"));
+        Assert.DoesNotContain("com.cyribex", host.Text("Cyribex/almanac/profiles/Mine.json"));
         Assert.Contains("Count = 7", host.Text("example.sample.cfg"));
-        Assert.Equal(2, Directory.GetFiles(host.File("Meadworks/almanac/backups"), "example.sample.*.cfg", SearchOption.AllDirectories).Length);
+        Assert.Equal(2, Directory.GetFiles(host.File("Cyribex/almanac/backups"), "example.sample.*.cfg", SearchOption.AllDirectories).Length);
+        Assert.False(Directory.Exists(host.File("Meadworks"))); // the journal, profiles and backups share Cyribex/almanac
     }
 
     [Fact]
     public void A_profile_preview_names_each_outcome_and_applies_only_selected_rows()
     {
         using var host = new Host();
-        Directory.CreateDirectory(host.File("Meadworks/almanac/profiles"));
+        Directory.CreateDirectory(host.File("Cyribex/almanac/profiles"));
         string Row(string plugin, string section, string key, string type, string value) =>
             $"{{\"plugin\":\"{plugin}\",\"pluginVersion\":\"1\",\"file\":\"{plugin}.cfg\",\"section\":\"{section}\",\"key\":\"{key}\",\"type\":\"{type}\",\"value\":\"{value}\"}}";
-        File.WriteAllText(host.File("Meadworks/almanac/profiles/Odd.json"), "{\"schema\":1,\"almanacVersion\":\"\",\"gameBuild\":\"\",\"entries\":[" + string.Join(",",
+        File.WriteAllText(host.File("Cyribex/almanac/profiles/Odd.json"), "{\"schema\":1,\"almanacVersion\":\"\",\"gameBuild\":\"\",\"entries\":[" + string.Join(",",
             Row("example.sample", "General", "Count", "System.Int32", "15"), Row("example.sample", "Text", "Api Token", "System.String", "abc"),
             Row("example.sample", "General", "Seed", "System.Int64", "abc"), Row("example.sample", "Locked", "Build Id", "System.String", "b-18"),
             Row("gone.mod", "A", "B", "System.String", "x"), Row("example.sample", "General", "Nope", "System.String", "x"),
@@ -56,7 +57,7 @@ public class ToolsTests
             "click Export the current::Action", "show", "type ProfileName Copy", "click Import JSON::Action", "show", "click Import JSON::Action", "show");
         foreach (string shown in new[] { "Defaults is reserved", "Profile exported.", "The export destination already exists.", "Profile imported.", "A profile with this name already exists." })
             Assert.Contains(shown, output);
-        Assert.Equal(host.Text("Meadworks/almanac/profiles/export.json"), host.Text("Meadworks/almanac/profiles/Copy.json"));
+        Assert.Equal(host.Text("Cyribex/almanac/profiles/export.json"), host.Text("Cyribex/almanac/profiles/Copy.json"));
     }
 
     [Fact]

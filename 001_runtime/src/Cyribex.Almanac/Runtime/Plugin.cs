@@ -71,7 +71,7 @@ namespace ZalraRia.Almanac.Runtime
                 if (AllowsUi)
                     try { Localization.AlmanacText.Initialize(Info.Metadata, Logger); }
                     catch (Exception exception) { log.Warning("Almanac translations unavailable: " + exception.GetBaseException().Message); }
-                // Discovery runs on every process (a dedicated server keeps it ticking); only the UI needs AllowsUi.
+                if (AllowsUi)
                 {
                     discovery = new ConfigDiscovery(message => log.Warning(message), log);
                     discovery.Initialize();

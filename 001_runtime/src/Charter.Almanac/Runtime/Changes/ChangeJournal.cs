@@ -47,7 +47,7 @@ public sealed class ChangeJournal : IDisposable
         this.discovery = discovery ?? throw new ArgumentNullException(nameof(discovery));
         resolve = resolver ?? throw new ArgumentNullException(nameof(resolver));
         preferences = prefs ?? throw new ArgumentNullException(nameof(prefs));
-        path = Path.Combine(Path.GetFullPath(configdir), "Meadworks", "almanac", "journal.log");
+        path = Path.Combine(Path.GetFullPath(configdir), "Cyribex", "almanac", "journal.log");
         writer.Written += Written;
     }
 

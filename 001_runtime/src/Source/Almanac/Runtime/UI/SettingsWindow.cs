@@ -283,6 +283,7 @@ public sealed partial class SettingsWindow : IDisposable
             .Select(row => row.Section + " / " + row.Key)];
         if (closeSummary || restart.Length == 0 || window?.Panel == null)
         {
+            if (closeSummary) KitAlmanacDialog.CloseTopmost();
             closeSummary = false;
             window?.Close();
             return;

@@ -60,8 +60,8 @@ namespace ZalraRia.Almanac.Runtime.Profiles
             this.backupCount = backupCount ?? (() => 10);
             this.hidden = hidden;
             this.warning = warning;
-            ProfilesDirectory = Path.Combine(configRoot, "Meadworks", "almanac", "profiles");
-            BackupsDirectory = Path.Combine(configRoot, "Meadworks", "almanac", "backups");
+            ProfilesDirectory = Path.Combine(configRoot, "Cyribex", "almanac", "profiles");
+            BackupsDirectory = Path.Combine(configRoot, "Cyribex", "almanac", "backups");
         }
         /// <summary>Stable local profile directory.</summary>
         public string ProfilesDirectory { get; }
