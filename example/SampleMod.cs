@@ -78,6 +78,10 @@ public sealed class SampleMod : BaseUnityPlugin
         if (!System.IO.File.Exists(loot)) System.IO.File.WriteAllText(loot, "{\"Wood\": 2, \"Stone\": 4}");
         ZalraRia.Cyribex.Crucible.CyribexDataFiles.Register(new ZalraRia.Cyribex.Crucible.DataFileRegistration("example.sample", "loot.json", loot,
             text => ((System.Collections.Generic.Dictionary<string, object>)ZalraRia.Cyribex.Crucible.MiniJson.Parse(text)).Where(item => !(item.Value is double count && count == Math.Floor(count))).Select(item => item.Key + " needs a whole count.").ToArray()));
+        // A YAML data file, the kind Almanac lists on its owner's page.
+        string spawns = System.IO.Path.Combine(Paths.ConfigPath, "example.sample.spawns.yml");
+        if (!System.IO.File.Exists(spawns)) System.IO.File.WriteAllText(spawns, "Boar: 3\nDeer: 2\n");
+        ZalraRia.Cyribex.Crucible.CyribexDataFiles.Register(new ZalraRia.Cyribex.Crucible.DataFileRegistration("example.sample", "spawns.yml", spawns));
         ZalraRia.Cyribex.Crucible.CyribexStepAside.Declare("example.sample", "Sample Mod", "menu", "Settings menu", "com.cyribex.almanac", "Almanac");
     }
 }

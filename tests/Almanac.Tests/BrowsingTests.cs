@@ -70,7 +70,7 @@ public class BrowsingTests
     {
         using var host = new Host();
         var shows = Shows(host.Run(Open, "click Sample Mod::Plugin", "type Search debug", "show", "type Search \"whole number\"", "show",
-            "type Search \"number whole\"", "show", "type Search sample -general -text -choices -keys -looks -locked", "show", "type Search SPÉED fast", "show"));
+            "type Search \"number whole\"", "show", "type Search sample -general -text -choices -keys -looks -locked", "show", "type Search SPÉED fast", "show", "type Search spawns", "show"));
         Assert.Contains("Debug Level |", shows[1]);
         Assert.Contains("Seed |", shows[2]);
         Assert.DoesNotContain("Count |", shows[2]);
@@ -78,6 +78,7 @@ public class BrowsingTests
         Assert.Contains("[Plugin Sample Mod (2)]", shows[4]);
         Assert.Contains("Volume |", shows[4]);
         Assert.Contains("Speed |", shows[5]);
+        Assert.Contains("spawns.yml | Registered data file: open it from the data tool", shows[6]);
     }
 
     [Fact]

@@ -254,6 +254,10 @@ namespace ZalraRia.Almanac.Runtime.Discovery
                 }
             });
 
+            foreach (var data in CyribexDataFiles.Registered)
+                Try(() => Index.AddDataFile(new ZalraRia.Almanac.Index.DataFileRegistration(
+                    Identity(Chainloader.PluginInfos[data.ProductId].Metadata), data.Path, data.Name)));
+
             Try(() =>
             {
                 foreach (string path in Directory.GetFiles(Paths.ConfigPath, "*.cfg", SearchOption.AllDirectories))
