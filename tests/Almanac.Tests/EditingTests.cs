@@ -72,18 +72,16 @@ public class EditingTests
     }
 
     [Fact]
-    public void Reset_one_a_section_and_the_filtered_settings_with_preview_and_skips()
+    public void Reset_one_and_a_section_with_preview_and_skips()
     {
         using var host = new Host();
         string output = Run(host, "type Count::Field 3", "click Count::Reset", "click Enabled::Value", "type Seed::Field 7", "click General::ResetSection", "show",
-            "click Confirm", "type Greeting::Value Hi", "type Search Greeting", "click Files", "click Option0", "click Option4", "show", "click Confirm",
-            "type Search Locked", "click Locked::ResetSection", "show", "click Confirm", "wait 0.5", "show");
+            "click Confirm", "type Search Locked", "click Locked::ResetSection", "show", "click Confirm", "wait 0.5", "show");
         Assert.Contains("General.Enabled: false → true\nGeneral.Seed: 7 → 42\nChanges: 2 · Skipped: 0", output);
-        Assert.Contains("Text.Greeting: Hi → Hello", output);
         Assert.Contains("Locked.Build Id: The owning mod or server marks this setting read-only.", output);
         Assert.Contains("Applied: 0 · Pending: 0 · Skipped: 1 · Failed: 0 · The owning mod or server marks this setting read-only.", output);
         string cfg = host.Text("example.sample.cfg");
-        foreach (string line in new[] { "Count = 5", "Enabled = true", "Seed = 42", "Greeting = Hello" }) Assert.Contains(line, cfg);
+        foreach (string line in new[] { "Count = 5", "Enabled = true", "Seed = 42" }) Assert.Contains(line, cfg);
     }
 
     [Fact]

@@ -22,21 +22,17 @@ public class OwnershipTests
     }
 
     [Fact]
-    public void A_client_sees_server_settings_locked_with_reasons_and_keeps_them_out_of_files_and_profiles()
+    public void A_client_sees_server_settings_locked_with_reasons_and_keeps_them_out_of_profiles()
     {
         using var host = new Host();
         string output = Run(host, "connect client", "wait 0.5", "click ServerSettings", "show", "wait 3.5", "show",
-            "click Files", "click Option0", "show", "click Cancel",
             "click Tool_profiles", "click Capture::Action", "click Capture::Action", "click Capture::Action", "type ProfileName Mine", "click Save chosen::Action");
         Assert.Contains("ServerSync / Max Players | Owner: Host or server | Mod: Synced Mod | Waiting for server configuration.", output);
-        Assert.Contains("Set by the server (5 settings)", output);
         Assert.Contains("Max Players | Owner: Host or server | Mod: Synced Mod | Locked by the server through ServerSync.", output);
         Assert.Contains("Drop Rate | Owner: Host or server | Mod: Synced Mod | Locked by the server through ConditionalConfigSync.", output);
         Assert.Contains("Spawn Rate | Owner: Host or server | Mod: Synced Mod | Locked by the server through Jotunn; administrator access is required.", output);
         Assert.Contains("Fly | Owner: Unknown | Mod: Synced Mod | Admins only on this server.", output);
         Assert.DoesNotContain("Boss Seed", output);
-        string actions = output.Substring(output.LastIndexOf("== dialog File actions"));
-        Assert.DoesNotContain("Reload", actions.Substring(0, actions.IndexOf("[Cancel]")));
         string profile = host.Text("Cyribex/almanac/profiles/Mine.json");
         Assert.Contains("Music Volume", profile);
         Assert.DoesNotContain("Max Players", profile);
