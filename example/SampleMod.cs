@@ -44,6 +44,9 @@ public sealed class SampleMod : BaseUnityPlugin
         Config.Bind("Text", "Api Token", "", new ConfigDescription("A secret.", null, new ConfigurationManagerAttributes { IsAdvanced = true, RequiresRestart = true }));
         Config.Bind("Text", "Notes", "First line\nSecond line", new ConfigDescription("A multi-line text.", null, new ConfigurationManagerAttributes { Multiline = true }));
         Config.Bind("Text", "Items", "Wood:2,Stone:4,Iron:1", new ConfigDescription("A list.", null, new ConfigurationManagerAttributes { ListSeparator = "," }));
+        // A list type the mod teaches BepInEx's converter (numbers joined by commas): Almanac edits it row by row.
+        TomlTypeConverter.AddConverter(typeof(int[]), new TypeConverter { ConvertToString = (value, _) => string.Join(", ", (int[])value), ConvertToObject = (text, _) => text.Split(',').Select(int.Parse).ToArray() });
+        Config.Bind("Text", "Waves", new[] { 3, 5, 8 }, "Enemies in each wave.");
         Config.Bind("Choices", "Mode", Mode.Fast, "An enum.");
         Config.Bind("Choices", "Armor", Parts.Head | Parts.Legs, "A flags enum.");
         Config.Bind("Choices", "Quality", "Medium", new ConfigDescription("One of a list.", new AcceptableValueList<string>("Low", "Medium", "High")));

@@ -1,5 +1,5 @@
 // Two Cyribex products as a maker's products register with Crucible. Keel: tiered settings (its preset in
-// Almanac's catalog binds them), a host-owned setting the world may override, a companion and a menu action that
+// Almanac's catalog binds them), host-owned settings the world may override, a companion and a menu action that
 // opens its own window. Thing, Keel's companion: one host-owned setting, lacking the second its host preset names.
 using BepInEx;
 using BepInEx.Configuration;
@@ -25,10 +25,12 @@ public sealed class SampleProduct : BaseUnityPlugin
         CyribexConfig.Bind(Config, "Display", "Sail Opacity", 1f, "Opacity of the sail.");
         var wind = CyribexConfig.Bind(Config, "Sailing", "Wind Strength", 1f, new ConfigDescription("Wind force on sails.", new AcceptableValueRange<float>(0f, 3f)), ConfigScope.Synchronized);
         CyribexWorldSettings.Register("com.cyribex.keel", "Wind Strength", wind);
+        var crew = CyribexConfig.Bind(Config, "Sailing", "Crew Size", 10, new ConfigDescription("Sailors aboard.", new AcceptableValueRange<int>(0, 250)), ConfigScope.Synchronized);
+        CyribexWorldSettings.Register("com.cyribex.keel", "Crew Size", crew);
         var sea = CyribexConfig.Bind(Config, "Sailing", "Sea State", Sea.Calm, "How rough the sea runs.", ConfigScope.Synchronized);
         CyribexWorldSettings.Register("com.cyribex.keel", "Sea State", sea);
         SettingTiers.For("com.cyribex.keel").Set("Display", "Boat Camera Max Distance", SettingTier.Advanced)
-            .Set("Display", "Sail Opacity", SettingTier.Advanced).Companion("com.cyribex.thing");
+            .Set("Display", "Sail Opacity", SettingTier.Advanced).Set("Sailing", "Crew Size", SettingTier.Advanced).Companion("com.cyribex.thing");
         CyribexMenu.Register("keel.logbook", () => "Logbook", OpenLogbook, language => "The voyages of this boat.");
     }
 

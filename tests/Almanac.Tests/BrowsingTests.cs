@@ -39,7 +39,7 @@ public class BrowsingTests
         using var host = new Host();
         var shows = Shows(host.Run(Open, "click Sample Mod::Plugin", "show", "click Count::More", "click Pin", "show"));
         Assert.Matches(@"Cyribex\s+\[Plugin Almanac \(14\)\][\s\S]*Other plugins\s+\[Plugin Files on disk \(0\)\]\s+\[Plugin Sample Mod", shows[1]);
-        Assert.Matches(@"\[Pin\] Unpin[\s\S]*\[Plugin Sample Mod \(19\) \| Locked: 1 \| Changed: 1\][\s\S]*\[Plugin Almanac", shows[2]);
+        Assert.Matches(@"\[Pin\] Unpin[\s\S]*\[Plugin Sample Mod \(20\) \| Locked: 1 \| Changed: 1\][\s\S]*\[Plugin Almanac", shows[2]);
         Assert.Contains("Pinned Plugins = example.sample", host.Text("com.cyribex.almanac.cfg"));
         Assert.Contains("Last Plugin = example.sample", host.Text("com.cyribex.almanac.cfg"));
         var reopened = Shows(host.Run(Open, "show"))[1];

@@ -39,13 +39,14 @@ public class EditingTests
         string output = Run(host, "type Search Armor", "click Armor::Edit", "click Option1", "click Apply",
             "type Search Notes", "click Notes::Edit", "paste Text One | Two", "click Save",
             "type Search Items", "click Items::Edit", "type Iron::Cell1 9", "click Apply", "click Items::Edit", "click List", "click Stone:4::Remove", "click Apply",
+            "type Search Waves", "click Waves::Edit", "click Remove", "click Apply",
             "type Search Action", "click Action Key::Edit", "key F5", "type Search Shortcut", "click Shortcut::Edit", "key LeftAlt+G",
             "type Search Tint", "click Tint::Edit", "type G 0.25", "click Save",
             "type Search Count", "click Count::TextMode", "type Text 7", "click Save",
             "click Advanced", "type Search Level", "click Level::UguiButton1", "wait 0.5", "show");
         Assert.Contains("| Level 2  [", output);
         string cfg = host.Text("example.sample.cfg");
-        foreach (string line in new[] { "Armor = Legs", "Notes = One\\nTwo", "Items = Wood:2,Iron:9", "Action Key = F5", "Shortcut = G + LeftAlt",
+        foreach (string line in new[] { "Armor = Legs", "Notes = One\\nTwo", "Items = Wood:2,Iron:9", "Waves = 5, 8", "Action Key = F5", "Shortcut = G + LeftAlt",
             "Tint = FF4000FF", "Count = 7", "Level = 2" })
             Assert.Contains(line, cfg);
     }

@@ -62,11 +62,12 @@ public class ProductPageTests
     {
         using var host = new Host();
         var shows = Shows(host.Run("world", Keel, Down, "type World::Field 2", "show", "click World::Clear", "show",
-            "click World::Edit", "type Text Stormy", "show"));
+            "click World::Edit", "type Text Stormy", "show", "click Cancel", "type Search crew", "click Sailing / Crew Size::More", "show"));
         Assert.Contains("Sailing / Wind Strength | 2 | Wind force on sails. | World: 2 | Applied", shows[1]);
         Assert.Contains("Sailing / Wind Strength | 1 | Wind force on sails. | World: 1 | Applied", shows[2]);
         Assert.Contains("== dialog Sailing / Sea State", shows[3]);
         Assert.Contains("Allowed values: Calm, Rough, Storm.", shows[3]);
+        Assert.Contains("Sailing / Crew Size | 12 | Sailors aboard. | World: 12 | Applied", shows[4]); // a whole step over 0 to 250
         Assert.Contains("Wind Strength = 1", host.Text("com.cyribex.keel.cfg"));
     }
 

@@ -11,7 +11,7 @@ public class StartTests
         string output = host.Run("click Cyribex_Almanac_ModSettings", "click Sample Mod::Plugin", "show");
         Assert.Contains("[Info   :   Almanac] Almanac registered.", output);
         Assert.Contains("== window Almanac", output);
-        Assert.Contains("[Plugin Sample Mod (19) | Locked: 1]", output);
+        Assert.Contains("[Plugin Sample Mod (20) | Locked: 1]", output);
         Assert.Contains("Count | Owner: Each player | Mod: Sample Mod | 5", output);
     }
 

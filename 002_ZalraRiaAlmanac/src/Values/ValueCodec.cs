@@ -204,7 +204,7 @@ namespace ZalraRia.Almanac.Values
                     return ParseResult.Fail("The number is too large.");
                 }
                 float single = (float)number;
-                return ParseResult.Success(single.ToString(Inv), (double)single);
+                return ParseResult.Success(single.ToString("R", Inv), (double)single);
             }
 
             return ParseResult.Success(number.ToString("R", Inv), number);
@@ -230,7 +230,7 @@ namespace ZalraRia.Almanac.Values
                     return parsed;
                 }
                 double low = number < shape.RangeMin ? shape.RangeMin : shape.RangeMax;
-                string dtext = shape.ShortTypeName == "Single" ? ((float)low).ToString(Inv) : low.ToString("R", Inv);
+                string dtext = shape.ShortTypeName == "Single" ? ((float)low).ToString("R", Inv) : low.ToString("R", Inv);
                 return ParseResult.Success(dtext, low, true);
             }
             else

@@ -414,6 +414,10 @@ namespace ZalraRia.Almanac.Editors
             string[] lines = text.Split('\n');
             int depth = 0;
             int opened = 0;
+            // A quoted scalar may go on over the next lines; a block scalar (| or >) holds the more indented lines below it.
+            char quote = '\0';
+            int quoted = 0;
+            int block = -1;
             for (int row = 0; row < lines.Length; row++)
             {
                 string line = lines[row].TrimEnd('\r');
@@ -427,7 +431,12 @@ namespace ZalraRia.Almanac.Editors
                     }
                 }
 
-                char quote = '\0';
+                if (quote == '\0' && block >= 0 && (start == line.Length || start > block))
+                {
+                    continue;
+                }
+                block = -1;
+                int end = line.Length;
                 for (int index = start; index < line.Length; index++)
                 {
                     char c = line[index];
@@ -460,11 +469,13 @@ namespace ZalraRia.Almanac.Editors
                     {
                         if (c == '#' && (index == start || line[index - 1] == ' '))
                         {
+                            end = index;
                             break;
                         }
                         if ((c == '"' || c == '\'') && (index == start || " :-[{,".IndexOf(line[index - 1]) >= 0))
                         {
                             quote = c;
+                            quoted = row;
                             continue;
                         }
                         if (c == '[' || c == '{')
@@ -485,12 +496,17 @@ namespace ZalraRia.Almanac.Editors
                     }
                 }
 
-                if (quote != '\0')
+                string head = line.Substring(start, end - start).TrimEnd().TrimEnd('+', '-', '0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
+                if (quote == '\0' && head.Length > 0 && (head[head.Length - 1] == '|' || head[head.Length - 1] == '>') && (head.Length == 1 || head[head.Length - 2] == ' '))
                 {
-                    return Line(row, "Unclosed quote");
+                    block = start;
                 }
             }
 
+            if (quote != '\0')
+            {
+                return Line(quoted, "Unclosed quote");
+            }
             if (depth <= 0)
             {
                 return "";

@@ -390,7 +390,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                 NativeEntry native = model.Native;
                 decimal step = (decimal)(native.Attributes.Step ??
                     (native.Shape.HasRange ? (native.Shape.RangeMax - native.Shape.RangeMin) / 100d : 1d));
-                if (native.Shape.Kind == SettingKind.Integer) step = Math.Max(1, step);
+                if (native.Shape.Kind == SettingKind.Integer) step = Math.Max(1, Math.Round(step));
                 object value = Convert.ChangeType(Convert.ToDecimal(native.Entry.BoxedValue, Inv) + step * direction, native.Entry.SettingType, Inv);
                 return owner.Serialize(native, value);
             }

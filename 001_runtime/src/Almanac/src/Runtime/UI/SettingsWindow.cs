@@ -290,7 +290,7 @@ namespace ZalraRia.Almanac.Runtime.UI
             }, values =>
             {
                 string separated = string.Join(separator, values.ToArray());
-                WriteValue(native, separator == null ? TomlTypeConverter.ConvertToValue(separated, native.Entry.SettingType) : separated);
+                WriteValue(native, separator == null ? ListValue(native, values) : separated);
             }, values => ListRows(native, separator, values));
             else ListRows(native, separator, rows);
             FollowDependency(native);
@@ -301,8 +301,17 @@ namespace ZalraRia.Almanac.Runtime.UI
                 cell => separator != null && cell.Contains(separator) ? text("A cell cannot contain the list separator") : "", null, values =>
                 {
                     string joined = string.Join(separator, values.Select(row => row[0]));
-                    WriteValue(native, separator == null ? TomlTypeConverter.ConvertToValue(joined, native.Entry.SettingType) : joined);
+                    WriteValue(native, separator == null ? ListValue(native, values.Select(row => row[0]).ToList()) : joined);
                 }, text("Add"), text("Remove"));
+
+        // Without a list separator each row is one item's text: the list is built item by item.
+        object ListValue(NativeEntry native, IReadOnlyList<string> rows)
+        {
+            Type type = native.Entry.SettingType, element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+            Array items = Array.CreateInstance(element, rows.Count);
+            for (int index = 0; index < rows.Count; index++) items.SetValue(TomlTypeConverter.ConvertToValue(rows[index], element), index);
+            return type.IsInstanceOfType(items) ? items : Activator.CreateInstance(type, items);
+        }
 
         void FollowDependency(NativeEntry native)
         {

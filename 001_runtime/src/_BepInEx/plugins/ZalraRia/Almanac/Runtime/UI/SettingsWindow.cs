@@ -346,7 +346,7 @@ namespace ZalraRia.Almanac.Runtime.UI
             {
                 var native = new NativeEntry(shown.Config);
                 var step = native.Attributes.Step ?? (native.Shape.HasRange ? (native.Shape.RangeMax - native.Shape.RangeMin) / 100d : 1d);
-                if (native.Shape.Kind == SettingKind.Integer) step = System.Math.Max(1, step);
+                if (native.Shape.Kind == SettingKind.Integer) step = System.Math.Max(1, System.Math.Round(step));
                 double.TryParse(WorldValue(owner.LiveWorldRow(shown) ?? shown), System.Globalization.NumberStyles.Float, Inv, out var current);
                 return (current + step * direction).ToString("R", Inv);
             }
