@@ -496,7 +496,7 @@ namespace ZalraRia.Almanac.Editors
                     }
                 }
 
-                string head = line.Substring(start, end - start).TrimEnd().TrimEnd('+', '-', '0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
+                string head = line.Substring(start, end - start).TrimEnd().TrimEnd("+-0123456789".ToCharArray());
                 if (quote == '\0' && head.Length > 0 && (head[head.Length - 1] == '|' || head[head.Length - 1] == '>') && (head.Length == 1 || head[head.Length - 2] == ' '))
                 {
                     block = start;

@@ -300,8 +300,8 @@ namespace ZalraRia.Almanac.Runtime.UI
             KitAlmanacTable.Open(window, native.Entry.Definition.Key, new[] { text("Value") }, rows.Select(row => new[] { row }).ToArray(),
                 cell => separator != null && cell.Contains(separator) ? text("A cell cannot contain the list separator") : "", null, values =>
                 {
-                    string joined = string.Join(separator, values.Select(row => row[0]));
-                    WriteValue(native, separator == null ? ListValue(native, values.Select(row => row[0]).ToList()) : joined);
+                    List<string> items = values.Select(row => row[0]).ToList();
+                    WriteValue(native, separator == null ? ListValue(native, items) : string.Join(separator, items));
                 }, text("Add"), text("Remove"));
 
         // Without a list separator each row is one item's text: the list is built item by item.
