@@ -216,22 +216,20 @@ namespace ZalraRia.Almanac.Values
         /// </summary>
         private static ParseResult Clamp(SettingShape shape, ParseResult parsed)
         {
-            double number;
             decimal decimalValue;
             if (parsed.Value is decimal decimalParsed)
             {
                 decimalValue = decimalParsed;
             }
-            else if (parsed.Value is double doubleParsed)
+            else if (parsed.Value is double number)
             {
-                number = doubleParsed;
                 if (number >= shape.RangeMin && number <= shape.RangeMax)
                 {
                     return parsed;
                 }
-                double low = number < shape.RangeMin ? shape.RangeMin : shape.RangeMax;
-                string dtext = shape.ShortTypeName == "Single" ? ((float)low).ToString("R", Inv) : low.ToString("R", Inv);
-                return ParseResult.Success(dtext, low, true);
+                double bound = number < shape.RangeMin ? shape.RangeMin : shape.RangeMax;
+                string boundText = shape.ShortTypeName == "Single" ? ((float)bound).ToString("R", Inv) : bound.ToString("R", Inv);
+                return ParseResult.Success(boundText, bound, true);
             }
             else
             {
