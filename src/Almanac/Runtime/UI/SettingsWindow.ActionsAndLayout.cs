@@ -272,7 +272,7 @@ public sealed partial class SettingsWindow : IDisposable
 
         RunAction(() =>
         {
-            new dk { entries = entries, wn = this }.ws();
+            new ResetRequest { entries = entries, owner = this }.Preview();
         });
     }
 
@@ -348,7 +348,7 @@ public sealed partial class SettingsWindow : IDisposable
 
         string[] labels = [.. choices.Select(FileActionLabel)];
 
-        deferredAction = new dm { xb = this, labels = labels, choices = choices, path = path }.xk;
+        deferredAction = new FileActionMenu { owner = this, labels = labels, choices = choices, path = path }.Open;
     }
 
     private string FileActionLabel(string id) => id switch
@@ -482,9 +482,9 @@ public sealed partial class SettingsWindow : IDisposable
         GameObject moddedText = FejdStartup.instance != null ? FejdStartup.instance.m_moddedText : null;
         if (moddedText != null && moddedText.activeInHierarchy)
         {
-            TMP_Text text = moddedText.GetComponentInChildren<TMP_Text>();
-            Vector3 point = text != null && text.textInfo != null && text.textInfo.characterCount > 0
-                ? text.transform.TransformPoint(text.textBounds.min)
+            TMP_Text label = moddedText.GetComponentInChildren<TMP_Text>();
+            Vector3 point = label != null && label.textInfo != null && label.textInfo.characterCount > 0
+                ? label.transform.TransformPoint(label.textBounds.min)
                 : Corner((RectTransform)moddedText.transform);
             float gap = canvas.InverseTransformPoint(point).x - canvas.rect.center.x;
             if (gap > 0)
@@ -611,10 +611,9 @@ public sealed partial class SettingsWindow : IDisposable
         for (int index = 0; index < actions.Length; index++)
         {
             string id = actions[index];
-            string action = id;
             Button button = AlmanacButtons.Create(panel, "Tool_" + id, labels[index], () =>
             {
-                if (action == "keybinds")
+                if (id == "keybinds")
                 {
                     filters.Clear();
                     filters.Add("keybinds");
@@ -623,7 +622,7 @@ public sealed partial class SettingsWindow : IDisposable
                     return;
                 }
 
-                ToolRequested?.Invoke(action);
+                ToolRequested?.Invoke(id);
             }, Vector2.zero, new Vector2(85, 30));
             tools.Add(button);
         }

@@ -17,17 +17,17 @@ namespace ZalraRia.Almanac.Runtime.UI;
 
 public sealed partial class SettingsWindow : IDisposable
 {
-    private sealed partial class cl
+    private sealed partial class EnumField
     {
         public Action<string> changed;
 
         public KitWindow parent;
 
-        public ck up;
+        public ElementType elementType;
 
         public string value;
 
-        internal void us(KitFieldEdit edit)
+        internal void Commit(KitFieldEdit edit)
         {
             if (edit.Commit)
             {
@@ -36,115 +36,94 @@ public sealed partial class SettingsWindow : IDisposable
         }
     }
 
-    private sealed class ck
+    private sealed class ElementType
     {
         public Type element;
     }
 
-    private sealed class cm
+    private sealed class EnumChoice
     {
         public Button button;
 
-        public cl ut;
+        public EnumField field;
 
-        public Action<IReadOnlyList<string>> uu;
+        public Action<IReadOnlyList<string>> choose;
 
-        public cm()
+        internal void Open()
         {
+            KitAlmanacChoice.Open(this.field.parent, this.field.elementType.element.Name, Enum.GetNames(this.field.elementType.element), new string[1]
+            {
+                this.field.value
+            }, multiple: false, choose ?? (choose = Choose));
         }
 
-        internal void uv()
+        internal void Choose(IReadOnlyList<string> chosen)
         {
-            KitAlmanacChoice.Open(this.ut.parent, this.ut.up.element.Name, Enum.GetNames(this.ut.up.element), new string[1]
+            this.field.changed(chosen[0]);
+            TMP_Text caption = button.GetComponentInChildren<TMP_Text>();
+            if (caption != null)
             {
-                this.ut.value
-            }, multiple: false, uu ?? (uu = uw));
-        }
-
-        internal void uw(IReadOnlyList<string> chosen)
-        {
-            this.ut.changed(chosen[0]);
-            TMP_Text componentInChildren = ((Component)button).GetComponentInChildren<TMP_Text>();
-            if (componentInChildren != null)
-            {
-                componentInChildren.text = chosen[0];
+                caption.text = chosen[0];
             }
         }
 
-        internal void ux()
+        internal void DestroyButton()
         {
-            Object.Destroy(((Component)button).gameObject);
+            Object.Destroy(button.gameObject);
         }
     }
 
-    private sealed class cn
+    private sealed class ButtonRemoval
     {
         public Button button;
 
-        public cn()
+        internal void DestroyButton()
         {
-        }
-
-        internal void uy()
-        {
-            Object.Destroy(((Component)button).gameObject);
+            Object.Destroy(button.gameObject);
         }
     }
 
-    private sealed class co
+    private sealed class DependencyFollow
     {
         public NativeEntry native;
 
-        public SettingsWindow uz;
+        public SettingsWindow owner;
 
         public KitAlmanacDialog dialog;
 
-        public co()
+        internal void CloseWhenUnavailable()
         {
-        }
-
-        internal void va()
-        {
-            EntryDependencyState entryDependencyState = EntryDependencies.Evaluate(this.native.Entry);
-            if (this.uz.Hidden(this.native.Entry) || !entryDependencyState.Enabled)
+            if (this.owner.Hidden(this.native.Entry) || !EntryDependencies.Evaluate(this.native.Entry).Enabled)
             {
                 this.dialog.Dispose();
             }
         }
 
-        internal void vb()
+        internal void StopFollowing()
         {
-            this.dialog.Tick -= va;
+            this.dialog.Tick -= CloseWhenUnavailable;
         }
     }
 
-    private sealed class dd
+    private sealed class GroupWorldRows
     {
         public IndexGroup group;
 
-        public Func<WorldSettingMetadata, bool> wb;
+        public Func<WorldSettingMetadata, bool> inGroup;
 
-        public dd()
-        {
-        }
-
-        internal bool wc(WorldSettingMetadata row)
+        internal bool InGroup(WorldSettingMetadata row)
         {
             return row.ProductId == group.Key;
         }
     }
 
-    private sealed class de
+    private sealed class WorldRowFilter
     {
         public WorldSettingMetadata metadata;
 
         public string reason;
 
-        public de()
-        {
-        }
-
-        internal bool wd(string filter)
+        internal bool Excludes(string filter)
         {
             if (filter != "cyribex" && filter != "synced")
             {
@@ -158,117 +137,107 @@ public sealed partial class SettingsWindow : IDisposable
         }
     }
 
-    private sealed class bq
+    private sealed class ResetPreviewLines
     {
-        public static readonly bq pm = new bq();
+        public static readonly ResetPreviewLines instance = new ResetPreviewLines();
 
-        public static Func<ResetItem, string> pq;
+        public static Func<ResetItem, string> itemLine;
 
-        public static Func<ChangeSkip, string> pr;
+        public static Func<ChangeSkip, string> skipLine;
 
-        internal string ra(ResetItem item)
+        internal string ItemLine(ResetItem item)
         {
             return item.Entry.Definition + ": " + item.Before + " → " + item.Value;
         }
 
-        internal string rb(ChangeSkip skip)
+        internal string SkipLine(ChangeSkip skip)
         {
             return skip.Entry.Definition + ": " + skip.Reason;
         }
     }
 
-    private sealed class dk
+    private sealed class ResetRequest
     {
         public IEnumerable<ConfigEntryBase> entries;
 
-        public SettingsWindow wn;
+        public SettingsWindow owner;
 
-        public Func<ConfigEntryBase, bool> wo;
+        public Func<ConfigEntryBase, bool> shown;
 
-        public Func<ConfigEntryBase, bool> wp;
+        public Func<ConfigEntryBase, bool> drawerWorks;
 
-        public Func<ConfigEntryBase, ChangeSkip> wq;
+        public Func<ConfigEntryBase, ChangeSkip> drawerSkip;
 
-        public Func<ResetItem, bool> wr;
+        public Func<ResetItem, bool> drawerFailed;
 
-        public dk()
+        internal void Preview()
         {
+            ResetConfirmation confirmation = new ResetConfirmation();
+            confirmation.request = this;
+            ConfigEntryBase[] candidates = entries.Distinct().Where(shown ?? (shown = Shown)).ToArray();
+            ConfigEntryBase[] drawerFailures = candidates.Where(this.owner.failedDrawers.Contains).ToArray();
+            ResetPreview resetPreview = owner.journal.PreviewReset(candidates.Where(drawerWorks ?? (drawerWorks = DrawerWorks)));
+            confirmation.preview = ((drawerFailures.Length == 0) ? resetPreview : new ResetPreview(this.owner.journal, resetPreview.Items, resetPreview.Skipped.Concat(drawerFailures.Select(drawerSkip ?? (drawerSkip = DrawerSkip))).ToArray()));
+            string text = string.Join("\n", confirmation.preview.Items.Take(12).Select(ResetPreviewLines.itemLine ?? (ResetPreviewLines.itemLine = ResetPreviewLines.instance.ItemLine)));
+            text = text + "\n" + owner.text("Changes") + ": " + confirmation.preview.Items.Count + " · " + owner.text("Skipped") + ": " + confirmation.preview.Skipped.Count;
+            text = text + "\n" + string.Join("\n", confirmation.preview.Skipped.Take(4).Select(ResetPreviewLines.skipLine ?? (ResetPreviewLines.skipLine = ResetPreviewLines.instance.SkipLine)));
+            KitAlmanacTextEditor.Confirm(owner.window, owner.text("Reset preview"), text, confirmation.Confirm);
         }
 
-        internal void ws()
+        internal bool Shown(ConfigEntryBase entry)
         {
-            dl dl = new dl();
-            dl.wx = this;
-            ConfigEntryBase[] array = entries.Distinct().Where(wo ?? (wo = wt)).ToArray();
-            ConfigEntryBase[] array2 = array.Where(this.wn.failedDrawers.Contains).ToArray();
-            ResetPreview resetPreview = wn.journal.PreviewReset(array.Where(wp ?? (wp = wu)));
-            dl.preview = ((array2.Length == 0) ? resetPreview : new ResetPreview(this.wn.journal, resetPreview.Items, resetPreview.Skipped.Concat(array2.Select(wq ?? (wq = wv))).ToArray()));
-            string text = string.Join("\n", dl.preview.Items.Take(12).Select(bq.pq ?? (bq.pq = bq.pm.ra)));
-            text = text + "\n" + wn.text("Changes") + ": " + dl.preview.Items.Count + " · " + wn.text("Skipped") + ": " + dl.preview.Skipped.Count;
-            text = text + "\n" + string.Join("\n", dl.preview.Skipped.Take(4).Select(bq.pr ?? (bq.pr = bq.pm.rb)));
-            KitAlmanacTextEditor.Confirm(wn.window, wn.text("Reset preview"), text, dl.wz);
-        }
-
-        internal bool wt(ConfigEntryBase entry)
-        {
-            if (!wn.Hidden(entry))
+            if (!owner.Hidden(entry))
             {
-                bool? browsable = new NativeEntry(entry).Attributes.Browsable;
-                bool b = false;
-                return !(browsable.GetValueOrDefault() == b & browsable.HasValue);
+                return new NativeEntry(entry).Attributes.Browsable != false;
             }
             return false;
         }
 
-        internal bool wu(ConfigEntryBase entry)
+        internal bool DrawerWorks(ConfigEntryBase entry)
         {
-            return !wn.failedDrawers.Contains(entry);
+            return !owner.failedDrawers.Contains(entry);
         }
 
-        internal ChangeSkip wv(ConfigEntryBase entry)
+        internal ChangeSkip DrawerSkip(ConfigEntryBase entry)
         {
-            return new ChangeSkip(entry, wn.text("Custom drawer failed"));
+            return new ChangeSkip(entry, owner.text("Custom drawer failed"));
         }
 
-        internal bool ww(ResetItem item)
+        internal bool DrawerFailed(ResetItem item)
         {
-            return wn.failedDrawers.Contains(item.Entry);
+            return owner.failedDrawers.Contains(item.Entry);
         }
     }
 
-    private sealed class dl
+    private sealed class ResetConfirmation
     {
         public ResetPreview preview;
 
-        public dk wx;
+        public ResetRequest request;
 
-        public Action wy;
+        public Action apply;
 
-        public dl()
+        internal void Confirm()
         {
+            request.owner.RunAction(Apply);
         }
 
-        internal void wz()
+        internal void Apply()
         {
-            wx.wn.RunAction(xa);
-        }
-
-        internal void xa()
-        {
-            if (this.preview.Items.Any(wx.wr ?? (wx.wr = ((ResetItem item) =>
+            if (this.preview.Items.Any(request.drawerFailed ?? (request.drawerFailed = ((ResetItem item) =>
             {
-                return wx.wn.failedDrawers.Contains(item.Entry);
+                return request.owner.failedDrawers.Contains(item.Entry);
             }))))
             {
-                throw new InvalidOperationException(wx.wn.text("A custom drawer failed after this preview; preview the reset again."));
+                throw new InvalidOperationException(request.owner.text("A custom drawer failed after this preview; preview the reset again."));
             }
-            wx.wn.ShowOutcome(wx.wn.journal.ApplyReset(this.preview));
+            request.owner.ShowOutcome(request.owner.journal.ApplyReset(this.preview));
         }
     }
 
-    private sealed class dm
+    private sealed class FileActionMenu
     {
-        public SettingsWindow xb;
+        public SettingsWindow owner;
 
         public string[] labels;
 
@@ -276,91 +245,85 @@ public sealed partial class SettingsWindow : IDisposable
 
         public string path;
 
-        public Action xc;
+        public Action open;
 
-        public Action xd;
+        public Action removeUnused;
 
-        public Func<ConfigEntryBase, bool> xe;
+        public Func<ConfigEntryBase, bool> inFile;
 
-        public Func<ConfigEntryBase, bool> xf;
+        public Func<ConfigEntryBase, bool> undoableInFile;
 
-        public Func<IndexedFile, IEnumerable<ConfigEntryBase>> xg;
+        public Func<IndexedFile, IEnumerable<ConfigEntryBase>> fileEntries;
 
-        public Func<ConfigEntryBase, bool> xh;
+        public Func<ConfigEntryBase, bool> undoable;
 
-        public Action<IReadOnlyList<string>> xi;
+        public Action<IReadOnlyList<string>> choose;
 
-        public dm()
+        internal bool ConnectedAsClient(ConfigEntryBase entry)
         {
+            return this.owner.Facts(entry).ConnectedAsClient;
         }
 
-        internal bool xj(ConfigEntryBase entry)
+        internal void Open()
         {
-            return this.xb.Facts(entry).ConnectedAsClient;
+            KitAlmanacChoice.Open(this.owner.window, this.owner.text("File actions"), this.labels, Array.Empty<string>(), multiple: false, choose ?? (choose = Choose));
         }
 
-        internal void xk()
+        internal void Choose(IReadOnlyList<string> chosen)
         {
-            KitAlmanacChoice.Open(this.xb.window, this.xb.text("File actions"), this.labels, Array.Empty<string>(), multiple: false, xi ?? (xi = xl));
-        }
-
-        internal void xl(IReadOnlyList<string> chosen)
-        {
-            dn dn = new dn();
-            dn.xs = this;
-            dn.picked = Array.IndexOf(this.labels, chosen[0]);
-            if (dn.picked < 0)
+            FileActionChoice choice = new FileActionChoice();
+            choice.menu = this;
+            choice.picked = Array.IndexOf(this.labels, chosen[0]);
+            if (choice.picked < 0)
             {
                 return;
             }
-            this.xb.deferredAction = dn.xu;
+            this.owner.deferredAction = choice.Run;
         }
 
-        internal void xm()
+        internal void ConfirmRemoveUnused()
         {
-            xb.RunAction(xn);
+            owner.RunAction(RemoveUnused);
         }
 
-        internal void xn()
+        internal void RemoveUnused()
         {
-            this.xb.fileActions.RemoveUnused(this.path);
-            this.xb.SetActionText("Unused keys removed");
+            this.owner.fileActions.RemoveUnused(this.path);
+            this.owner.SetActionText("Unused keys removed");
         }
 
-        internal bool xo(ConfigEntryBase entry)
+        internal bool InFile(ConfigEntryBase entry)
         {
             return entry.ConfigFile.ConfigFilePath == this.path;
         }
 
-        internal bool xp(ConfigEntryBase entry)
+        internal bool UndoableInFile(ConfigEntryBase entry)
         {
             if (entry.ConfigFile.ConfigFilePath == this.path)
             {
-                if (this.xb.Facts(entry).ConnectedAsClient)
+                if (this.owner.Facts(entry).ConnectedAsClient)
                 {
-                    return !this.xb.Facts(entry).EntrySynced;
+                    return !this.owner.Facts(entry).EntrySynced;
                 }
                 return true;
             }
             return false;
         }
 
-        internal IEnumerable<ConfigEntryBase> xq(IndexedFile file)
+        internal IEnumerable<ConfigEntryBase> FileEntries(IndexedFile file)
         {
-            return this.xb.discovery.Entries(file.Path);
+            return this.owner.discovery.Entries(file.Path);
         }
 
-        internal bool xr(ConfigEntryBase entry)
+        internal bool Undoable(ConfigEntryBase entry)
         {
-            if (!this.xb.Hidden(entry))
+            if (!this.owner.Hidden(entry))
             {
-                bool? browsable = new NativeEntry(entry).Attributes.Browsable;
-                bool b = false;
-                if (!(browsable.GetValueOrDefault() == b & browsable.HasValue))
+                if (new NativeEntry(entry).Attributes.Browsable != false)
                 {
-                    if (this.xb.Facts(entry).ConnectedAsClient)
+                    if (this.owner.Facts(entry).ConnectedAsClient)
                     {
-                        return !this.xb.Facts(entry).EntrySynced;
+                        return !this.owner.Facts(entry).EntrySynced;
                     }
                     return true;
                 }
@@ -370,129 +333,75 @@ public sealed partial class SettingsWindow : IDisposable
         }
     }
 
-    private sealed class dn
+    private sealed class FileActionChoice
     {
         public int picked;
 
-        public dm xs;
+        public FileActionMenu menu;
 
-        public Action xt;
+        public Action perform;
 
-        public dn()
+        internal void Run()
         {
+            this.menu.owner.RunAction(Perform);
         }
 
-        internal void xu()
+        internal void Perform()
         {
-            this.xs.xb.RunAction(xv);
-        }
-
-        internal void xv()
-        {
-            switch (this.xs.choices[this.picked])
+            switch (this.menu.choices[this.picked])
             {
                 case "Edit as text":
                     {
-                        this.xs.xb.EditAsText(this.xs.path);
+                        this.menu.owner.EditAsText(this.menu.path);
                         break;
                     }
                 case "Reload":
                     {
-                        this.xs.xb.fileActions.Reload(this.xs.path);
-                        this.xs.xb.SetActionText("Reloaded");
+                        this.menu.owner.fileActions.Reload(this.menu.path);
+                        this.menu.owner.SetActionText("Reloaded");
                         break;
                     }
                 case "Keep mine":
                     {
-                        this.xs.xb.fileActions.KeepMine(this.xs.path);
-                        this.xs.xb.SetActionText("Kept current values");
+                        this.menu.owner.fileActions.KeepMine(this.menu.path);
+                        this.menu.owner.SetActionText("Kept current values");
                         break;
                     }
                 case "Save":
                     {
-                        this.xs.xb.fileActions.Save(this.xs.path);
-                        this.xs.xb.SetActionText("Saved");
+                        this.menu.owner.fileActions.Save(this.menu.path);
+                        this.menu.owner.SetActionText("Saved");
                         break;
                     }
                 case "Remove unused":
                     {
-                        IReadOnlyList<EntryKey> keys = this.xs.xb.fileActions.Unused(this.xs.path);
-                        KitWindow window = this.xs.xb.window;
-                        string text = this.xs.xb.text("Remove unused keys");
-                        object[] obj = new object[5]
-                        {
-                        string.Join("\n", keys.Take(12)),
-                        "\n",
-                        null,
-                        null,
-                        null
-                    };
-                        int num = 2;
-                        int count = keys.Count;
-                        obj[num] = count.ToString();
-                        obj[3] = " ";
-                        obj[4] = this.xs.xb.text("keys; a backup is retained");
-                        string text2 = string.Concat(obj);
-                        Action obj2 = this.xs.xd;
-                        if (obj2 == null)
-                        {
-                            obj2 = (this.xs.xd = this.xs.xm);
-                        }
-                        KitAlmanacTextEditor.Confirm(window, text, text2, obj2);
+                        IReadOnlyList<EntryKey> keys = this.menu.owner.fileActions.Unused(this.menu.path);
+                        string message = string.Join("\n", keys.Take(12)) + "\n" + keys.Count + " " + this.menu.owner.text("keys; a backup is retained");
+                        KitAlmanacTextEditor.Confirm(this.menu.owner.window, this.menu.owner.text("Remove unused keys"), message, this.menu.removeUnused ?? (this.menu.removeUnused = this.menu.ConfirmRemoveUnused));
                         break;
                     }
                 case "Reset filtered settings":
                     {
-                        SettingsWindow settingsWindow = this.xs.xb;
-                        ConfigEntryBase[] array = this.xs.xb.SelectedEntries();
-                        IEnumerable<ConfigEntryBase> source = array;
-                        Func<ConfigEntryBase, bool> func = this.xs.xe;
-                        if (func == null)
+                        this.menu.owner.ResetSelection(this.menu.owner.SelectedEntries().Where(this.menu.inFile ?? (this.menu.inFile = ((ConfigEntryBase entry) =>
                         {
-                            func = (this.xs.xe = ((ConfigEntryBase entry) =>
-                            {
-                                return entry.ConfigFile.ConfigFilePath == xs.path;
-                            }));
-                        }
-                        settingsWindow.ResetSelection(source.Where(func));
+                            return entry.ConfigFile.ConfigFilePath == menu.path;
+                        }))));
                         break;
                     }
                 case "Undo session":
-                    if (this.xs.xb.journal != null)
+                    if (this.menu.owner.journal != null)
                     {
-                        SettingsWindow settingsWindow3 = this.xs.xb;
-                        ChangeJournal changeJournal = this.xs.xb.journal;
-                        ConfigEntryBase[] array3 = this.xs.xb.SelectedEntries();
-                        IEnumerable<ConfigEntryBase> source2 = array3;
-                        Func<ConfigEntryBase, bool> func3 = this.xs.xf;
-                        if (func3 == null)
-                        {
-                            func3 = (this.xs.xf = this.xs.xp);
-                        }
-                        settingsWindow3.ShowOutcome(changeJournal.Undo(source2.Where(func3)));
+                        this.menu.owner.ShowOutcome(this.menu.owner.journal.Undo(this.menu.owner.SelectedEntries().Where(this.menu.undoableInFile ?? (this.menu.undoableInFile = this.menu.UndoableInFile))));
                     }
                     break;
                 case "Undo all this session":
-                    if (this.xs.xb.journal != null)
+                    if (this.menu.owner.journal != null)
                     {
-                        SettingsWindow settingsWindow6 = this.xs.xb;
-                        ChangeJournal changeJournal3 = this.xs.xb.journal;
-                        IReadOnlyList<IndexedFile> files = this.xs.xb.discovery.Index.Files;
-                        Func<IndexedFile, IEnumerable<ConfigEntryBase>> func9 = this.xs.xg;
-                        if (func9 == null)
+                        IEnumerable<ConfigEntryBase> entries = this.menu.owner.discovery.Index.Files.SelectMany(this.menu.fileEntries ?? (this.menu.fileEntries = ((IndexedFile file) =>
                         {
-                            func9 = (this.xs.xg = ((IndexedFile file) =>
-                            {
-                                return xs.xb.discovery.Entries(file.Path);
-                            }));
-                        }
-                        IEnumerable<ConfigEntryBase> source5 = files.SelectMany(func9);
-                        Func<ConfigEntryBase, bool> func2 = this.xs.xh;
-                        if (func2 == null)
-                        {
-                            func2 = (this.xs.xh = this.xs.xr);
-                        }
-                        settingsWindow6.ShowOutcome(changeJournal3.Undo(source5.Where(func2)));
+                            return menu.owner.discovery.Entries(file.Path);
+                        })));
+                        this.menu.owner.ShowOutcome(this.menu.owner.journal.Undo(entries.Where(this.menu.undoable ?? (this.menu.undoable = this.menu.Undoable))));
                     }
                     break;
             }

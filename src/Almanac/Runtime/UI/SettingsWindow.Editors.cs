@@ -317,7 +317,7 @@ namespace ZalraRia.Almanac.Runtime.UI
         {
             KitAlmanacDialog dialog = KitAlmanacDialog.Active;
             if (dialog == null || dialog.Parent != window) return;
-            var follow = new co { native = native, uz = this, dialog = dialog }; dialog.Tick += follow.va; dialog.Closed += follow.vb;
+            var follow = new DependencyFollow { native = native, owner = this, dialog = dialog }; dialog.Tick += follow.CloseWhenUnavailable; dialog.Closed += follow.StopFollowing;
             dialog.Closed += () => { if (IsOpen && !disposed) Render(true); };
         }
 

@@ -77,7 +77,7 @@ namespace ZalraRia.Almanac.Runtime.UI {
             string primary=display.Section+" / "+display.Label,value=WorldValue(metadata);
             bool match=Matches(group.DisplayName+" World "+metadata.Config.Definition+" "+primary+" "+value+" "+reason);
             var tier=Tier(group,metadata.Config);
-            if(!match || !TierShows(tier,native,null,match,group.Key) || filters.Any(new de{metadata=metadata,reason=reason}.wd)) continue;
+            if(!match || !TierShows(tier,native,null,match,group.Key) || filters.Any(new WorldRowFilter{metadata=metadata,reason=reason}.Excludes)) continue;
             string key=WorldRowKey(metadata);
             world.Add(new RowModel{Key=key,Title=primary,Info=display.Help,World=metadata});
             fingerprint.Append(key).Append(value).Append(reason).Append(WorldStatus(metadata)).Append(display.Label).Append(display.Section).Append(display.Help);

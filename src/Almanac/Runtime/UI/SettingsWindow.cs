@@ -190,7 +190,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                 foreach (var view in worldViews.Values) view.Refresh();
                 if (dirty || Time.unscaledTime >= nextRebuild)
                 {
-                    nextRebuild = Time.unscaledTime + 3;
+                    nextRebuild = Time.unscaledTime + RebuildFallback;
                     Rebuild();
                     dirty = false;
                 }
