@@ -60,29 +60,29 @@ public sealed class AlmanacUguiScope
         var current = value;
         var size = Math.Max(100, width);
         Func<float, string> text = v => v.ToString(format ?? "R", CultureInfo.InvariantCulture);
-        KitAlmanacNumber use = null;
+        KitAlmanacNumber number = null;
         Func<string, bool> accept = t => float.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) && n >= min && n <= max;
         Action<string> changed = t =>
         {
             if (IsReadOnly || !float.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
                 return;
             current = v;
-            use?.Set(text(v), v);
+            number?.Set(text(v), v);
             Safe(() => onChanged?.Invoke(v));
         };
-        use = KitAlmanacNumber.Create(root, Name("Slider"), new Vector2(At().x, At().y), new Vector2(size, Line), text(value), accept, changed,
+        number = KitAlmanacNumber.Create(root, Name("Slider"), new Vector2(At().x, At().y), new Vector2(size, Line), text(value), accept, changed,
             step => text(Mathf.Clamp(current + step * (max - min) / 20, min, max)),
             min, max, (max - min) / 100);
-        use.SetUsable(!IsReadOnly);
-        Advance(size, use.Slider != null ? 62 : Line);
+        number.SetUsable(!IsReadOnly);
+        Advance(size, number.Slider != null ? 62 : Line);
     }
     public void Toggle(bool value, string label, Action<bool> onChanged)
     {
-        var value_toggle = KitToggle.Create(root, Name("Toggle"), value, on => { if (!IsReadOnly) Safe(() => onChanged?.Invoke(on)); }, Vector2.zero, new Vector2(80f, Line), Localization.AlmanacText.T("On"), Localization.AlmanacText.T("Off"));
-        value_toggle.SetUsable(!IsReadOnly, "");
+        var toggle = KitToggle.Create(root, Name("Toggle"), value, on => { if (!IsReadOnly) Safe(() => onChanged?.Invoke(on)); }, Vector2.zero, new Vector2(80f, Line), Localization.AlmanacText.T("On"), Localization.AlmanacText.T("Off"));
+        toggle.SetUsable(!IsReadOnly, "");
         bool flowing = Flowing;
         if (!flowing) horizontal.Push(true);
-        Place(value_toggle.Button.transform as RectTransform, 80);
+        Place(toggle.Button.transform as RectTransform, 80);
         if (!string.IsNullOrEmpty(label)) Label(label);
         if (!flowing) { horizontal.Pop(); NewLine(); }
     }
@@ -114,16 +114,16 @@ public sealed class AlmanacUguiScope
     private void Safe(Action action) { try { action(); } catch (Exception error) { failed(error); } }
     internal static void Invoke(Delegate drawer, AlmanacUguiScope scope, ConfigEntryBase entry)
     {
-        var arguments = drawer.Method.GetParameters();
-        if (arguments.Length == 0)
+        var parameters = drawer.Method.GetParameters();
+        if (parameters.Length == 0)
         {
             drawer.DynamicInvoke(Array.Empty<object>());
             return;
         }
-        var first = arguments[0].ParameterType;
-        var value = (object)(first == typeof(Transform) ? scope.Container :
-            first.IsAssignableFrom(typeof(AlmanacUguiScope)) ? scope : first.IsInterface ? AlmanacUguiScopeProxy.Create(first, scope) : throw new NotSupportedException("Unsupported uGUI drawer parameter " + first.FullName + "."));
-        if (arguments.Length == 2)
+        var first = parameters[0].ParameterType;
+        var value = first == typeof(Transform) ? scope.Container :
+            first.IsAssignableFrom(typeof(AlmanacUguiScope)) ? scope : first.IsInterface ? AlmanacUguiScopeProxy.Create(first, scope) : throw new NotSupportedException("Unsupported uGUI drawer parameter " + first.FullName + ".");
+        if (parameters.Length == 2)
             drawer.DynamicInvoke(value, entry);
         else
             drawer.DynamicInvoke(value);

@@ -20,7 +20,7 @@ namespace ZalraRia.Almanac.Runtime.UI
         {
             ZalraRia.Almanac.Runtime.UI.NativeKeyConflicts.Refresh();
             var groups = new List<(IndexGroup Group, List<RowModel> Rows)>();
-            var sig = new System.Text.StringBuilder(presentationLanguage + "|" + selected + "|" + queryText + "|" + string.Join(",", filters.OrderBy(value => value)) + "|" + showAdvanced + "|" + TierFingerprint() + "|" + rightWidth + "|" + string.Join(",", collapsed.OrderBy(value => value)));
+            var fingerprintBuilder = new System.Text.StringBuilder(presentationLanguage + "|" + selected + "|" + queryText + "|" + string.Join(",", filters.OrderBy(value => value)) + "|" + showAdvanced + "|" + TierFingerprint() + "|" + rightWidth + "|" + string.Join(",", collapsed.OrderBy(value => value)));
             foreach (IndexGroup group in OrderedGroups())
             {
                 if (!InProductScope(group) || !discovery.IsPluginBrowsable(group.Key))
@@ -28,8 +28,8 @@ namespace ZalraRia.Almanac.Runtime.UI
                 var rows = new List<RowModel>();
                 var serverRows = new List<RowModel>();
                 if (essentialView && group.Key == productFilter) rows.Add(AllSettingsRow(group));
-                AddFeatureRows(group, rows, sig);
-                AddPresetRows(group, rows, sig);
+                AddFeatureRows(group, rows, fingerprintBuilder);
+                AddPresetRows(group, rows, fingerprintBuilder);
                 int hostStart = rows.Count;
                 foreach (IndexedFile file in group.Files)
                 {
@@ -41,7 +41,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                         if (file.Kind == FileKind.UnboundConfig && preferences?.ShowUnboundFiles.Value == false) continue;
                         if (file.Kind == FileKind.UnboundConfig)
                         {
-                            try { FileInfo info = new(file.Path); sig.Append(file.Path).Append(info.LastWriteTimeUtc.Ticks).Append(info.Exists ? info.Length : 0L); }
+                            try { FileInfo info = new(file.Path); fingerprintBuilder.Append(file.Path).Append(info.LastWriteTimeUtc.Ticks).Append(info.Exists ? info.Length : 0L); }
                             catch { }
                         }
                         if (filters.Count == 0 && Matches(group.DisplayName + " " + group.Key + " " + file.Path))
@@ -91,9 +91,9 @@ namespace ZalraRia.Almanac.Runtime.UI
                             bool modified; try { modified = native.RawSerialized() != TomlTypeConverter.ConvertToString(ZalraRia.Almanac.Attributes.Presentation.ResetTarget(native.Attributes, entry.DefaultValue), entry.SettingType); } catch { modified = false; }
                             if (!PassFilters(native, writeFacts, modified, reason, group)) continue;
                             var model = new RowModel { Key = "entry:" + file.Path + "|" + entry.Definition.Section + "|" + entry.Definition.Key, Title = title, Native = codecError.Length > 0 ? null : native, Attributes = native.Attributes, Section = entry.Definition.Section, ShownSection = presentation.Section, CodecError = codecError, File = file, Info = help, Reason = reason, FileOnly = tier == SettingTier.FileOnly };
-                            if (ServerFolds(writeFacts)) { model.ServerSet = true; model.Title = presentation.Section + " / " + title; serverRows.Add(model); sig.Append(model.Key).Append(raw).Append(presentation.Label); continue; }
+                            if (ServerFolds(writeFacts)) { model.ServerSet = true; model.Title = presentation.Section + " / " + title; serverRows.Add(model); fingerprintBuilder.Append(model.Key).Append(raw).Append(presentation.Label); continue; }
                             hostRows.Add(model);
-                            sig.Append(model.Key).Append(raw).Append(reason).Append(Status(native)).Append(presentation.Label).Append(presentation.Section).Append(presentation.Help);
+                            fingerprintBuilder.Append(model.Key).Append(raw).Append(reason).Append(Status(native)).Append(presentation.Label).Append(presentation.Section).Append(presentation.Help);
                         }
                         catch { }
                     }
@@ -112,14 +112,14 @@ namespace ZalraRia.Almanac.Runtime.UI
                     }
                 }
                 AddServerRows(group, rows, serverRows, hostStart);
-                AddWorldRows(group, rows, sig);
+                AddWorldRows(group, rows, fingerprintBuilder);
                 if (rows.Count <= 0 && (preferences?.ShowEmptyPlugins.Value != true || !Matches(group.DisplayName + " " + group.Key))) continue;
                 groups.Add((group, rows)); timingRows += rows.Count;
-                foreach (RowModel row in rows) sig.Append(row.Key).Append(row.Title).Append(row.Info);
+                foreach (RowModel row in rows) fingerprintBuilder.Append(row.Key).Append(row.Title).Append(row.Info);
             }
             MergeCompanions(groups);
             if (groups.All(item => item.Group.Key != selected)) selected = groups.FirstOrDefault().Group?.Key ?? "";
-            string fingerprint = sig.Append(selected).Append(string.Join("|", groups.Select(g => g.Group.Key + ":" + g.Rows.Count))).ToString();
+            string fingerprint = fingerprintBuilder.Append(selected).Append(string.Join("|", groups.Select(g => g.Group.Key + ":" + g.Rows.Count))).ToString();
             if (fingerprint == lastFingerprint) return; lastFingerprint = fingerprint; revision++;
             var plugRows = new List<KitVirtualRow>(); string family = "";
             for (int i = 0; i < groups.Count; i++)

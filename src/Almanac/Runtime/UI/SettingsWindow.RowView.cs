@@ -168,31 +168,31 @@ namespace ZalraRia.Almanac.Runtime.UI
                         locked = owner.text("Set by the server.");
                     }
                     string writeLocked = locked;
-                    bool simple = locked.Length == 0 && (rawMode || Basic(native) || HasAdvanced) &&
+                    bool usable = locked.Length == 0 && (rawMode || Basic(native) || HasAdvanced) &&
                         EditorSelector.Codec(native.Shape, native.Attributes) !=
                             CodecChoice.None;
                     GameObject focus = EventSystem.current?.currentSelectedGameObject;
-                    if (!simple && focus && focus.transform.IsChildOf(rect)) EventSystem.current.SetSelectedGameObject(null);
-                    if (locked.Length == 0 && !simple) locked = owner.text("Edit this value as text.");
+                    if (!usable && focus && focus.transform.IsChildOf(rect)) EventSystem.current.SetSelectedGameObject(null);
+                    if (locked.Length == 0 && !usable) locked = owner.text("Edit this value as text.");
                     string displayText = DisplayText(native);
                     if (field != null && (displayText.Length > 256 ||
                         displayText.IndexOfAny(new[] { '\n', '\r', '\t' }) >= 0))
                     {
-                        simple = false;
+                        usable = false;
                         locked = owner.text("This value needs the multiline editor; this preview is read-only.");
                     }
                     if (field != null)
                     {
-                        field.SetUsable(simple);
+                        field.SetUsable(usable);
                         // An external file reload must not overwrite or derail a partially typed UI value.
                         if (!field.Focused) field.Text = displayText;
                         KitTooltip.Set(field.Input.gameObject, model.Title, locked + "\n" + displayText);
                     }
-                    toggle?.SetUsable(simple, locked);
+                    toggle?.SetUsable(usable, locked);
                     if (toggle != null) toggle.SetValue(native.Entry.BoxedValue is bool value && value);
                     if (cycle != null)
                     {
-                        cycle.interactable = simple;
+                        cycle.interactable = usable;
                         TMP_Text text = cycle.GetComponentInChildren<TMP_Text>(true);
                         if (text != null) text.text = native.Text();
                         KitTooltip.Set(cycle.gameObject, model.Title, locked);
@@ -203,7 +203,7 @@ namespace ZalraRia.Almanac.Runtime.UI
                         KitTooltip.Set(reset.gameObject, owner.text("Reset"), locked);
                     }
                     if (raw != null) raw.interactable = writeLocked.Length == 0;
-                    RefreshEditors(simple);
+                    RefreshEditors(usable);
                     raw?.gameObject.SetActive(!model.ServerSet);
                     reset?.gameObject.SetActive(!model.ServerSet);
                     undo?.gameObject.SetActive(!model.ServerSet);
@@ -277,18 +277,18 @@ namespace ZalraRia.Almanac.Runtime.UI
                     for (int index = 0; index < count; index++)
                     {
                         int component = index;
-                        KitTextField entry = KitTextField.Create(rect, "Component" + index, KitFieldMode.HeaderInput,
+                        KitTextField componentField = KitTextField.Create(rect, "Component" + index, KitFieldMode.HeaderInput,
                             new Vector2(350 + index * 55, -3), new Vector2(50, 30), null, null);
-                        entry.Validator = text => float.TryParse(text, NumberStyles.Float, Inv, out var parsed) &&
+                        componentField.Validator = text => float.TryParse(text, NumberStyles.Float, Inv, out var parsed) &&
                             !float.IsNaN(parsed) && !float.IsInfinity(parsed);
-                        entry.Ended += edit =>
+                        componentField.Ended += edit =>
                         {
-                            if (edit.Commit && entry.Valid)
+                            if (edit.Commit && componentField.Valid)
                             {
                                 ChangeVector(component, float.Parse(edit.Text, Inv));
                             }
                         };
-                        vectors.Add(entry);
+                        vectors.Add(componentField);
                         vectorLabels.Add(Label(rect, "Label" + index, labels[index], Vector2.zero, new Vector2(18, 30), 14));
                     }
                     return true;

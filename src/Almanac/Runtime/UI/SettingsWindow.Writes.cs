@@ -127,8 +127,7 @@ public sealed partial class SettingsWindow : System.IDisposable
         {
             if (timing.Enabled)
             {
-                var summary = timing.Finish();
-                summary.Complete("Almanac.model", "open=" + IsOpen
+                timing.Finish().Complete("Almanac.model", "open=" + IsOpen
                     + " productPage=" + essentialView
                     + " files=" + timingFiles
                     + " entries=" + timingEntries

@@ -86,8 +86,8 @@ namespace ZalraRia.Almanac.Runtime.UI
         public bool NavigateRow(int delta)
         {
             if (list == null || focusRows.Count == 0) return false;
-            GameObject selected = EventSystem.current?.currentSelectedGameObject;
-            if (selected == null || !selected.transform.IsChildOf(list.Content)) return false;
+            GameObject focused = EventSystem.current?.currentSelectedGameObject;
+            if (focused == null || !focused.transform.IsChildOf(list.Content)) return false;
             list.Tick();
             int current = focusRows.IndexOf(list.FocusedKey);
             if (current < 0) return false;
@@ -182,15 +182,15 @@ namespace ZalraRia.Almanac.Runtime.UI
             Add(rows, "undo", T("Undo the last applied profile."), T("Undo"), () => ShowApply(profiles.Undo()), profiles.CanUndo);
             Add(rows, "import", T("Import JSON from the path above; an existing name is refused."), T("Import"), () => { SafeWriteResult write = profiles.Import(path.Text, name.Text); Notice(write.Success ? T("Profile imported.") : write.Error ?? T("Import failed.")); Render(); });
             Add(rows, "export", T("Export the current preview's profile; an existing destination is refused."), T("Export"), () => { SafeWriteResult write = profiles.Export(profile ?? throw new InvalidOperationException(T("Preview a profile first.")), path.Text); Notice(write.Success ? T("Profile exported.") : write.Error ?? T("Export failed.")); }, profile != null);
-            foreach (string item in profiles.List()) { string profileName = item; Add(rows, "load:" + profileName, profileName, T("Preview"), () => SetPreview(profiles.Load(profileName))); }
+            foreach (string profileName in profiles.List()) { Add(rows, "load:" + profileName, profileName, T("Preview"), () => SetPreview(profiles.Load(profileName))); }
             if (preview == null) return;
             Add(rows, "apply", T("Apply selected preview rows. Remote server values are excluded."), T("Apply"), () => ShowApply(profiles.Apply(preview, row => selected.Contains(row))));
             int shown = 0;
             foreach (ProfilePreviewRow row in preview.Rows)
             {
-                ProfilePreviewRow candidate = row; bool apply = row.Outcome == ProfileOutcome.Apply;
+                bool apply = row.Outcome == ProfileOutcome.Apply;
                 string label = row.Value.Plugin + " / " + row.Value.Section + " / " + row.Value.Key + "\n" + row.Outcome + ": " + (row.Current ?? "?") + " → " + (row.Target ?? row.Value.Value) + (row.WasClamped ? " (" + T("clamped") + ")" : "") + (row.RequiresRestart ? " (" + T("restart") + ")" : "") + " " + row.Reason;
-                if (apply) Toggle(rows, "preview:" + shown++, label, selected.Contains(row), () => { if (!selected.Add(candidate)) selected.Remove(candidate); Render(); }, 88f, T("Selected"), T("Excluded"));
+                if (apply) Toggle(rows, "preview:" + shown++, label, selected.Contains(row), () => { if (!selected.Add(row)) selected.Remove(row); Render(); }, 88f, T("Selected"), T("Excluded"));
                 else Add(rows, "preview:" + shown++, label, row.Outcome.ToString(), null, false, 88f);
             }
         }
@@ -254,9 +254,9 @@ namespace ZalraRia.Almanac.Runtime.UI
             Toggle(rows, "disk", T("Filter disk log"), CyribexLogging.FilterDiskEnabled, () => { CyribexLogging.SetFilterDisk(!CyribexLogging.FilterDiskEnabled); Render(); }, 46f, null, null);
             IOrderedEnumerable<string> sources = BepInEx.Logging.Logger.Sources.Select(source => source.SourceName).Concat(CyribexLogging.SourceCounters.Select(counter => counter.Source)).Concat(new[] { "*" }).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(source => source, StringComparer.OrdinalIgnoreCase);
             Dictionary<string, LogSourceCounts> counters = CyribexLogging.SourceCounters.ToDictionary(counter => counter.Source, StringComparer.OrdinalIgnoreCase);
-            foreach (string source in sources)
+            foreach (string sourceId in sources)
             {
-                string sourceId = source; ConsoleFilterLevel level = CyribexLogging.ConsoleFilter.LevelFor(sourceId); counters.TryGetValue(sourceId, out LogSourceCounts count);
+                ConsoleFilterLevel level = CyribexLogging.ConsoleFilter.LevelFor(sourceId); counters.TryGetValue(sourceId, out LogSourceCounts count);
                 Add(rows, "source:" + sourceId, sourceId + "  " + T("written") + " " + (count?.Written ?? 0) + " / " + T("hidden") + " " + (count?.Hidden ?? 0) + "  " + level, T("Change"), () => { Dictionary<string, ConsoleFilterLevel> rules = CyribexLogging.ConsoleFilter.Rules.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase); ConsoleFilterLevel[] levels = (ConsoleFilterLevel[])Enum.GetValues(typeof(ConsoleFilterLevel)); rules[sourceId] = levels[(Array.IndexOf(levels, level) + 1) % levels.Length]; CyribexLogging.SetConsoleRules(string.Join(";", rules.Select(pair => pair.Key + "=" + pair.Value))); Render(); });
             }
             foreach (Almanac.Index.IndexGroup group in discovery.Index.Groups.Where(group => group.Kind == Almanac.Index.GroupKind.Plugin))
@@ -268,10 +268,9 @@ namespace ZalraRia.Almanac.Runtime.UI
         private void DataRows(List<KitVirtualRow> rows)
         {
             if (data.List().Count == 0) { Add(rows, "none", T("No installed product has registered an editable data file."), null, null, true); return; }
-            foreach (DataFileRegistration item in data.List())
+            foreach (DataFileRegistration descriptor in data.List())
             {
-                DataFileRegistration descriptor = item;
-                Add(rows, "data:" + item.ProductId + ":" + item.Name, item.ProductId + " / " + item.Name, T("Open"), () => {
+                Add(rows, "data:" + descriptor.ProductId + ":" + descriptor.Name, descriptor.ProductId + " / " + descriptor.Name, T("Open"), () => {
                     DataFileDocument document = data.Read(descriptor);
                     SyntaxKind kind = TextSyntax.Detect(descriptor.Name, document.Original);
                     KitAlmanacTextEditor.Open(window, descriptor.Name, document.Original, value => { string failure = AlmanacSyntax.Error(value, kind); if (failure.Length > 0) return failure; try { return string.Join("\n", data.Validate(document, value)); } catch (Exception ex) { return ex.GetBaseException().Message; } }, value => { if (!data.Apply(document, value)) throw new InvalidOperationException(T("The product refused this data-file edit.")); Notice(T("Data file saved.")); }, false, AlmanacSyntax.Options(kind, window, descriptor.Name, AlmanacSyntax.HasTable(document.Original)));
@@ -284,7 +283,7 @@ namespace ZalraRia.Almanac.Runtime.UI
 
         private string Describe(object value)
         {
-            if (value is ConversionPreview preview) return string.Join("\n", preview.Values.Select(item => item.SourceId + " → " + item.TargetId + " = " + item.Value).Concat(preview.Errors.Select(error => T("Invalid") + ": " + error)).Concat(preview.Unknown.Select(error => T("Skipped") + ": " + error)).Concat(preview.Conflicts.Concat((IEnumerable<ConversionConflict>)preview.BindingConflicts).Select(conflict => T("Choice required") + ": " + conflict.TargetId)));
+            if (value is ConversionPreview preview) return string.Join("\n", preview.Values.Select(item => item.SourceId + " → " + item.TargetId + " = " + item.Value).Concat(preview.Errors.Select(error => T("Invalid") + ": " + error)).Concat(preview.Unknown.Select(error => T("Skipped") + ": " + error)).Concat(preview.Conflicts.Concat(preview.BindingConflicts).Select(conflict => T("Choice required") + ": " + conflict.TargetId)));
             if (value is ConversionResult result) return T("Applied") + ": " + result.Written + " · " + T("Backup") + ": " + (result.BackedUp ? T("created") : T("absent"));
             if (value is DrawerImportPreview drawerPreview) return Describe(drawerPreview.Preview) + "\n" + T("Source SHA256") + " " + drawerPreview.SourceSha256;
             if (value is DrawerImportResult drawerResult) return Describe(drawerResult.Result) + "\n" + T("Backup") + " " + drawerResult.BackupPath;
