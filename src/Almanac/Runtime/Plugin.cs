@@ -198,11 +198,11 @@ namespace ZalraRia.Almanac.Runtime
             window.Tick();
             tools?.Tick(); input?.Tick();
             ToggleChord = input?.EffectiveChord;
-            TickParity();
+            TickPauseAndDialogText();
             if (preferences?.WatchFiles.Value == true) fileActions?.Tick(window.IsOpen, Time.unscaledTime);
         }
 
-        private void TickParity()
+        private void TickPauseAndDialogText()
         {
             if (window == null) return;
             bool open = window.IsOpen || tools?.IsOpen == true;

@@ -66,7 +66,7 @@ public sealed class ChangeJournal : IDisposable
     public void Tick()
     {
         Check();
-        var accepted = false;
+        var pendingChanged = false;
         foreach (var write in pending.ToArray())
         {
             var session = Cyribex.Crucible.Plugin.Session;
@@ -75,7 +75,7 @@ public sealed class ChangeJournal : IDisposable
                 !Equals(session.SessionId, write.Epoch))
             {
                 pending.Remove(write);
-                accepted = true;
+                pendingChanged = true;
                 continue;
             }
             try
@@ -84,16 +84,16 @@ public sealed class ChangeJournal : IDisposable
                     new NativeEntry(entry).RawSerialized() != write.After)
                     continue;
                 pending.Remove(write);
-                accepted = true;
+                pendingChanged = true;
                 Written(new ConfirmedEntryWrite(entry, write.Before, write.After, "OwnerAmend"));
             }
             catch
             {
                 pending.Remove(write);
-                accepted = true;
+                pendingChanged = true;
             }
         }
-        if (accepted) Notify();
+        if (pendingChanged) Notify();
     }
 
     private void Written(ConfirmedEntryWrite change)
@@ -125,19 +125,19 @@ public sealed class ChangeJournal : IDisposable
     {
         var native = new NativeEntry(entry);
         var file = discovery.Index.Find(entry.ConfigFile.ConfigFilePath);
-        var packFile = file?.Kind == FileKind.CoreConfig;
-        if (native.Attributes.RequiresRestart || packFile)
+        var coreConfig = file?.Kind == FileKind.CoreConfig;
+        if (native.Attributes.RequiresRestart || coreConfig)
             return RestartClass.Restart;
-        var notes = preferences.RestartPhrases.Value.Split([',', ';', '\n'],
+        var phrases = preferences.RestartPhrases.Value.Split([',', ';', '\n'],
             StringSplitOptions.RemoveEmptyEntries);
-        if (SettingNotes.Classify(native.Attributes.Description ?? entry.Description.Description ?? "", notes) ==
+        if (SettingNotes.Classify(native.Attributes.Description ?? entry.Description.Description ?? "", phrases) ==
             ChangeTiming.RestartGame)
             return RestartClass.Restart;
-        return Subscriber(entry) || Subscriber(entry.ConfigFile)
+        return HasOutsideSubscriber(entry) || HasOutsideSubscriber(entry.ConfigFile)
             ? RestartClass.Live : RestartClass.Maybe;
     }
 
-    private static bool Subscriber(object target)
+    private static bool HasOutsideSubscriber(object target)
     {
         var ownAssembly = typeof(ChangeJournal).Assembly;
         var configAssembly = typeof(ConfigFile).Assembly;
@@ -168,9 +168,9 @@ public sealed class ChangeJournal : IDisposable
             try
             {
                 var native = new NativeEntry(entry);
-                if (Editable(entry, native, true) is { } lock0)
+                if (Editable(entry, native, true) is { } lockReason)
                 {
-                    skips.Add(new(entry, lock0));
+                    skips.Add(new(entry, lockReason));
                     continue;
                 }
                 var defaultValue = Presentation.ResetTarget(native.Attributes, entry.DefaultValue);
@@ -234,13 +234,13 @@ public sealed class ChangeJournal : IDisposable
             try
             {
                 var native = new NativeEntry(entry);
-                var lock0 = Editable(entry, native, false);
-                if (lock0 == null && (!row.Entry.TryGetTarget(out var owner) ||
+                var lockReason = Editable(entry, native, false);
+                if (lockReason == null && (!row.Entry.TryGetTarget(out var owner) ||
                     owner != entry || native.RawSerialized() != row.LastValue))
-                    lock0 = "The entry changed outside this session edit; undo was skipped.";
-                if (lock0 != null)
+                    lockReason = "The entry changed outside this session edit; undo was skipped.";
+                if (lockReason != null)
                 {
-                    result.skips.Add(new(entry, lock0));
+                    result.skips.Add(new(entry, lockReason));
                     continue;
                 }
                 var value = TomlTypeConverter.ConvertToValue(row.BeforeSession, entry.SettingType);
@@ -321,7 +321,7 @@ public sealed class ChangeJournal : IDisposable
 
     private void Append(ChangeRecord row, string before)
     {
-        var by = new StallTiming(log);
+        var timing = new StallTiming(log);
         long flush = 0, read = 0, write = 0;
         int retained = 0, appended = 0;
         bool ok = false;
@@ -335,19 +335,19 @@ public sealed class ChangeJournal : IDisposable
             var line = row.Time.ToString("O", CultureInfo.InvariantCulture) + "\t" +
                 Escape(row.Path) + "\t" + Escape(row.Section) + "\t" + Escape(row.Key) + "\t" +
                 Escape(row.Route) + "\t" + fields + "\n";
-            var entry = Encoding.UTF8.GetBytes(line);
-            if (entry.Length > limit)
-                entry = Encoding.UTF8.GetBytes(row.Time.ToString("O", CultureInfo.InvariantCulture) +
+            var lineBytes = Encoding.UTF8.GetBytes(line);
+            if (lineBytes.Length > limit)
+                lineBytes = Encoding.UTF8.GetBytes(row.Time.ToString("O", CultureInfo.InvariantCulture) +
                     "\t[entry too large]\n");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            appended = entry.Length;
-            long readStart = by.Enabled ? Stopwatch.GetTimestamp() : 0;
+            appended = lineBytes.Length;
+            long readStart = timing.Enabled ? Stopwatch.GetTimestamp() : 0;
             bool truncated = false;
             byte[] old = [];
             if (File.Exists(path))
             {
                 using var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-                int space = (int)Math.Min(source.Length, limit - entry.Length);
+                int space = (int)Math.Min(source.Length, limit - lineBytes.Length);
                 truncated = source.Length > space;
                 old = new byte[space];
                 source.Position = source.Length - space;
@@ -360,7 +360,7 @@ public sealed class ChangeJournal : IDisposable
                 }
                 if (count != space) Array.Resize(ref old, count);
             }
-            if (by.Enabled) read = Stopwatch.GetTimestamp() - readStart;
+            if (timing.Enabled) read = Stopwatch.GetTimestamp() - readStart;
             int skip = 0;
             if (truncated && old.Length != 0)
             {
@@ -368,19 +368,19 @@ public sealed class ChangeJournal : IDisposable
                 if (skip < old.Length) skip++;
             }
             retained = old.Length - skip;
-            long writeStart = by.Enabled ? Stopwatch.GetTimestamp() : 0;
+            long writeStart = timing.Enabled ? Stopwatch.GetTimestamp() : 0;
             using (var file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
             {
                 file.Write(old, skip, old.Length - skip);
-                file.Write(entry, 0, entry.Length);
-                long flushStart = by.Enabled ? Stopwatch.GetTimestamp() : 0;
-                if (by.Enabled) write = flushStart - writeStart;
+                file.Write(lineBytes, 0, lineBytes.Length);
+                long flushStart = timing.Enabled ? Stopwatch.GetTimestamp() : 0;
+                if (timing.Enabled) write = flushStart - writeStart;
                 try { file.Flush(true); }
-                finally { if (by.Enabled) flush = Stopwatch.GetTimestamp() - flushStart; }
+                finally { if (timing.Enabled) flush = Stopwatch.GetTimestamp() - flushStart; }
             }
             ok = true;
         }
-        finally { if (by.Enabled) by.Finish().Complete("Almanac.journal", "complete=" + ok + " retainedBytes=" + retained + " appendedBytes=" + appended + " readMs=" + StallTiming.Ms(read) + " writeMs=" + StallTiming.Ms(write) + " flushMs=" + StallTiming.Ms(flush)); }
+        finally { if (timing.Enabled) timing.Finish().Complete("Almanac.journal", "complete=" + ok + " retainedBytes=" + retained + " appendedBytes=" + appended + " readMs=" + StallTiming.Ms(read) + " writeMs=" + StallTiming.Ms(write) + " flushMs=" + StallTiming.Ms(flush)); }
     }
     private static bool Sensitive(string key)
     {

@@ -398,9 +398,9 @@ namespace ZalraRia.Almanac.Runtime.Discovery
             var timing = new StallTiming(log);
             int pendingConstructed = timing.Enabled ? constructed.Count : 0;
             int pendingNotices = timing.Enabled ? notices.Count : 0;
-            long constructedTotal = timing.Enabled ? Stopwatch.GetTimestamp() : 0;
-            long constructedDone = constructedTotal;
-            long noticesDone = constructedTotal;
+            long tickStarted = timing.Enabled ? Stopwatch.GetTimestamp() : 0;
+            long constructedDone = tickStarted;
+            long noticesDone = tickStarted;
             traceRefresh = timing.Enabled;
             refreshedFiles = refreshedEntries = 0;
             indexTicks = 0;
@@ -440,7 +440,7 @@ namespace ZalraRia.Almanac.Runtime.Discovery
                         " noticesQueued=" + pendingNotices.ToString() +
                         " refreshes=" + refreshedFiles.ToString() +
                         " entries=" + refreshedEntries.ToString() +
-                        " constructedMs=" + StallTiming.Ms(constructedDone - constructedTotal) +
+                        " constructedMs=" + StallTiming.Ms(constructedDone - tickStarted) +
                         " noticesMs=" + StallTiming.Ms(noticesDone - constructedDone) +
                         " pollMs=" + StallTiming.Ms(indexDone - noticesDone) +
                         " indexMs=" + StallTiming.Ms(indexTicks));

@@ -195,7 +195,7 @@ namespace ZalraRia.Almanac.Runtime.Input
             }
         }
 
-        private bool Own(KitWindow window) => Available && (actions.OwnsWindow?.Invoke(window) ?? ReferenceEquals(window, actions.Window()));
+        private bool Owns(KitWindow window) => Available && (actions.OwnsWindow?.Invoke(window) ?? ReferenceEquals(window, actions.Window()));
         private bool SelectedHere(GameObject selected)
         {
             if (selected != null && actions.Window()?.Panel is RectTransform panel)
@@ -423,7 +423,7 @@ namespace ZalraRia.Almanac.Runtime.Input
         private static bool WindowInput(KitWindow __instance)
         {
             var owner = active;
-            if (owner == null || !owner.Own(__instance) || !__instance.IsOpen)
+            if (owner == null || !owner.Owns(__instance) || !__instance.IsOpen)
             {
                 return true;
             }

@@ -67,7 +67,7 @@ internal sealed class AlmanacMenus:IDisposable
 			if(hint.m_hint!=null&&hint.m_hint.transform.IsChildOf(go.transform))UnityEngine.Object.DestroyImmediate(hint.m_hint);
 			UnityEngine.Object.DestroyImmediate(hint);
 		}
-		foreach(var text in go.GetComponentsInChildren<Localize>(true))UnityEngine.Object.DestroyImmediate(text);
+		foreach(var localize in go.GetComponentsInChildren<Localize>(true))UnityEngine.Object.DestroyImmediate(localize);
 		var button=go.GetComponent<Button>();
 		button.onClick=new();
 		button.onClick.AddListener(()=>{

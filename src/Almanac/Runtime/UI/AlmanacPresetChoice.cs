@@ -18,12 +18,12 @@ namespace ZalraRia.Almanac.Runtime.UI {
         private readonly IReadOnlyDictionary<string, string> overrides;
         internal AlmanacPresetChoice(string product, string id, string label, ConfigScope scope, string[] keys, IReadOnlyDictionary<string, string> overrides) { Product = product; Id = id; Label = label; Scope = scope; Keys = Array.AsReadOnly((string[])keys.Clone()); this.overrides = overrides; }
         internal ConfigPresetPreview Preview(IEnumerable<ConfigEntryBase> candidates) {
-            ConfigEntryBase[] values = candidates.ToArray();
+            ConfigEntryBase[] entries = candidates.ToArray();
             Dictionary<ConfigDefinition, object> expected = new Dictionary<ConfigDefinition, object>();
             ConfigFile captured = null;
             foreach (string qualified in Keys) {
                 int split = qualified.IndexOf('/'); ConfigDefinition definition = new ConfigDefinition(qualified.Substring(0, split), qualified.Substring(split + 1));
-                ConfigEntryBase[] matches = values.Where(entry => entry.Definition.Equals(definition)).ToArray();
+                ConfigEntryBase[] matches = entries.Where(entry => entry.Definition.Equals(definition)).ToArray();
                 if (matches.Length == 0) throw new PresetBindingException(PresetBindingFailure.Missing, qualified);
                 if (matches.Length != 1) throw new PresetBindingException(PresetBindingFailure.Ambiguous, qualified);
                 ConfigEntryBase entry = matches[0]; if (captured != null && captured != entry.ConfigFile) throw new PresetBindingException(PresetBindingFailure.MixedFile, qualified);

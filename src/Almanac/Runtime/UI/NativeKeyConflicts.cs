@@ -8,17 +8,17 @@ using UnityEngine;
 
 namespace ZalraRia.Almanac.Runtime.UI {
     internal static class NativeKeyConflicts {
-        private static readonly FieldInfo buttons = typeof(ZInput).GetField("m_buttons", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo keyPath = typeof(ZInput).GetMethod("KeyCodeToPath", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(KeyCode), typeof(bool) }, null);
+        private static readonly FieldInfo buttonsField = typeof(ZInput).GetField("m_buttons", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly MethodInfo keyCodeToPath = typeof(ZInput).GetMethod("KeyCodeToPath", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(KeyCode), typeof(bool) }, null);
         private static readonly List<KeyValuePair<string, string>> bindings = new List<KeyValuePair<string, string>>();
         private static bool available;
-        private static float next;
+        private static float nextRefresh;
         internal static void Refresh() {
-            if (Time.unscaledTime < next) return;
-            next = Time.unscaledTime + .5f;
+            if (Time.unscaledTime < nextRefresh) return;
+            nextRefresh = Time.unscaledTime + .5f;
             bindings.Clear(); available = false;
             try {
-                if (ZInput.instance == null || keyPath == null || !(buttons?.GetValue(ZInput.instance) is Dictionary<string, ZInput.ButtonDef> values)) return;
+                if (ZInput.instance == null || keyCodeToPath == null || !(buttonsField?.GetValue(ZInput.instance) is Dictionary<string, ZInput.ButtonDef> values)) return;
                 foreach (KeyValuePair<string, ZInput.ButtonDef> pair in values) { string path = pair.Value.GetActionPath(true); if (!string.IsNullOrEmpty(path) && path.StartsWith("<Keyboard>/", StringComparison.OrdinalIgnoreCase)) bindings.Add(new KeyValuePair<string, string>(pair.Key, path)); }
                 available = true;
             } catch { bindings.Clear(); }
@@ -31,7 +31,7 @@ namespace ZalraRia.Almanac.Runtime.UI {
             if (key == KeyCode.None) return "";
             Refresh();
             string path = "";
-            try { path = keyPath?.Invoke(null, new object[] { key, false }) as string ?? ""; } catch { }
+            try { path = keyCodeToPath?.Invoke(null, new object[] { key, false }) as string ?? ""; } catch { }
             if (path.Length == 0) return "Game key bindings are unavailable; native conflicts were not checked.";
             return KeyConflictPolicy.Describe(path, shift, bindings, available);
         }
