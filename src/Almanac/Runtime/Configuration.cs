@@ -115,7 +115,7 @@ namespace ZalraRia.Almanac.Runtime
             WindowOpacity = CyribexConfig.Bind(config, "Window", "Window Opacity", 1.0f,
                 new ConfigDescription("How see-through the settings window is. 1 is fully solid.",
                     new AcceptableValueRange<float>(0.2f, 1f)));
-            WindowScale = CyribexConfig.Bind(config, "Window", "Window Scale", "100%", new ConfigDescription(
+            WindowScale = CyribexConfig.Bind(config, "Window", "Window Scale", ZalraRia.Almanac.Display.WindowScale.Default, new ConfigDescription(
                 "Size of the Almanac settings and tools windows, applied as soon as it changes. 100% is the original size; a larger size stays inside the screen. Local to this game: "
                 + "servers never set it. Default: 100%.",
                 new AcceptableValueList<string>(ZalraRia.Almanac.Display.WindowScale.Presets)));
@@ -146,9 +146,9 @@ namespace ZalraRia.Almanac.Runtime
                 string serialized = null;
                 try
                 {
-                    var manager = info.Instance != null ? info.Instance.Config : null;
+                    var managerConfig = info.Instance != null ? info.Instance.Config : null;
                     var definition = new ConfigDefinition(known.ToggleSection, known.ToggleKey);
-                    if (manager != null && manager.ContainsKey(definition) && manager[definition].BoxedValue is KeyboardShortcut shortcut)
+                    if (managerConfig != null && managerConfig.ContainsKey(definition) && managerConfig[definition].BoxedValue is KeyboardShortcut shortcut)
                     {
                         serialized = shortcut.Serialize();
                     }

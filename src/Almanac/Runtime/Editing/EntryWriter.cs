@@ -79,22 +79,22 @@ public sealed class EntryWriter
 				if(errors.Error!=null)throw new InvalidOperationException("The mod rejected this value.",errors.Error);
 				if(!String.Equals(native.RawSerialized(),parsed.Serialized,StringComparison.Ordinal))throw new InvalidOperationException("The mod did not retain the requested serialized value.");
 			}
-			var ownerEntry=ownerWrite&&CyribexConfig.TryGetMetadata(entry,out _);
-			if(isHost&&!ownerEntry)CyribexConfig.PersistOwnValue(entry);
+			var cyribexOwned=ownerWrite&&CyribexConfig.TryGetMetadata(entry,out _);
+			if(isHost&&!cyribexOwned)CyribexConfig.PersistOwnValue(entry);
 			else if(!ownerWrite&&EntryWritePolicy.MaySaveFile(facts.ConnectedAsClient,facts.FileHasSyncedEntries))entry.ConfigFile.Save();
 			Notify(new(entry,before,parsed.Serialized,ownerWrite?"OwnerAmend":"NativeAssignment"));
 			return new(decision,true,false,false,null,parsed.Serialized,parsed.WasClamped);
 		}
 		catch(Exception error)
 		{
-			var text2=error is IOException?error.Message:error.GetBaseException().Message;
+			var message=error is IOException?error.Message:error.GetBaseException().Message;
 			if(handlerRan&&before!=null&&EntryWritePolicy.AfterAssign(true,false)==HandlerOutcome.RestorePrevious)
 			{
 				try
 				{
-					var owner=facts!=null&&(facts.RequiresOwnerWrite||facts.ConnectedAsClient&&facts.EntrySynced);
-					if(owner&&facts.ConnectedAsClient&&facts.EntrySynced)throw new InvalidOperationException("Remote correction/echo belongs to the owning sync system; no rollback amendment was sent.");
-					if(owner)
+					var ownerWrite=facts!=null&&(facts.RequiresOwnerWrite||facts.ConnectedAsClient&&facts.EntrySynced);
+					if(ownerWrite&&facts.ConnectedAsClient&&facts.EntrySynced)throw new InvalidOperationException("Remote correction/echo belongs to the owning sync system; no rollback amendment was sent.");
+					if(ownerWrite)
 					{
 						if(facts.OwnerWrite==null||!facts.OwnerWrite(old))throw new InvalidOperationException("Owner restoration was refused.");
 					}
@@ -102,10 +102,10 @@ public sealed class EntryWriter
 					if(!String.Equals(TomlTypeConverter.ConvertToString(entry.BoxedValue,entry.SettingType),before,StringComparison.Ordinal))throw new InvalidOperationException("Previous serialized value was not restored.");
 					if(oldSave&&facts!=null&&EntryWritePolicy.MaySaveFile(facts.ConnectedAsClient,facts.FileHasSyncedEntries))entry.ConfigFile.Save();
 				}
-				catch(Exception inner){text2+=" Previous value restoration failed: "+inner.GetBaseException().Message;}
+				catch(Exception inner){message+=" Previous value restoration failed: "+inner.GetBaseException().Message;}
 			}
-			var key=entry.ConfigFile.ConfigFilePath+"|"+entry.Definition?.ToString()+"|"+text2;if(warned.Add(key))warning?.Invoke(text2);
-			return new(decision,false,false,handlerRan,text2);
+			var key=entry.ConfigFile.ConfigFilePath+"|"+entry.Definition?.ToString()+"|"+message;if(warned.Add(key))warning?.Invoke(message);
+			return new(decision,false,false,handlerRan,message);
 		}
 		finally{entry.ConfigFile.SaveOnConfigSet=oldSave;}
 	}
@@ -120,10 +120,10 @@ public sealed class EntryWriter
 	sealed class HandlerErrors:ILogListener,IDisposable
 	{
 		internal Exception Error{get;private set;}
-		readonly int owner=Thread.CurrentThread.ManagedThreadId;
+		readonly int thread=Thread.CurrentThread.ManagedThreadId;
 		internal HandlerErrors(){Logger.Listeners.Add(this);}
 		public void LogEvent(object sender,LogEventArgs args)
-		{if(Thread.CurrentThread.ManagedThreadId==owner&&args.Level.HasFlag(LogLevel.Error)&&args.Data is Exception e&&Error==null)Error=e;}
+		{if(Thread.CurrentThread.ManagedThreadId==thread&&args.Level.HasFlag(LogLevel.Error)&&args.Data is Exception e&&Error==null)Error=e;}
 		public void Dispose(){Logger.Listeners.Remove(this);}
 	}
 }

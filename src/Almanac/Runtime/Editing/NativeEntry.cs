@@ -108,13 +108,13 @@ public sealed class NativeEntry
                 if (Shape.AcceptableList != null && !range.IsValid(value))
                     return new NativeParsedValue(null, "", false,
                         "Choose one of the allowed values.");
-                var previous = TomlTypeConverter.ConvertToString(
+                var unclamped = TomlTypeConverter.ConvertToString(
                     value, Entry.SettingType);
                 value = range.Clamp(value);
                 if (!range.IsValid(value) || !Finite(value))
                     return new NativeParsedValue(null, "", false,
                         "The value does not satisfy the setting constraint.");
-                clamped |= !string.Equals(previous,
+                clamped |= !string.Equals(unclamped,
                     TomlTypeConverter.ConvertToString(value, Entry.SettingType),
                     StringComparison.Ordinal);
             }
@@ -145,7 +145,7 @@ public sealed class NativeEntry
         }
     }
 
-    private static bool Convention(Type? type, string name)
+    private static bool DerivesFromBepInEx(Type? type, string name)
     {
         for (var current = type; current != null; current = current.BaseType)
         {
@@ -174,19 +174,19 @@ public sealed class NativeEntry
         var range = entry.Description.AcceptableValues;
         if (range == null) return shape;
 
-        if (Convention(range.GetType(), "AcceptableValueRange"))
+        if (DerivesFromBepInEx(range.GetType(), "AcceptableValueRange"))
         {
-            var contract = range.GetType();
+            var rangeType = range.GetType();
             var minimum = Convert.ToDouble(
-                contract.GetProperty("MinValue")!.GetValue(range),
+                rangeType.GetProperty("MinValue")!.GetValue(range),
                 CultureInfo.InvariantCulture);
             var maximum = Convert.ToDouble(
-                contract.GetProperty("MaxValue")!.GetValue(range),
+                rangeType.GetProperty("MaxValue")!.GetValue(range),
                 CultureInfo.InvariantCulture);
             shape = shape.WithRange(minimum, maximum);
         }
 
-        if (Convention(range.GetType(), "AcceptableValueList"))
+        if (DerivesFromBepInEx(range.GetType(), "AcceptableValueList"))
         {
             var values = ((IEnumerable)range.GetType()
                     .GetProperty("AcceptableValues")!

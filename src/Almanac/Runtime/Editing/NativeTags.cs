@@ -40,18 +40,18 @@ public sealed class NativeTags
     {
         var tags = new List<TagObject>();
         var errors = new List<string>();
-        foreach (var owner in objects ?? Array.Empty<object>())
+        foreach (var tag in objects ?? Array.Empty<object>())
         {
-            if (owner == null) continue;
-            var type = owner.GetType();
-            var properties = new Dictionary<string, object?>(StringComparer.Ordinal);
+            if (tag == null) continue;
+            var type = tag.GetType();
+            var members = new Dictionary<string, object?>(StringComparer.Ordinal);
             foreach (var field in type.GetFields(
                          BindingFlags.Instance | BindingFlags.Public))
             {
                 try
                 {
-                    if (!properties.ContainsKey(field.Name))
-                        properties.Add(field.Name, field.GetValue(owner));
+                    if (!members.ContainsKey(field.Name))
+                        members.Add(field.Name, field.GetValue(tag));
                 }
                 catch (Exception ex)
                 {
@@ -64,13 +64,13 @@ public sealed class NativeTags
             {
                 if (property.GetIndexParameters().Length != 0
                     || property.GetGetMethod() == null
-                    || properties.ContainsKey(property.Name))
+                    || members.ContainsKey(property.Name))
                 {
                     continue;
                 }
                 try
                 {
-                    properties.Add(property.Name, property.GetValue(owner));
+                    members.Add(property.Name, property.GetValue(tag));
                 }
                 catch (Exception ex)
                 {
@@ -78,7 +78,7 @@ public sealed class NativeTags
                         + ex.GetBaseException().Message);
                 }
             }
-            tags.Add(new TagObject(type.FullName ?? type.Name, properties));
+            tags.Add(new TagObject(type.FullName ?? type.Name, members));
         }
         if (errors.Count != 0)
             tags.Add(new TagObject("Almanac.UnreadableTag",

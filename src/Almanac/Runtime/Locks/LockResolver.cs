@@ -135,11 +135,11 @@ public sealed class LockResolver : IDisposable {
       }
       if (Read(owner.CharterRegistry, "charters") is not IEnumerable live ||
         !live.Cast<object>().Any(system => system == owner.System)) return false;
-      if (Read(owner.System, "Ledger") is not { } ledgerValue || Read(ledgerValue, "Clauses") is not IEnumerable ledger) {
+      if (Read(owner.System, "Ledger") is not { } ledger || Read(ledger, "Clauses") is not IEnumerable clauses) {
         return false;
       }
       return Read(owner.Data, "Local") is bool && Read(owner.Data, "Entry") == entry &&
-        ledger.Cast<object>().Any(clause => clause == owner.Data);
+        clauses.Cast<object>().Any(clause => clause == owner.Data);
     }
     if (Read(owner.Data, "BaseConfig") != entry ||
         Read(owner.System.GetType(), "configSyncs") is not IEnumerable registered ||
@@ -185,10 +185,10 @@ public sealed class LockResolver : IDisposable {
   private static bool CharterOwnershipReady(Owner owner) {
     if (CharterReady(owner)) return true;
     if (Flag(owner.System, "IsBound", true)) return false;
-    var client = ZNet.instance?.GetServerRPC();
-    if (client == null || !client.IsConnected() ||
-        !Chainloader.PluginInfos.TryGetValue("com.cyribex.crucible", out var host) ||
-        Read(host.Instance, "transport") is not { } transport || Read(transport, "presenceRpc") != client)
+    var rpc = ZNet.instance?.GetServerRPC();
+    if (rpc == null || !rpc.IsConnected() ||
+        !Chainloader.PluginInfos.TryGetValue("com.cyribex.crucible", out var crucible) ||
+        Read(crucible.Instance, "transport") is not { } transport || Read(transport, "presenceRpc") != rpc)
       return false;
     return CyribexAuthority.Server == ServerCrucible.Crucible ||
       CyribexAuthority.ServerProductOf(owner.CharterGuid ?? "") == ServerProduct.Crucible;
@@ -298,11 +298,11 @@ public sealed class LockResolver : IDisposable {
         }
         return Finish();
       }
-      var jotunnContact = entry.Description.Tags.Any(tag => tag != null &&
+      var syncContact = entry.Description.Tags.Any(tag => tag != null &&
         tag.GetType().Name.StartsWith("SyncedConfigEntry", StringComparison.Ordinal));
       var suiteContact = Path.GetFileName(entry.ConfigFile.ConfigFilePath).StartsWith(
         "com.cyribex.", StringComparison.OrdinalIgnoreCase);
-      facts.Editable = !jotunnContact && !suiteContact && !scanFailed;
+      facts.Editable = !syncContact && !suiteContact && !scanFailed;
       facts.Known = facts.Editable;
       if (facts.Known) facts.DeclaredScope = ConfigScope.Client;
       facts.Reason = facts.Editable ? null : "The configuration owner could not be verified.";

@@ -102,7 +102,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                     var reset = TomlTypeConverter.ConvertToString(Presentation.ResetTarget(attributes, entry.DefaultValue), entry.SettingType);
                     if (selection.OnlyChangedFromDefault && string.Equals(current, reset, StringComparison.Ordinal))
                         continue;
-                    values.Add(new(file.Owner?.Guid ?? "bepinex:core", file.Owner?.Version ?? "", FileKey(file.Path), entry.Definition.Section, entry.Definition.Key, type, defaults ? reset : current));
+                    values.Add(new(file.Owner?.Guid ?? ConfigIndex.CoreGroupKey, file.Owner?.Version ?? "", FileKey(file.Path), entry.Definition.Section, entry.Definition.Key, type, defaults ? reset : current));
                     if (values.Count > MaxEntries) throw new InvalidOperationException("A profile has too many entries.");
                 }
             }
@@ -120,9 +120,9 @@ namespace ZalraRia.Almanac.Runtime.Profiles
         }
         private ProfilePreviewRow PreviewOne(ProfileValue value)
         {
-            var plugin = discovery.Index.Files.Where(f => f.EntriesEditable && LegacyPluginIds.Same(f.Owner?.Guid ?? (f.Kind == FileKind.CoreConfig ? "bepinex:core" : ""), value.Plugin)).ToArray();
-            if (plugin.Length == 0) return new(value, ProfileOutcome.MissingPlugin, "Plugin is not indexed.");
-            var matches = plugin.Where(f => string.Equals(LegacyPluginIds.CurrentFile(FileKey(f.Path)), LegacyPluginIds.CurrentFile(value.File), StringComparison.OrdinalIgnoreCase))
+            var pluginFiles = discovery.Index.Files.Where(f => f.EntriesEditable && LegacyPluginIds.Same(f.Owner?.Guid ?? (f.Kind == FileKind.CoreConfig ? ConfigIndex.CoreGroupKey : ""), value.Plugin)).ToArray();
+            if (pluginFiles.Length == 0) return new(value, ProfileOutcome.MissingPlugin, "Plugin is not indexed.");
+            var matches = pluginFiles.Where(f => string.Equals(LegacyPluginIds.CurrentFile(FileKey(f.Path)), LegacyPluginIds.CurrentFile(value.File), StringComparison.OrdinalIgnoreCase))
                 .SelectMany(f => discovery.Entries(f.Path)).Where(e => e.Definition.Section == value.Section && e.Definition.Key == value.Key).ToArray();
             if (matches.Length != 1) return new(value, ProfileOutcome.UnknownKey, matches.Length == 0 ? "No live matching entry." : "Entry identity is ambiguous.");
             var entry = matches[0];
@@ -174,8 +174,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                 throw new ArgumentException("Preview belongs to another profile controller.", nameof(preview));
             if (applying) return Failure("A profile operation is already in progress.");
             var requested = preview.Rows.Where(r => r.Outcome == ProfileOutcome.Apply && (selected == null || selected(r))).ToList();
-            var result = ApplyRows(requested, preview.Rows.Count - requested.Count, false);
-            return result;
+            return ApplyRows(requested, preview.Rows.Count - requested.Count, false);
         }
         /// <summary>Restores a manual apply only when changed entries still have the same identities and raw values.</summary>
         public ProfileApplyResult Undo()
@@ -198,7 +197,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
         {
             var plan = new List<ProfilePreviewRow>();
             var written = new List<ProfilePreviewRow>();
-            var warnings = new List<string>();
+            var backups = new List<string>();
             applying = true;
             try
             {
@@ -207,7 +206,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                     var row = PreviewOne(request.Value);
                     if (!isUndo && row.Outcome == ProfileOutcome.Locked) { skipped++; continue; }
                     if (row.Outcome != ProfileOutcome.Apply || !ReferenceEquals(row.Entry, request.Entry) || row.Current != request.Current || row.Target != request.Target)
-                        return new(false, 0, skipped, warnings, "Profile preview changed; review it again.");
+                        return new(false, 0, skipped, backups, "Profile preview changed; review it again.");
                     plan.Add(row);
                 }
                 foreach (var file in plan.Select(r => r.Entry.ConfigFile.ConfigFilePath).Distinct(StringComparer.OrdinalIgnoreCase))
@@ -215,15 +214,15 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                     if (!File.Exists(file)) continue;
                     var backup = BackupPath(file);
                     files.Copy(file, backup);
-                    warnings.Add(backup);
+                    backups.Add(backup);
                     Prune(file);
                 }
                 foreach (var row in plan)
                 {
-                    var current = PreviewOne(row.Value);
-                    if (current.Outcome != ProfileOutcome.Apply || !ReferenceEquals(current.Entry, row.Entry) || current.Current != row.Current || current.Target != row.Target)
+                    var again = PreviewOne(row.Value);
+                    if (again.Outcome != ProfileOutcome.Apply || !ReferenceEquals(again.Entry, row.Entry) || again.Current != row.Current || again.Target != row.Target)
                         throw new InvalidOperationException("A planned entry changed during profile apply.");
-                    var result = writer.TryWrite(row.Entry, current.Input);
+                    var result = writer.TryWrite(row.Entry, again.Input);
                     if (!result.Accepted || result.PendingAuthority) throw new InvalidOperationException(result.Error ?? "The mod refused a profile value.");
                     written.Add(row);
                 }
@@ -232,7 +231,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                         throw new InvalidOperationException("The mod changed an earlier profile value.");
                 if (isUndo) undo = null;
                 else if (written.Count != 0) undo = written.ToList();
-                return new(true, written.Count, skipped, warnings);
+                return new(true, written.Count, skipped, backups);
             }
             catch (Exception error)
             {
@@ -241,11 +240,11 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                 {
                     try
                     {
-                        var current = new NativeEntry(row.Entry);
-                        var reason = LockReason(row.Entry, current);
-                        if (reason != null || current.RawSerialized() != row.Target)
+                        var native = new NativeEntry(row.Entry);
+                        var reason = LockReason(row.Entry, native);
+                        if (reason != null || native.RawSerialized() != row.Target)
                             throw new InvalidOperationException(reason ?? "Current value differs from this profile's write.");
-                        var result = writer.TryWrite(row.Entry, WriterText(current, row.Current));
+                        var result = writer.TryWrite(row.Entry, WriterText(native, row.Current));
                         if (!result.Accepted || result.PendingAuthority)
                             throw new InvalidOperationException(result.Error ?? "Restoration was refused.");
                     }
@@ -255,7 +254,7 @@ namespace ZalraRia.Almanac.Runtime.Profiles
                     }
                 }
                 undo = null;
-                return new(false, written.Count, skipped, warnings, error.GetBaseException().Message, rollbackFailures);
+                return new(false, written.Count, skipped, backups, error.GetBaseException().Message, rollbackFailures);
             }
             finally { applying = false; }
         }
@@ -324,8 +323,8 @@ namespace ZalraRia.Almanac.Runtime.Profiles
             var last = backups.LastOrDefault();
             var name = Path.GetFileName(path);
             var dot = name.LastIndexOf('.');
-            var token = (dot > 0 ? dot : name.Length) + 1;
-            if (last is { Length: > 0 } && last.Length >= token + 15 && DateTime.TryParseExact(last.Substring(token, 15), "yyyyMMdd-HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var lastTime) && lastTime >= time.AddSeconds(-1))
+            var stampStart = (dot > 0 ? dot : name.Length) + 1;
+            if (last is { Length: > 0 } && last.Length >= stampStart + BackupNaming.StampFormat.Length && DateTime.TryParseExact(last.Substring(stampStart, BackupNaming.StampFormat.Length), BackupNaming.StampFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var lastTime) && lastTime >= time.AddSeconds(-1))
                 time = lastTime.AddSeconds(1);
             for (var offset = 0; offset < 100; offset++)
             {
