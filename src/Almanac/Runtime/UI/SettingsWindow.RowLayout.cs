@@ -62,8 +62,8 @@ namespace ZalraRia.Almanac.Runtime.UI
             {
                 if (model == null || name == null) return; var content = owner.rightWidth - 20f; var stacked = owner.rightWidth < 620f;
                 if (undo == null && model.Native != null && !model.Header) undo = AlmanacButtons.Create(rect, "Undo", owner.text.Invoke("Undo"), () => owner.UndoEntry(model.Native), Vector2.zero, new Vector2(68, 30));
-                var rawWidth = RowButtons.Width(56f, AlmanacButtons.CaptionWidth(raw)); var resetWidth = RowButtons.Width(68f, AlmanacButtons.CaptionWidth(reset));
-                var undoWidth = RowButtons.Width(68f, AlmanacButtons.CaptionWidth(undo)); var buttons = RowButtons.Cluster(rawWidth, resetWidth, undoWidth);
+                var rawWidth = RowButtons.Width(RowButtons.Text, AlmanacButtons.CaptionWidth(raw)); var resetWidth = RowButtons.Width(RowButtons.Reset, AlmanacButtons.CaptionWidth(reset));
+                var undoWidth = RowButtons.Width(RowButtons.Undo, AlmanacButtons.CaptionWidth(undo)); var buttons = RowButtons.Cluster(rawWidth, resetWidth, undoWidth);
                 var layout = stacked ? (tag: 8f, value: Mathf.Max(100f, content - 8f - buttons))
                                      : RowButtons.Columns(content, buttons);
                 var left = layout.tag; var top = stacked ? -38f : -3f; var width = layout.value;

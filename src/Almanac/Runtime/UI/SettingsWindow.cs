@@ -94,7 +94,7 @@ namespace ZalraRia.Almanac.Runtime.UI
             if (disposed) return false;
             if (window != null && window.Panel != null) return true;
             ReleaseUi();
-            window = KitWindow.Create("Almanac", new Vector2(1100, 760));
+            window = KitWindow.Create("Almanac", new Vector2(WindowFit.Width, WindowFit.Height));
             if (window == null) return false;
             var panel = window.Panel;
             title = Label(panel, "Title", "Almanac", new Vector2(20, -15), new Vector2(250, 32), 24);
