@@ -171,11 +171,11 @@ public sealed partial class SettingsWindow : IDisposable
     {
       try
       {
-        var n = new NativeEntry(entry);
-        if (Hidden(entry) || n.Attributes.Browsable == false || failedDrawers.Contains(entry)) continue;
-        var locked = Locked(n, Facts(entry));
+        var native = new NativeEntry(entry);
+        if (Hidden(entry) || native.Attributes.Browsable == false || failedDrawers.Contains(entry)) continue;
+        var locked = Locked(native, Facts(entry));
         shown[entry.Definition.Section + "\n" + entry.Definition.Key] = entry;
-        rows.Add(new CfgRow(entry.Definition.Section, entry.Definition.Key, n.RawSerialized(), locked.Length > 0 ? text("Locked") + ": " + locked : null));
+        rows.Add(new CfgRow(entry.Definition.Section, entry.Definition.Key, native.RawSerialized(), locked.Length > 0 ? text("Locked") + ": " + locked : null));
       }
       catch { }
     }
@@ -260,7 +260,7 @@ public sealed partial class SettingsWindow : IDisposable
     {
       var preview = choice.Preview(PresetEntries(choice.Product));
       var parent = window; var selection = selected; var filterAtPreview = productFilter;
-      var message = PresetHelp(choice) + "\n\n" + string.Join("\n", preview.Rows.Select(row => { var text = EntryPresentation.Resolve(new NativeEntry(row.Entry), presentationLanguage, this.text); return text.Label + ": " + PresetValue(row.Entry, row.Before) + " → " + PresetValue(row.Entry, row.After); }));
+      var message = PresetHelp(choice) + "\n\n" + string.Join("\n", preview.Rows.Select(row => { var display = EntryPresentation.Resolve(new NativeEntry(row.Entry), presentationLanguage, text); return display.Label + ": " + PresetValue(row.Entry, row.Before) + " → " + PresetValue(row.Entry, row.After); }));
       KitAlmanacTextEditor.Confirm(window, text(choice.Label), message, () =>
       {
         try

@@ -20,8 +20,8 @@ namespace ZalraRia.Almanac.Runtime.UI
         {
             private void OpenEditor()
             {
-                var native = model.Native; var drawerEditor = drawerFailed;
-                var kind = drawerEditor ? EditorSelector.Fallback(native.Shape, native.Attributes, native.Text()).Kind : native.Editor.Kind;
+                var native = model.Native;
+                var kind = drawerFailed ? EditorSelector.Fallback(native.Shape, native.Attributes, native.Text()).Kind : native.Editor.Kind;
                 if (rawMode || kind == EditorKind.MultilineText) owner.TextEditor(native, rawMode);
                 else if (kind == EditorKind.Cycle || kind == EditorKind.Dropdown || kind == EditorKind.FlagsDropdown) owner.Choices(native, kind == EditorKind.FlagsDropdown);
                 else if (kind == EditorKind.KeyCapture || kind == EditorKind.ShortcutCapture)
